@@ -10,6 +10,9 @@ namespace FTObjects
 		HSMWS = 2,
 		OEM = 3,
 		PAM4EXWS = 4,
+		HTTP = 5,
+		GUIDSTORAGE = 6,
+		FILESERVER = 7,
 	}
 
 }

@@ -399,7 +399,7 @@ namespace FTObjects
             if (!this.Options.LastModificationDate.IsEmpty()) return true;
             if (!this.Options.ShortcutSize.IsEmpty()) return true;
             if (!this.Options.UncompressedSize.IsEmpty()) return true;
-            if ((this.Options.IsLocked != null) && (this.Options.IsLocked.So != FTObjects.SearchOperator.EMPTY)) return true;
+            if ((this.Options.IsLocked != null) && (this.Options.IsLocked.So != FTObjects.SearchOption.none)) return true;
             return false;
         }
         /// <summary>
