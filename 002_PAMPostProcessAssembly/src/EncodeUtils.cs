@@ -48,15 +48,15 @@ namespace PAMPostProcessAssembly
                 {
                     char symb;
                     byte bb = bbb[bi];
-                    // Values 0-61 map to digits, lowercase and uppercase letters; 63 maps to '<'
-                    // and 62 to '>'.
+                    // Values 0-61 map to digits, lowercase and uppercase letters; 62 maps to '<'
+                    // and 63 to '>', as Decode6bit reads them.
                     if (bb < 10)
                         symb = (char)((byte)48 + bb); //0-9
                     else if (bb < 36)
                         symb = (char)((byte)97 + bb - 10); //a-z
                     else if (bb < 62)
                         symb = (char)((byte)65 + bb - 36); //A-Z
-                    else if (bb == 63)
+                    else if (bb == 62)
                         symb = '<';
                     else symb = '>';
                     st += symb.ToString();

@@ -53,7 +53,7 @@ namespace PAMPostProcessAssembly
             catch (Exception ex)
             {
                 TraceError("ProcessDocument", ex);
-                return ProcessResult.Failed;
+                return ProcessResult.FAILED;
             }
         }
         protected abstract PostProcessBase.ProcessResult ProcessMessage(ScriptAPI.SMessageInfo ppMsg, PostProcessDocument ppDoc);
@@ -89,36 +89,36 @@ namespace PAMPostProcessAssembly
                     TraceInfo("ProcessWorkItem", string.Format("Doc {0}_{1} already processed.", ppDoc.DocSeqId, ppDoc.DocVersion));
                     // update bookmark date with current creation date - 10 milliseconds
                     this.SetBookmark(ppDoc.CreationDate.AddMilliseconds(-10));
-                    return ProcessResult.Success;
+                    return ProcessResult.OK;
                 }
                 // An attempt is recorded before processing so the error count grows even if the
                 // process dies midway. If the attempt cannot be recorded, the document is not
                 // processed at all.
                 if (!DocumentPostProcessFailed(ppDoc, item))
-                    return ProcessResult.Failed;
+                    return ProcessResult.FAILED;
                 // Abort is checked between steps so a stop request takes effect without waiting
                 // for the next document.
                 if (item.Abort)
-                    return ProcessResult.Failed;
+                    return ProcessResult.FAILED;
                 if (_msgInfo == null)
                 {
                     TraceInfo("ProcessWorkItem", string.Format("Worker[{0}] Creating MessageInfo object", workerId.ToString()));
                     _msgInfo = new ScriptAPI.MessageInfo();
                 }
                 if (item.Abort)
-                    return ProcessResult.Failed;
+                    return ProcessResult.FAILED;
                 // On success the document is written to the processed table. On failure nothing
                 // more is written, because the error row was already added above.
                 PostProcessBase.ProcessResult retval = ProcessDocument(ppDoc, workerId);
                 if (item.Abort)
-                    return ProcessResult.Failed;
+                    return ProcessResult.FAILED;
                 switch (retval)
                 {
-                    case ProcessResult.Success:
+                    case ProcessResult.OK:
                         TraceInfo("ProcessWorkItem", string.Format("Worker[{0}] ProcessDocument OK", workerId.ToString()));
                         DocumentPostProcessed(ppDoc, true, workerId);
                         break;
-                    case ProcessResult.Failed:
+                    case ProcessResult.FAILED:
                         TraceInfo("ProcessWorkItem", string.Format("Worker[{0}] ProcessDocument Failed. Document {1} saved to ERROR table. Error count is {2}", workerId.ToString(), item.doc_Id, item.errCount));
                         break;
                 }
@@ -127,7 +127,7 @@ namespace PAMPostProcessAssembly
             catch (Exception ex)
             {
                 TraceError(string.Format("ProcessWorkItem >> Worker[{0}]", workerId.ToString()), ex);
-                return PostProcessBase.ProcessResult.Failed;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
         /// <summary>
@@ -149,15 +149,15 @@ namespace PAMPostProcessAssembly
                         // CommandText unset.
                         switch (_config.dbType[_programID])
                         {
-                            case DatabaseType.Oracle:
+                            case DatabaseType.MSSQL:
                                 PDC.CommandText = _config.schema[_programID] + @".SP_EXPAM_SETPPBOOKMARK_EX";
                                 break;
-                            case DatabaseType.MSSQL:
+                            case DatabaseType.ORACLE:
                                 PDC.CommandText = _config.schema[_programID] + @".EXCHANGEPAM.SETPPBOOKMARK_EX";
                                 break;
                         }
-                        PDC.AddParameter("PLUGINID", FieldType.FIELD_INTEGER, 0, "PLUGINID");
-                        PDC.AddParameter("BOOKMARKDATE", FieldType.FIELD_DATETIME, 0, "BOOKMARKDATE");
+                        PDC.AddParameter("PLUGINID", FieldType.INTEGER, 0, "PLUGINID");
+                        PDC.AddParameter("BOOKMARKDATE", FieldType.DATE, 0, "BOOKMARKDATE");
 
                         PDC.Connection.Open();
                         PDC.SetParameter("PLUGINID", _pluginId);
@@ -196,21 +196,21 @@ namespace PAMPostProcessAssembly
                         PDC.CommandTimeout = _config.CommandTimeout[_programID];
                         switch (_config.dbType[_programID])
                         {
-                            case DatabaseType.Oracle:
+                            case DatabaseType.MSSQL:
                                 PDC.CommandText = _config.schema[_programID] + @".SP_EXPAM_ADDPPPROCESSEDDOC";
                                 break;
-                            case DatabaseType.MSSQL:
+                            case DatabaseType.ORACLE:
                                 PDC.CommandText = _config.schema[_programID] + @".EXCHANGEPAM.ADDPPPROCESSEDDOC";
                                 break;
                         }
-                        PDC.AddParameter("DOCSEQID", FieldType.FIELD_BIGINT, 0, "DOCSEQID");
-                        PDC.AddParameter("DOCGUID", FieldType.FIELD_VARCHAR, 32, "DOCGUID");
-                        PDC.AddParameter("PLUGINID", FieldType.FIELD_INTEGER, 0, "PLUGINID");
+                        PDC.AddParameter("DOCSEQID", FieldType.LONGINT, 0, "DOCSEQID");
+                        PDC.AddParameter("DOCGUID", FieldType.VARCHAR, 32, "DOCGUID");
+                        PDC.AddParameter("PLUGINID", FieldType.INTEGER, 0, "PLUGINID");
                         // SUCCESS is passed as 1 or 0 rather than a bool.
-                        PDC.AddParameter("SUCCESS", FieldType.FIELD_BOOL, 0, "SUCCESS");
-                        PDC.AddParameter("BOOKMARKDATE", FieldType.FIELD_DATETIME, 0, "BOOKMARKDATE");
+                        PDC.AddParameter("SUCCESS", FieldType.BOOLEAN, 0, "SUCCESS");
+                        PDC.AddParameter("BOOKMARKDATE", FieldType.DATE, 0, "BOOKMARKDATE");
                         // RESULT is declared as an output parameter but is never read here.
-                        PDC.AddParameter("RESULT", FieldType.FIELD_INTEGER, 0, "RESULT");
+                        PDC.AddParameter("RESULT", FieldType.INTEGER, 0, "RESULT");
                         PDC.SetParameterDirection("RESULT", ParameterDirection.Output);
 
                         PDC.Connection.Open();
@@ -253,18 +253,18 @@ namespace PAMPostProcessAssembly
                         PDC.CommandTimeout = _config.CommandTimeout[_programID];
                         switch (_config.dbType[_programID])
                         {
-                            case DatabaseType.Oracle:
+                            case DatabaseType.MSSQL:
                                 PDC.CommandText = _config.schema[_programID] + @".SP_EXPAM_ADDPPERROR";
                                 break;
-                            case DatabaseType.MSSQL:
+                            case DatabaseType.ORACLE:
                                 PDC.CommandText = _config.schema[_programID] + @".EXCHANGEPAM.ADDPPERROR";
                                 break;
                         }
-                        PDC.AddParameter("DOCSEQID", FieldType.FIELD_BIGINT, 0, "DOCSEQID");
-                        PDC.AddParameter("DOCGUID", FieldType.FIELD_VARCHAR, 32, "DOCGUID");
-                        PDC.AddParameter("PLUGINID", FieldType.FIELD_INTEGER, 0, "PLUGINID");
-                        PDC.AddParameter("MAXDOCPROCATTEMPTS", FieldType.FIELD_INTEGER, 0, "MAXDOCPROCATTEMPTS");
-                        PDC.AddParameter("RESULT", FieldType.FIELD_INTEGER, 0, "RESULT");
+                        PDC.AddParameter("DOCSEQID", FieldType.LONGINT, 0, "DOCSEQID");
+                        PDC.AddParameter("DOCGUID", FieldType.VARCHAR, 32, "DOCGUID");
+                        PDC.AddParameter("PLUGINID", FieldType.INTEGER, 0, "PLUGINID");
+                        PDC.AddParameter("MAXDOCPROCATTEMPTS", FieldType.INTEGER, 0, "MAXDOCPROCATTEMPTS");
+                        PDC.AddParameter("RESULT", FieldType.INTEGER, 0, "RESULT");
                         PDC.SetParameterDirection("RESULT", ParameterDirection.Output);
 
                         PDC.Connection.Open();
@@ -316,20 +316,21 @@ namespace PAMPostProcessAssembly
                         DatabaseType DbType = _config.dbType[_programID];
                         switch (DbType)
                         {
-                            case DatabaseType.Oracle:
+                            case DatabaseType.MSSQL:
                                 PDC.CommandText = _config.schema[_programID] + @".SP_EXPAM_GETMAILBOXACCESSORSSID";
                                 break;
-                            // Only SQL Server registers a RESULTCURSOR output parameter; the
-                            // Oracle call gets just MBXID and PARENTFOLDER.
-                            case DatabaseType.MSSQL:
+                            // Only Oracle registers a RESULTCURSOR output parameter, through which
+                            // its procedures return rows; the SQL Server call gets just MBXID and
+                            // PARENTFOLDER.
+                            case DatabaseType.ORACLE:
                                 PDC.CommandText = _config.schema[_programID] + @".EXCHANGEPAM.GETMAILBOXACCESSORSSID";
-                                PDC.AddParameter("RESULTCURSOR", FieldType.FIELD_REFCURSOR);
+                                PDC.AddParameter("RESULTCURSOR", FieldType.CURSOR);
                                 PDC.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
                                 break;
                         }
 
-                        PDC.AddParameter("MBXID", FieldType.FIELD_INTEGER);
-                        PDC.AddParameter("PARENTFOLDER", FieldType.FIELD_NVARCHAR);
+                        PDC.AddParameter("MBXID", FieldType.INTEGER);
+                        PDC.AddParameter("PARENTFOLDER", FieldType.NVARCHAR);
 
                         PDC.SetParameter("MBXID", mbxid);
                         PDC.SetParameter("PARENTFOLDER", parentfolder);

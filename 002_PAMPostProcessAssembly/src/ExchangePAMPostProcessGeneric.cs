@@ -52,9 +52,9 @@ namespace PAMPostProcessAssembly
 		{
             switch (this._config.dbType[_programID])
             {
-                case BraroRo.Data.DatabaseType.SqlServer:
+                case BraroRo.Data.DatabaseType.MSSQL:
                     return _config.schema[_programID] + ".SP_EXPAM_UPDATEINDEXPOOLITEM";
-                case BraroRo.Data.DatabaseType.Oracle:
+                case BraroRo.Data.DatabaseType.ORACLE:
                     return _config.schema[_programID] + ".EXCHANGEPAM.UPDATEINDEXPOOLITEM";
                 default:
                     return string.Empty;
@@ -191,12 +191,12 @@ namespace PAMPostProcessAssembly
 		{
             // Both the normal query and the error query use the same procedure. Only the database
             // type selects the name.
-            string sp = (this._config.dbType[_programID] == BraroRo.Data.DatabaseType.Oracle) ? "EXCHANGEPAM.SELPOOLDOCSFORPPPLUGIN" : "SP_EXPAM_SELPOOLDOCSFORPPPLUGIN";
+            string sp = (this._config.dbType[_programID] == BraroRo.Data.DatabaseType.ORACLE) ? "EXCHANGEPAM.SELPOOLDOCSFORPPPLUGIN" : "SP_EXPAM_SELPOOLDOCSFORPPPLUGIN";
 			return string.Format("{0}.{1}", this._config.schema[_programID], sp);
 		}
         protected override string SPGetDocumentsErr()
 		{
-			string sp = (this._config.dbType[_programID] == BraroRo.Data.DatabaseType.Oracle)? "EXCHANGEPAM.SELPOOLDOCSFORPPPLUGIN" : "SP_EXPAM_SELPOOLDOCSFORPPPLUGIN";
+			string sp = (this._config.dbType[_programID] == BraroRo.Data.DatabaseType.ORACLE)? "EXCHANGEPAM.SELPOOLDOCSFORPPPLUGIN" : "SP_EXPAM_SELPOOLDOCSFORPPPLUGIN";
 			return string.Format("{0}.{1}", this._config.schema[_programID], sp);
 		}
 
@@ -315,7 +315,7 @@ namespace PAMPostProcessAssembly
 						cmdMain.CommandTimeout = this._config.CommandTimeout[_programID];
 						cmdMain.CommandText = this.SPUpdateDocumentStatus();
 
-                        cmdMain.AddParameter("POOLID", BraroRo.Data.FieldType.LONG);
+                        cmdMain.AddParameter("POOLID", BraroRo.Data.FieldType.LONGINT);
                         cmdMain.AddParameter("STATUS", BraroRo.Data.FieldType.NVARCHAR);
 
 						cmdMain.SetParameter("POOLID", ppDoc.PoolId);
@@ -351,10 +351,10 @@ namespace PAMPostProcessAssembly
 						// Database types other than SQL Server and Oracle leave CommandText unset.
 						switch (this._config.dbType[_programID])
 						{
-                            case BraroRo.Data.DatabaseType.SqlServer:
+                            case BraroRo.Data.DatabaseType.MSSQL:
 								cmdMain.CommandText = this._config.schema[_programID] + ".SP_EXPAM_DELETEOLDINDEXPOOLITEMS";
 								break;
-                            case BraroRo.Data.DatabaseType.Oracle:
+                            case BraroRo.Data.DatabaseType.ORACLE:
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.DELETEOLDINDEXPOOLITEMS";
 								break;
 						}
@@ -393,10 +393,10 @@ namespace PAMPostProcessAssembly
 						cmdMain.CommandTimeout = this._config.CommandTimeout[_programID];
 						switch (this._config.dbType[_programID])
 						{
-                            case BraroRo.Data.DatabaseType.SqlServer:
+                            case BraroRo.Data.DatabaseType.MSSQL:
 								cmdMain.CommandText = this._config.schema[_programID] + ".SP_EXPAM_DELETEINDEXPOOLITEM";
 								break;
-                            case BraroRo.Data.DatabaseType.Oracle:
+                            case BraroRo.Data.DatabaseType.ORACLE:
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.DELETEINDEXPOOLITEM";
 								break;
 						}
@@ -641,14 +641,14 @@ namespace PAMPostProcessAssembly
 						cmdMain.CommandTimeout = this._config.CommandTimeout[_programID];
 						switch (this._config.dbType[_programID])
 						{
-                            case BraroRo.Data.DatabaseType.SqlServer:
+                            case BraroRo.Data.DatabaseType.MSSQL:
 								cmdMain.CommandText = this._config.schema[_programID] + ".SP_EXPAM_SETPPBOOKMARK_EX";
 								break;
-                            case BraroRo.Data.DatabaseType.Oracle:
+                            case BraroRo.Data.DatabaseType.ORACLE:
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.SETPPBOOKMARK_EX";
 								break;
 						}
-						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.NUM, 0, "PLUGINID");
+						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.INTEGER, 0, "PLUGINID");
 						cmdMain.AddParameter("BOOKMARKDATE", BraroRo.Data.FieldType.DATE, 0, "BOOKMARKDATE");
 						cmdMain.Connection.Open();
 						cmdMain.SetParameter("PLUGINID", _pluginId);
@@ -689,20 +689,20 @@ namespace PAMPostProcessAssembly
 						cmdMain.CommandTimeout = this._config.CommandTimeout[_programID];
 						switch (this._config.dbType[_programID])
 						{
-                            case BraroRo.Data.DatabaseType.SqlServer:
+                            case BraroRo.Data.DatabaseType.MSSQL:
 								cmdMain.CommandText = this._config.schema[_programID] + ".SP_EXPAM_ADDPPPROCESSEDDOCEX";
 								break;
-                            case BraroRo.Data.DatabaseType.Oracle:
+                            case BraroRo.Data.DatabaseType.ORACLE:
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.ADDPPPROCESSEDDOCEX";
 								break;
 						}
-						cmdMain.AddParameter("DOCSEQID", BraroRo.Data.FieldType.LONG, 0, "DOCSEQID");
-						cmdMain.AddParameter("DOCVER", BraroRo.Data.FieldType.NUM, 0, "DOCVER");
+						cmdMain.AddParameter("DOCSEQID", BraroRo.Data.FieldType.LONGINT, 0, "DOCSEQID");
+						cmdMain.AddParameter("DOCVER", BraroRo.Data.FieldType.INTEGER, 0, "DOCVER");
 						cmdMain.AddParameter("DOCGUID", BraroRo.Data.FieldType.NVARCHAR, 32, "DOCGUID");
-						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.NUM, 0, "PLUGINID");
-						cmdMain.AddParameter("SUCCESS", BraroRo.Data.FieldType.NUMBER_5, 0, "SUCCESS");
+						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.INTEGER, 0, "PLUGINID");
+						cmdMain.AddParameter("SUCCESS", BraroRo.Data.FieldType.SMALLINT, 0, "SUCCESS");
 						cmdMain.AddParameter("BOOKMARKDATE", BraroRo.Data.FieldType.DATE, 0, "BOOKMARKDATE");
-						cmdMain.AddParameter("RESULT", BraroRo.Data.FieldType.NUM, 0, "RESULT");
+						cmdMain.AddParameter("RESULT", BraroRo.Data.FieldType.INTEGER, 0, "RESULT");
 						cmdMain.SetParameterDirection("RESULT", ParameterDirection.Output);
 						cmdMain.Connection.Open();
 						cmdMain.SetParameter("DOCSEQID", ppDoc.DocSeqId);
@@ -745,19 +745,19 @@ namespace PAMPostProcessAssembly
 						cmdMain.CommandTimeout = this._config.CommandTimeout[_programID];
 						switch (this._config.dbType[_programID])
 						{
-                            case BraroRo.Data.DatabaseType.SqlServer:
+                            case BraroRo.Data.DatabaseType.MSSQL:
 								cmdMain.CommandText = this._config.schema[_programID] + ".SP_EXPAM_ADDPPERROREX";
 								break;
-                            case BraroRo.Data.DatabaseType.Oracle:
+                            case BraroRo.Data.DatabaseType.ORACLE:
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.ADDPPERROREX";
 								break;
 						}
-						cmdMain.AddParameter("DOCSEQID", BraroRo.Data.FieldType.LONG, 0, "DOCSEQID");
-						cmdMain.AddParameter("DOCVER", BraroRo.Data.FieldType.NUM, 0, "DOCVER");
+						cmdMain.AddParameter("DOCSEQID", BraroRo.Data.FieldType.LONGINT, 0, "DOCSEQID");
+						cmdMain.AddParameter("DOCVER", BraroRo.Data.FieldType.INTEGER, 0, "DOCVER");
 						cmdMain.AddParameter("DOCGUID", BraroRo.Data.FieldType.NVARCHAR, 32, "DOCGUID");
-						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.NUM, 0, "PLUGINID");
-						cmdMain.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.NUM, 0, "MAXDOCPROCATTEMPTS");
-						cmdMain.AddParameter("RESULT", BraroRo.Data.FieldType.NUM, 0, "RESULT");
+						cmdMain.AddParameter("PLUGINID", BraroRo.Data.FieldType.INTEGER, 0, "PLUGINID");
+						cmdMain.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.INTEGER, 0, "MAXDOCPROCATTEMPTS");
+						cmdMain.AddParameter("RESULT", BraroRo.Data.FieldType.INTEGER, 0, "RESULT");
 						cmdMain.SetParameterDirection("RESULT", ParameterDirection.Output);
 						cmdMain.Connection.Open();
 						cmdMain.SetParameter("DOCSEQID", ppDoc.DocSeqId);

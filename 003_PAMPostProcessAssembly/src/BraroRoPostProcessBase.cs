@@ -120,7 +120,7 @@ namespace PAMPostProcessAssembly
                         {
                             if (this.DocumentPostProcessed(workerId, item.doc_Id))
                             {
-                                return ProcessResult.Success;
+                                return ProcessResult.OK;
                             }
                             else
                             {
@@ -212,10 +212,10 @@ namespace PAMPostProcessAssembly
                         break;
                 }
 
-                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.Int64);
-                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.STRING);
+                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
+                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 // A connection created just above would normally be closed. The check keeps the
@@ -309,10 +309,10 @@ namespace PAMPostProcessAssembly
                         break;
                 }
 
-                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.Int64);
-                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.Boolean);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.STRING);
+                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
+                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.BOOLEAN);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 if (cmd.Connection.State != System.Data.ConnectionState.Open)
@@ -415,7 +415,7 @@ namespace PAMPostProcessAssembly
                         {
                             if (this.DocumentPostProcessed(workerId, item.doc_Id))
                             {
-                                return ProcessResult.Success;
+                                return ProcessResult.OK;
                             }
                             else
                             {
@@ -503,10 +503,10 @@ namespace PAMPostProcessAssembly
                         break;
                 }
 
-                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.Int64);
-                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.STRING);
+                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
+                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 // Opening happens after the parameters are declared and before their values are
@@ -595,10 +595,10 @@ namespace PAMPostProcessAssembly
                         break;
                 }
 
-                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.Int64);
-                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.STRING);
-                cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.Boolean);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.STRING);
+                cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
+                cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.BOOLEAN);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 if (cmd.Connection.State != System.Data.ConnectionState.Open)

@@ -60,19 +60,19 @@ namespace PostProcessExtHierarchyAssembly
 				// Any database type other than these two leaves the command text unset.
 				switch (_config.dbType[_programID])
 				{
-					case DatabaseType.SqlServer:
+					case DatabaseType.MSSQL:
 						ldExtFolders.CommandText = _config.schema[_programID] + ".SP_EXPAM_GETEXTARCHIVEFOLDERS";
 						break;
-					case DatabaseType.Oracle:
+					case DatabaseType.ORACLE:
 						ldExtFolders.CommandText = _config.schema[_programID] + ".EXCHANGEPAM.GETEXTARCHIVEFOLDERS";
 						break;
 				}
 
 				// Add the parameters to the command.
-				ldExtFolders.AddParameter("MBXID", FieldType.INT, 0, "MBXID"); 	
+				ldExtFolders.AddParameter("MBXID", FieldType.INTEGER, 0, "MBXID"); 	
 				
 				// This parameter is used in case of an Oracle DB.
-				if (_config.dbType[_programID] == DatabaseType.Oracle)
+				if (_config.dbType[_programID] == DatabaseType.ORACLE)
 				{
 					// Oracle procedures return rows through an output ref cursor, so the reader
 					// reads that cursor; SQL Server returns the rows directly.
@@ -164,23 +164,23 @@ namespace PostProcessExtHierarchyAssembly
 
 				switch (_config.dbType[_programID])
 				{
-					case DatabaseType.SqlServer:
+					case DatabaseType.MSSQL:
 						insert.CommandText = _config.schema[_programID] + ".SP_EXPAM_INSERTEXTDOCUMENTNEW";
 						break;
-					case DatabaseType.Oracle:
+					case DatabaseType.ORACLE:
 						insert.CommandText = _config.schema[_programID] + ".EXCHANGEPAM.INSERTEXTDOCUMENTNEW";
 						break;
 				}
 		
-				insert.AddParameter("DOCSEQID", FieldType.BIGINT, 0, "DOCSEQID"); 
-				insert.AddParameter("MBXID", FieldType.INT,0, "MBXID");
+				insert.AddParameter("DOCSEQID", FieldType.LONGINT, 0, "DOCSEQID"); 
+				insert.AddParameter("MBXID", FieldType.INTEGER,0, "MBXID");
 				// Folder paths longer than 2000 characters do not fit this parameter.
 				insert.AddParameter("PARENTFOLDER", FieldType.NVARCHAR,2000, "PARENTFOLDER"); 
 			
-				insert.AddParameter("EXTDOCSEQID", FieldType.BIGINT, 0, "EXTDOCSEQID");
+				insert.AddParameter("EXTDOCSEQID", FieldType.LONGINT, 0, "EXTDOCSEQID");
 				insert.SetParameterDirection("EXTDOCSEQID", System.Data.ParameterDirection.Output);
 
-				insert.AddParameter("RESULT", FieldType.INT, 0, "RESULT");
+				insert.AddParameter("RESULT", FieldType.INTEGER, 0, "RESULT");
 				insert.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
 				insert.Connection.Open();
@@ -269,7 +269,7 @@ namespace PostProcessExtHierarchyAssembly
 				if(_config.DebugPlugin[_programID])
 					Trace.WriteLine("PostProcessExtHierarchyAssembly >> PostProcessPlugin >> ProcessDocument >> ExtFoldersTree is not available for the mailbox ID " + ppDoc.MBXID.ToString());
 
-				return PostProcessBase.ProcessResult.Warning;
+				return PostProcessBase.ProcessResult.SKIPPED;
 			}
 
 			// Insert a row in the EXTDOCUMENTS table
@@ -278,7 +278,7 @@ namespace PostProcessExtHierarchyAssembly
 				if(_config.DebugPlugin[_programID])
 					Trace.WriteLine("PostProcessExtHierarchyAssembly >> PostProcessPlugin >> ProcessDocument >> Document insertion failed");
 
-				return PostProcessBase.ProcessResult.Warning;
+				return PostProcessBase.ProcessResult.SKIPPED;
 			}
 
 			// We got this far - the document has been written to the DB.

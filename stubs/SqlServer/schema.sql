@@ -6,3 +6,185 @@
 -- T-SQL functions that the code's SQL text calls
 CREATE OR REPLACE FUNCTION scope_identity() RETURNS numeric LANGUAGE sql AS 'SELECT CAST(lastval() AS numeric)';
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp';
+
+-- The archive's post-processing tables, in the schema that the sections' dbschema names
+CREATE SCHEMA IF NOT EXISTS dbo;
+
+-- Plug-ins the host runs: PROGRAMID 1 is the mail archive, 0 the file archive; ASSEMBLYNAME is
+-- the plug-in's file in pluginspath and CLASSNAME the class the host creates.
+CREATE TABLE dbo.ppplugins (
+    pluginid integer PRIMARY KEY, programid integer NOT NULL, displayname varchar(255) NOT NULL,
+    description varchar(1000), assemblyname varchar(255) NOT NULL, classname varchar(255) NOT NULL,
+    active boolean NOT NULL DEFAULT true);
+
+CREATE TABLE dbo.mailboxes (mbxid integer PRIMARY KEY, rdn varchar(255), displayname varchar(255));
+
+CREATE TABLE dbo.documents (
+    docseqid bigserial PRIMARY KEY, docversion integer NOT NULL DEFAULT 1, docguid varchar(32) NOT NULL,
+    message_size integer NOT NULL DEFAULT 0, archive_size integer NOT NULL DEFAULT 0,
+    mbxid integer NOT NULL REFERENCES dbo.mailboxes, parentfolder varchar(2000), creationdate timestamp NOT NULL,
+    entryid varchar(255));
+
+-- DOCVER is 0 where a plug-in works on documents rather than their versions
+CREATE TABLE dbo.ppprocessed (
+    pluginid integer, docseqid bigint, docver integer, docguid varchar(32), success boolean, processed timestamp,
+    PRIMARY KEY (pluginid, docseqid, docver));
+CREATE TABLE dbo.pperrors (
+    pluginid integer, docseqid bigint, docver integer, docguid varchar(32), errcount integer NOT NULL, lasterror timestamp,
+    PRIMARY KEY (pluginid, docseqid, docver));
+CREATE TABLE dbo.ppbookmarks (pluginid integer PRIMARY KEY, bookmarkdate timestamp NOT NULL);
+
+-- Accounts (SIDs) with access to a mailbox, or to one of its folders where FOLDER is set
+CREATE TABLE dbo.mailboxaccessors (mbxid integer NOT NULL, folder varchar(2000), sid varchar(255) NOT NULL);
+
+CREATE FUNCTION dbo.sp_expam_getppplugins()
+RETURNS TABLE (pluginid integer, displayname varchar, description varchar, assemblyname varchar, classname varchar)
+LANGUAGE sql AS $$
+    SELECT p.pluginid, p.displayname, p.description, p.assemblyname, p.classname FROM dbo.ppplugins p
+    WHERE p.active AND p.programid = 1 ORDER BY p.pluginid $$;
+
+-- The columns of a fetched document that the bases read
+CREATE TYPE dbo.ppdoc AS (docseqid bigint, docversion integer, docguid varchar, message_size integer,
+    archive_size integer, mbxid integer, rdn varchar, displayname varchar, parentfolder varchar,
+    creationdate timestamp, processeddocseqid bigint, entryid varchar);
+
+-- The documents of a round: those from the plug-in's bookmark on, in creation order, processed ones
+-- included (PROCESSEDDOCSEQID set: they only move the bookmark), leaving out documents that failed
+-- MAXDOCPROCATTEMPTS times. ver: match processed rows by the document's version, not 0.
+CREATE FUNCTION dbo.seldocs(p_pluginid integer, p_max integer, p_attempts integer, ver boolean)
+RETURNS SETOF dbo.ppdoc
+LANGUAGE sql AS $$
+    SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
+        d.parentfolder, d.creationdate, p.docseqid, d.entryid
+    FROM dbo.documents d JOIN dbo.mailboxes m ON m.mbxid = d.mbxid
+    LEFT JOIN dbo.ppprocessed p ON p.pluginid = p_pluginid AND p.docseqid = d.docseqid
+        AND p.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
+    LEFT JOIN dbo.pperrors e ON e.pluginid = p_pluginid AND e.docseqid = d.docseqid
+        AND e.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
+    WHERE d.creationdate >= coalesce((SELECT b.bookmarkdate FROM dbo.ppbookmarks b WHERE b.pluginid = p_pluginid), '-infinity')
+        AND (p.docseqid IS NOT NULL OR coalesce(e.errcount, 0) < p_attempts)
+    ORDER BY d.creationdate, d.docseqid LIMIT p_max $$;
+
+-- The error round: documents not processed whose error count is still under MAXDOCPROCATTEMPTS
+CREATE FUNCTION dbo.seldocserr(p_pluginid integer, p_max integer, p_attempts integer, ver boolean)
+RETURNS SETOF dbo.ppdoc
+LANGUAGE sql AS $$
+    SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
+        d.parentfolder, d.creationdate, NULL::bigint, d.entryid
+    FROM dbo.pperrors e JOIN dbo.documents d ON d.docseqid = e.docseqid
+        AND e.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
+    JOIN dbo.mailboxes m ON m.mbxid = d.mbxid
+    WHERE e.pluginid = p_pluginid AND e.errcount < p_attempts AND NOT EXISTS (SELECT 1 FROM dbo.ppprocessed p
+        WHERE p.pluginid = e.pluginid AND p.docseqid = e.docseqid AND p.docver = e.docver)
+    ORDER BY d.creationdate, d.docseqid LIMIT p_max $$;
+
+CREATE FUNCTION dbo.sp_expam_seldocsforppplugin(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocs(pluginid, maxdocsperround, maxdocprocattempts, false)';
+CREATE FUNCTION dbo.sp_expam_seldocspppluginerr(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocserr(pluginid, maxdocsperround, maxdocprocattempts, false)';
+CREATE FUNCTION dbo.sp_expam_seldocsforpppluginex(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocs(pluginid, maxdocsperround, maxdocprocattempts, true)';
+CREATE FUNCTION dbo.sp_expam_seldocspppluginexerr(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocserr(pluginid, maxdocsperround, maxdocprocattempts, true)';
+
+-- An attempt at a document: RESULT is its error count so far
+CREATE FUNCTION dbo.adderror(p_docseqid bigint, p_docver integer, p_docguid varchar, p_pluginid integer)
+RETURNS integer LANGUAGE sql AS $$
+    INSERT INTO dbo.pperrors AS e VALUES (p_pluginid, p_docseqid, p_docver, p_docguid, 1, localtimestamp)
+    ON CONFLICT (pluginid, docseqid, docver) DO UPDATE SET errcount = e.errcount + 1, lasterror = localtimestamp
+    RETURNING errcount $$;
+CREATE FUNCTION dbo.sp_expam_addpperror(docseqid bigint, docguid varchar, pluginid integer, maxdocprocattempts integer, OUT result integer)
+LANGUAGE sql AS 'SELECT dbo.adderror(docseqid, 0, docguid, pluginid)';
+CREATE FUNCTION dbo.sp_expam_addpperrorex(docseqid bigint, docver integer, docguid varchar, pluginid integer, maxdocprocattempts integer, OUT result integer)
+LANGUAGE sql AS 'SELECT dbo.adderror(docseqid, docver, docguid, pluginid)';
+
+-- A document done: recorded as processed, and the plug-in's bookmark set to BOOKMARKDATE
+CREATE FUNCTION dbo.sp_expam_setppbookmark_ex(pluginid integer, bookmarkdate timestamp)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO dbo.ppbookmarks AS b VALUES (pluginid, bookmarkdate)
+    ON CONFLICT (pluginid) DO UPDATE SET bookmarkdate = excluded.bookmarkdate $$;
+CREATE FUNCTION dbo.addprocessed(p_docseqid bigint, p_docver integer, p_docguid varchar, p_pluginid integer, p_success boolean, p_bookmark timestamp)
+RETURNS integer LANGUAGE sql AS $$
+    INSERT INTO dbo.ppprocessed AS p VALUES (p_pluginid, p_docseqid, p_docver, p_docguid, p_success, localtimestamp)
+    ON CONFLICT (pluginid, docseqid, docver) DO UPDATE SET success = excluded.success, processed = excluded.processed;
+    SELECT dbo.sp_expam_setppbookmark_ex(p_pluginid, p_bookmark);
+    SELECT 0 $$;
+CREATE FUNCTION dbo.sp_expam_addppprocesseddoc(docseqid bigint, docguid varchar, pluginid integer, success boolean, bookmarkdate timestamp, OUT result integer)
+LANGUAGE sql AS 'SELECT dbo.addprocessed(docseqid, 0, docguid, pluginid, success, bookmarkdate)';
+CREATE FUNCTION dbo.sp_expam_addppprocesseddocex(docseqid bigint, docver integer, docguid varchar, pluginid integer, success boolean, bookmarkdate timestamp, OUT result integer)
+LANGUAGE sql AS 'SELECT dbo.addprocessed(docseqid, docver, docguid, pluginid, success, bookmarkdate)';
+
+CREATE FUNCTION dbo.sp_expam_getmailboxaccessorssid(mbxid integer, parentfolder varchar)
+RETURNS TABLE (sid varchar) LANGUAGE sql AS $$
+    SELECT a.sid FROM dbo.mailboxaccessors a WHERE a.mbxid = sp_expam_getmailboxaccessorssid.mbxid
+        AND (a.folder IS NULL OR a.folder = parentfolder) $$;
+
+-- The file archive's documents and their post-processing
+CREATE TABLE dbo.fsdocuments (
+    pam_fs_doc_id bigserial PRIMARY KEY, guid varchar(36) NOT NULL, doc_version integer NOT NULL DEFAULT 1,
+    filenamea varchar(1000), filepath varchar(2000), file_size bigint NOT NULL DEFAULT 0, file_size_ondisc bigint,
+    shortcut_size_ondisc bigint, doc_content_count integer, created_on timestamp, created_by varchar(255),
+    owner varchar(255), deleted timestamp, machine_id smallint NOT NULL DEFAULT 1, machinename varchar(255));
+CREATE TABLE dbo.fsprocessed (pluginid integer, pam_fs_doc_id bigint, success boolean, processed timestamp,
+    PRIMARY KEY (pluginid, pam_fs_doc_id));
+CREATE TABLE dbo.fserrors (pluginid integer, pam_fs_doc_id bigint, errcount integer NOT NULL, lasterror timestamp,
+    PRIMARY KEY (pluginid, pam_fs_doc_id));
+
+CREATE FUNCTION dbo.sp_pam_fsppgetplugins()
+RETURNS TABLE (pluginid integer, displayname varchar, description varchar, assemblyname varchar, classname varchar)
+LANGUAGE sql AS $$
+    SELECT p.pluginid, p.displayname, p.description, p.assemblyname, p.classname FROM dbo.ppplugins p
+    WHERE p.active AND p.programid = 0 ORDER BY p.pluginid $$;
+
+-- Documents the plug-in has not processed whose error count is under MAXDOCPROCATTEMPTS; the error
+-- round uses the same procedure
+CREATE FUNCTION dbo.sp_pam_fsppgetdocsforplugin(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.fsdocuments LANGUAGE sql AS $$
+    SELECT d.* FROM dbo.fsdocuments d
+    WHERE NOT EXISTS (SELECT 1 FROM dbo.fsprocessed p WHERE p.pluginid = sp_pam_fsppgetdocsforplugin.pluginid AND p.pam_fs_doc_id = d.pam_fs_doc_id)
+        AND coalesce((SELECT e.errcount FROM dbo.fserrors e WHERE e.pluginid = sp_pam_fsppgetdocsforplugin.pluginid
+            AND e.pam_fs_doc_id = d.pam_fs_doc_id), 0) < maxdocprocattempts
+    ORDER BY d.pam_fs_doc_id LIMIT maxdocsperround $$;
+CREATE FUNCTION dbo.sp_pam_fsppgetdocsforpluginver(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.fsdocuments LANGUAGE sql AS 'SELECT * FROM dbo.sp_pam_fsppgetdocsforplugin(pluginid, maxdocsperround, maxdocprocattempts)';
+
+CREATE FUNCTION dbo.sp_pam_fsppadderror(pam_fs_doc_id bigint, pluginid integer, maxdocprocattempts integer, OUT result integer)
+LANGUAGE sql AS $$
+    INSERT INTO dbo.fserrors AS e VALUES (pluginid, pam_fs_doc_id, 1, localtimestamp)
+    ON CONFLICT ON CONSTRAINT fserrors_pkey DO UPDATE SET errcount = e.errcount + 1, lasterror = localtimestamp
+    RETURNING errcount $$;
+CREATE FUNCTION dbo.sp_pam_fsppaddprocesseddoc(pam_fs_doc_id bigint, pluginid integer, success boolean, OUT result integer)
+LANGUAGE sql AS $$
+    INSERT INTO dbo.fsprocessed AS p VALUES (pluginid, pam_fs_doc_id, success, localtimestamp)
+    ON CONFLICT ON CONSTRAINT fsprocessed_pkey DO UPDATE SET success = excluded.success, processed = excluded.processed;
+    SELECT 0 $$;
+
+-- External folder trees of the mailboxes, and the archived documents recorded under them
+CREATE TABLE dbo.extarchivefolders (folderid serial PRIMARY KEY, mbxid integer NOT NULL, folderpath varchar(2000) NOT NULL,
+    UNIQUE (mbxid, folderpath));
+CREATE TABLE dbo.extdocuments (extdocseqid bigserial PRIMARY KEY, docseqid bigint NOT NULL, folderid integer NOT NULL REFERENCES dbo.extarchivefolders);
+
+CREATE FUNCTION dbo.sp_expam_getextarchivefolders(mbxid integer)
+RETURNS TABLE (folderid integer, folderpath varchar) LANGUAGE sql AS $$
+    SELECT f.folderid, f.folderpath FROM dbo.extarchivefolders f WHERE f.mbxid = sp_expam_getextarchivefolders.mbxid
+    ORDER BY f.folderpath $$;
+
+-- Records the document under the mailbox's folder PARENTFOLDER, which is added when new;
+-- RESULT 0 on success, 1 when there is no such document
+CREATE FUNCTION dbo.sp_expam_insertextdocumentnew(docseqid bigint, mbxid integer, parentfolder varchar,
+    OUT extdocseqid bigint, OUT result integer)
+LANGUAGE plpgsql AS $$
+DECLARE v_folderid integer;
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM dbo.documents d WHERE d.docseqid = sp_expam_insertextdocumentnew.docseqid) THEN
+        result := 1;
+        RETURN;
+    END IF;
+    INSERT INTO dbo.extarchivefolders (mbxid, folderpath) VALUES (sp_expam_insertextdocumentnew.mbxid, parentfolder)
+        ON CONFLICT DO NOTHING;
+    SELECT f.folderid INTO v_folderid FROM dbo.extarchivefolders f
+        WHERE f.mbxid = sp_expam_insertextdocumentnew.mbxid AND f.folderpath = parentfolder;
+    INSERT INTO dbo.extdocuments (docseqid, folderid) VALUES (sp_expam_insertextdocumentnew.docseqid, v_folderid)
+        RETURNING extdocuments.extdocseqid INTO extdocseqid;
+    result := 0;
+END $$;

@@ -193,10 +193,10 @@ namespace Documents
                     bookmarkCmd.CommandTimeout = this._config.CommandTimeout[_programID];
                     switch (this._config.dbType[_programID])
                     {
-                        case DatabaseType.sql:
+                        case DatabaseType.MSSQL:
                             bookmarkCmd.CommandText = this._config.schema[_programID] + ".SP_EXPAM_SETPPBOOKMARK_EX";
                             break;
-                        case DatabaseType.oracle:
+                        case DatabaseType.ORACLE:
                             bookmarkCmd.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.SETPPBOOKMARK_EX";
                             break;
                         default:
@@ -204,8 +204,8 @@ namespace Documents
                     }
                     // A database type other than sql or oracle leaves CommandText unset, so the
                     // call fails and is only logged by the catch below.
-                    bookmarkCmd.AddParameter("PLUGINID", FieldType.Int, 0, "PLUGINID");
-                    bookmarkCmd.AddParameter("BOOKMARKDATE", FieldType.DateTime, 0, "BOOKMARKDATE");
+                    bookmarkCmd.AddParameter("PLUGINID", FieldType.INTEGER, 0, "PLUGINID");
+                    bookmarkCmd.AddParameter("BOOKMARKDATE", FieldType.DATE, 0, "BOOKMARKDATE");
 
                     bookmarkCmd.Connection.Open();
                     bookmarkCmd.SetParameter("PLUGINID", this._pluginID);

@@ -32,7 +32,7 @@ namespace PAMPostProcessAssembly
         protected string _displayName;
         protected string _description;
 
-        public enum ProcessResult { OK, FAILED, SKIPPED };
+        public enum ProcessResult { OK, FAILED, SKIPPED, SuccessMarkAsFailed };
 
         private bool _isErrorProcessing;
 
@@ -130,17 +130,17 @@ namespace PAMPostProcessAssembly
                         // result set directly.
                         switch (_config.dbType[_programID])
                         {
-                            case DatabaseType.oracle:
-                                cmd.Parameters.Add("RESULTCURSOR", FieldType.OracleRefCursor);
+                            case DatabaseType.ORACLE:
+                                cmd.Parameters.Add("RESULTCURSOR", FieldType.CURSOR);
                                 cmd.Parameters["RESULTCURSOR"].Direction = ParameterDirection.Output;
                                 break;
                             default:
                                 break;
                         }
 
-                        cmd.AddParameter("PLUGINID", FieldType.Int);
-                        cmd.AddParameter("MAXDOCSPERROUND", FieldType.Int);
-                        cmd.AddParameter("MAXDOCPROCATTEMPTS", FieldType.Int);
+                        cmd.AddParameter("PLUGINID", FieldType.INTEGER);
+                        cmd.AddParameter("MAXDOCSPERROUND", FieldType.INTEGER);
+                        cmd.AddParameter("MAXDOCPROCATTEMPTS", FieldType.INTEGER);
                         TraceInfo("GetPostProcessDocuments", String.Format("Set command parameters >> OK (MaxDocPerRound: {0}, MaxDocAttempts: {1})", maxDocPerRound, maxDocAttempts));
 
                         cmd.SetParameter("PLUGINID", this.PluginId);
