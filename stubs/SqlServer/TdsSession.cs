@@ -172,7 +172,8 @@ namespace SqlServerStandIn
 
         private void Batch(byte[] message, TdsWriter reply)
         {
-            string sql = Encoding.Unicode.GetString(message, SkipAllHeaders(message), message.Length - SkipAllHeaders(message));
+            int start = SkipAllHeaders(message);
+            string sql = Encoding.Unicode.GetString(message, start, message.Length - start);
             Execute(reply, Translate(sql), new List<RpcParameter>(), 0xFD, null);
         }
 
@@ -207,8 +208,9 @@ namespace SqlServerStandIn
             else
             {
                 string name = Translate(procedure).ToLowerInvariant();
+                HashSet<string> inOut = parameters.Any(p => p.Output) ? InOutArguments(name) : null;
                 string call = string.Format("SELECT * FROM {0}({1})", name, string.Join(", ",
-                    parameters.Where(p => !p.Output || InOutArguments(name).Contains(Bare(p.Name)))
+                    parameters.Where(p => !p.Output || inOut.Contains(Bare(p.Name)))
                         .Select(p => Bare(p.Name) + " => @" + Bare(p.Name))));
                 Execute(reply, call, parameters, 0xFE, parameters.Where(p => p.Output).ToList());
             }
