@@ -294,7 +294,7 @@ namespace SqlServerStandIn
                             for (int i = 0; i < outputs.Count; i++)
                             {
                                 RpcParameter output = outputs[i];
-                                int scale = output.Value is decimal ? (decimal.GetBits((decimal)output.Value)[3] >> 16) & 0xFF : 0;
+                                int scale = Scale(output.Value);
                                 reply.Byte(0xAC).UShort(parameters.IndexOf(output)).BVarChar(output.Name).Byte(1).Int(0).UShort(1)
                                     .TypeInfo(output.ClrType, scale).Value(output.ClrType, scale, output.Value);
                             }
@@ -321,6 +321,12 @@ namespace SqlServerStandIn
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The number of decimal places of a decimal value; 0 for any other.</summary>
+        private static int Scale(object value)
+        {
+            return value is decimal ? (decimal.GetBits((decimal)value)[3] >> 16) & 0xFF : 0;
+        }
+
         private static void WriteResultSet(TdsWriter reply, NpgsqlDataReader reader, int doneToken)
         {
             List<string> names = new List<string>();
@@ -338,7 +344,7 @@ namespace SqlServerStandIn
                 reader.GetValues(row);
                 rows.Add(row);
             }
-            List<int> scales = names.Select((n, i) => rows.Select(r => r[i] is decimal ? (decimal.GetBits((decimal)r[i])[3] >> 16) & 0xFF : 0)
+            List<int> scales = names.Select((n, i) => rows.Select(r => Scale(r[i]))
                 .DefaultIfEmpty(0).Max()).ToList();
             reply.ColMetaData(names, types, scales);
             foreach (object[] row in rows)
