@@ -12,5 +12,7 @@ mono stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe &
 server=$!
 trap 'kill $server' EXIT
 for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
+# each start begins from App.config: under Mono every DBConfiguration save empties the sections it did not change
+cp examples/PostProcessHost/App.config examples/PostProcessHost/bin/Debug/net48/PostProcessHost.exe.config
 cd examples/PostProcessHost/bin/Debug/net48
 mono PostProcessHost.exe "$@"
