@@ -1,10 +1,16 @@
 -- Sample data for the example host (examples/start.sh): two mailboxes with archived documents in
--- a few folders, and the external hierarchy plug-in (009) registered for the mail archive.
+-- a few folders (their messages in examples/exchangestore/archive), and the mail archive's plug-ins.
 INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemblyname, classname) VALUES
     (1, 1, 'External hierarchy', 'Records archived documents under their external folders',
-     'PostProcessExtHierarchyAssembly.dll', 'PostProcessExtHierarchyAssembly.PostProcessPlugin');
+     'PostProcessExtHierarchyAssembly.dll', 'PostProcessExtHierarchyAssembly.PostProcessPlugin'),
+    (2, 1, 'Auto-tagging', 'Tags archived messages by rules', 'PostProcessAutoTagging.dll', 'PostProcessAutoTagging.AutoTagging'),
+    (3, 1, 'CRM events', 'Records each archived message for the CRM', 'PostProcessBelberelCRM.dll', 'PostProcessBelberelCRM.BelberelCRM'),
+    (4, 1, 'Fax events', 'Queues each archived message for the fax vendor', 'PostProcessBelberelFax.dll', 'PostProcessBelberelFax.BelberelFax'),
+    (5, 1, 'Second archive', 'Copies each archived message into the second archive', 'PostProcessObratra.dll', 'PostProcessObratra.PostProcessPlugin');
 
-INSERT INTO dbo.mailboxes (mbxid, rdn, displayname) VALUES (1, 'alice', 'Alice Example'), (2, 'bob', 'Bob Example');
+INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
+    (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),
+    (2, 'bob', 'Bob Example', '/o=Example/ou=Exchange/cn=Recipients/cn=bob', 'bob@example.com');
 
 INSERT INTO dbo.documents (docguid, message_size, archive_size, mbxid, parentfolder, creationdate, entryid) VALUES
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', 2048, 1024, 1, '/Inbox/', '2024-01-10 09:00:00', '00000001'),
@@ -12,3 +18,23 @@ INSERT INTO dbo.documents (docguid, message_size, archive_size, mbxid, parentfol
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 1024, 512, 1, '/Sent Items/', '2024-01-11 14:30:00', '00000003'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F4', 8192, 4096, 2, '/Inbox/', '2024-01-12 08:15:00', '00000004'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', 3072, 1536, 2, '/Archive/2023/', '2024-01-12 08:20:00', '00000005');
+
+-- The stored parts: each message (ATTACHMENTINDEX -1) and the attachments of the first and third
+INSERT INTO dbo.exchangepamcontents (docseqid, attachmentindex, attachmentfilename, hsmid)
+SELECT d.docseqid, c.attachmentindex, c.filename, c.hsmid FROM dbo.documents d JOIN (VALUES
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', -1, NULL, 1001), ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', 0, 'invoice.pdf', 1002),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F2', -1, NULL, 1003),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', -1, NULL, 1004), ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 0, 'order.doc', 1005),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F4', -1, NULL, 1006),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', -1, NULL, 1007)) AS c (docguid, attachmentindex, filename, hsmid) USING (docguid);
+
+-- Auto-tagging (007): invoices in subject and body for the owner and mailbox 2, and fax messages
+INSERT INTO dbo.tagconditions (id, conditionoperand, tag, tagowner, additionalusers, condition) VALUES
+    (1, 1, 'Invoice', 1, '2', '<ArrayOfConditionItem><ConditionItem Property="SUBJECT" Op="CONTAINS" Value="invoice" />' ||
+        '<ConditionItem Property="BODY" Op="CONTAINS" Value="invoice" /></ArrayOfConditionItem>'),
+    (2, 0, 'Fax', 1, NULL, '<ArrayOfConditionItem><ConditionItem Property="SENDER" Op="CONTAINS" Value="Fax Gateway" />' ||
+        '<ConditionItem Property="BODY" Op="CONTAINS" Value="by fax" /></ArrayOfConditionItem>');
+INSERT INTO dbo.tags (tag_name, tag_commonguid) VALUES ('Invoice', '6F1C0A56D2A44B0C9E1B3F5A7C9D2E41');
+
+-- Fax events (012): the message type of the fax gateway
+INSERT INTO dbo.pp_messagetype_mapping (email_to, messagetype) VALUES ('Fax Gateway', 'FAX');

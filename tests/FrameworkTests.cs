@@ -27,8 +27,8 @@ public class FrameworkTests
     /// <summary>The only mailbox of the archive, with documents in the folders given, one minute apart.</summary>
     internal static void Mailbox(int mbxid, params string[] folders)
     {
-        Sql("DELETE FROM dbo.documents; DELETE FROM dbo.mailboxes;" +
-            "INSERT INTO dbo.mailboxes VALUES (" + mbxid + ", 'rdn', 'Mailbox " + mbxid + "')");
+        Sql("DELETE FROM dbo.documents; DELETE FROM dbo.exchangepammailboxes;" +
+            "INSERT INTO dbo.exchangepammailboxes VALUES (" + mbxid + ", 'rdn', 'Mailbox " + mbxid + "')");
         for (int i = 0; i < folders.Length; i++)
             Sql("INSERT INTO dbo.documents (docguid, mbxid, parentfolder, creationdate) VALUES ('" + Guid(mbxid, i) + "', " + mbxid +
                 ", '" + folders[i] + "', date '2024-01-01' + interval '" + i + " minutes')");

@@ -83,7 +83,7 @@ namespace PAMPostProcessAssembly
                 long processedDOCSEQID = -1;
                 if (item.dr["PROCESSEDDOCSEQID"] != DBNull.Value)
                     processedDOCSEQID = Convert.ToInt64(item.dr["PROCESSEDDOCSEQID"]);
-                PostProcessDocument ppDoc = new PostProcessDocument(_srcDocSeqId, _srcDocGuid, msgSize, archSize, mbxid, mbxRDN, mbxDisplayName, parentFld, creationDate, docVersion, processedDOCSEQID);
+                PostProcessDocument ppDoc = new PostProcessDocument(_srcDocSeqId, _srcDocGuid, msgSize, archSize, mbxid, mbxRDN, mbxDisplayName, parentFld, creationDate, docVersion, processedDOCSEQID, Convert.ToString(item.dr["ENTRYID"]));
                 if (ppDoc.IsDocumentAlreadyProcessed)
                 {
                     TraceInfo("ProcessWorkItem", string.Format("Doc {0}_{1} already processed.", ppDoc.DocSeqId, ppDoc.DocVersion));
@@ -377,8 +377,7 @@ namespace PAMPostProcessAssembly
         }
     }
     /// <summary>
-    /// Immutable snapshot of one work item's data row. EntryId is always empty because the
-    /// constructor never sets it.
+    /// Immutable snapshot of one work item's data row.
     /// </summary>
     public class PostProcessDocument
     {
@@ -452,11 +451,11 @@ namespace PAMPostProcessAssembly
             get { return _processedDOCSEQID != -1; }
         }
         public PostProcessDocument(long docSeqId, string docGuid, int msgSize, int archSize, int mbxid, string mbxRDN, string mbxDisplayName,
-            string parentFld, DateTime creationDate, int docVersion, long processedDOCSEQID)
+            string parentFld, DateTime creationDate, int docVersion, long processedDOCSEQID, string entryId)
         {
             _docSeqId = docSeqId;
             _docGuid = docGuid;
-            _entryId = string.Empty;
+            _entryId = entryId;
             _msgSize = msgSize;
             _archSize = archSize;
             _mbxid = mbxid;

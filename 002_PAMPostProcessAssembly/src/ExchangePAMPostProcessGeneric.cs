@@ -225,7 +225,8 @@ namespace PAMPostProcessAssembly
                                                                     string.Empty,
                                                                     ppItem.InsertDate,
                                                                     0,
-                                                                    0L);
+                                                                    0L,
+                                                                    ppItem.EntryId);
                 #endregion
                 // The failure and retry bookkeeping runs before processing. If it cannot be
                 // written, the item is reported FAILED and never processed.
@@ -281,7 +282,8 @@ namespace PAMPostProcessAssembly
 																string.Empty,
 																ppItem.InsertDate,
 																0,
-																0L);
+																0L,
+																ppItem.EntryId);
 
 			this.DocumentPostProcessed(ppDoc, success, workerId);
 		}

@@ -10,7 +10,7 @@ namespace PostProcessAutoTagging
 {
     /// <summary>
     /// Post-process plug-in that tags archived messages when a stored rule matches; a failure in
-    /// any step makes the whole message report FILTERPOLICY_NOTOK.
+    /// any step makes the whole message report FAILED.
     /// </summary>
     public class AutoTagging : ExchangePAMPostProcessBase
     {
@@ -74,7 +74,7 @@ namespace PostProcessAutoTagging
                         bool isValid = false;
 
                         // An item whose property is not handled throws, which ends all remaining
-                        // rules for this message and returns NOTOK.
+                        // rules for this message and returns FAILED.
                         switch (item.Property)
                         {
                             case MailProperty.SUBJECT:
@@ -138,12 +138,12 @@ namespace PostProcessAutoTagging
                     }
                 }
 
-                return ProcessResult.FILTERPOLICY_OK;
+                return ProcessResult.OK;
             }
             catch(Exception ex)
             {
                 TraceError("ProcessMessage", ex);
-                return ProcessResult.FILTERPOLICY_NOTOK;
+                return ProcessResult.FAILED;
             }
         }
 

@@ -61,18 +61,18 @@ namespace PostProcessAutoTagging
                     cmd.Connection = conn;
 
                     cmd.CommandType = CommandType.StoredProcedure;
-                    // Only Oracle and PostgreSQL get a procedure name; any other type runs with no
+                    // Only SQL Server and Oracle get a procedure name; any other type runs with no
                     // command text.
-                    if (_dbType == DatabaseType.ORACLE)
+                    if (_dbType == DatabaseType.MSSQL)
                     {
                         cmd.CommandText = string.Format("{0}.SP_EXPAM_GETTAGS", _schema);
                     }
-                    else if (_dbType == DatabaseType.POSTGRESQL)
+                    else if (_dbType == DatabaseType.ORACLE)
                     {
                         cmd.CommandText = string.Format("{0}.exchangePAM.GETTAGS", _schema);
-                        // PostgreSQL returns rows through an output ref cursor, so the cursor
+                        // Oracle returns rows through an output ref cursor, so the cursor
                         // parameter is declared before the input parameters.
-                        cmd.AddParameter("RESULTCURSOR", FieldType.REF_CURSOR, 0, "RESULTCURSOR");
+                        cmd.AddParameter("RESULTCURSOR", FieldType.CURSOR, 0, "RESULTCURSOR");
                         cmd.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
                     }
 
@@ -115,17 +115,17 @@ namespace PostProcessAutoTagging
                         cmd.Connection = conn;
 
                         cmd.CommandType = CommandType.StoredProcedure;
-                        if (_dbType == DatabaseType.ORACLE)
+                        if (_dbType == DatabaseType.MSSQL)
                         {
                             cmd.CommandText = string.Format("{0}.SP_EXPAM_ADDTAG", _schema);
                         }
-                        else if (_dbType == DatabaseType.POSTGRESQL)
+                        else if (_dbType == DatabaseType.ORACLE)
                         {
                             cmd.CommandText = string.Format("{0}.exchangePAM.ADDTAG", _schema);
                         }
 
                         cmd.AddParameter("MBXID", FieldType.INTEGER);
-                        cmd.AddParameter("TAG_NAME", FieldType.STRING);
+                        cmd.AddParameter("TAG_NAME", FieldType.NVARCHAR);
                         cmd.AddParameter("TAG_COMMONGUID", FieldType.VARCHAR);
 
                         // A null mailbox makes the new tag global rather than private to one
@@ -164,17 +164,17 @@ namespace PostProcessAutoTagging
                         cmd.Connection = conn;
 
                         cmd.CommandType = CommandType.StoredProcedure;
-                        if (_dbType == DatabaseType.ORACLE)
+                        if (_dbType == DatabaseType.MSSQL)
                         {
                             cmd.CommandText = string.Format("{0}.SP_EXPAM_ADDDOCTAG", _schema);
                         }
-                        else if (_dbType == DatabaseType.POSTGRESQL)
+                        else if (_dbType == DatabaseType.ORACLE)
                         {
                             cmd.CommandText = string.Format("{0}.exchangePAM.ADDDOCTAG", _schema);
                         }
 
                         cmd.AddParameter("TAG_ID", FieldType.INTEGER);
-                        cmd.AddParameter("DOCSEQID", FieldType.BIGINT);
+                        cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
                         cmd.AddParameter("MBXID", FieldType.INTEGER);
 
                         cmd.SetParameter("DOCSEQID", docseqid);
@@ -211,18 +211,18 @@ namespace PostProcessAutoTagging
                         cmd.Connection = conn;
 
                         cmd.CommandType = CommandType.StoredProcedure;
-                        if (_dbType == DatabaseType.ORACLE)
+                        if (_dbType == DatabaseType.MSSQL)
                         {
                             cmd.CommandText = string.Format("{0}.SP_EXPAM_DOCUMENTTAGS", _schema);
                         }
-                        else if (_dbType == DatabaseType.POSTGRESQL)
+                        else if (_dbType == DatabaseType.ORACLE)
                         {
                             cmd.CommandText = string.Format("{0}.exchangePAM.DOCUMENTTAGS", _schema);
-                            cmd.AddParameter("RESULTCURSOR", FieldType.REF_CURSOR, 0, "RESULTCURSOR");
+                            cmd.AddParameter("RESULTCURSOR", FieldType.CURSOR, 0, "RESULTCURSOR");
                             cmd.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
                         }
 
-                        cmd.AddParameter("DOCSEQID", FieldType.BIGINT);
+                        cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
                         cmd.AddParameter("MBXID", FieldType.INTEGER);
 
                         cmd.SetParameter("DOCSEQID", docseqid);

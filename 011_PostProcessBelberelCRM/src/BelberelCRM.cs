@@ -64,9 +64,9 @@ namespace PostProcessBelberelCRM
             }
             else
             {
-                // A message already recorded is reported as Fail rather than being inserted a
+                // A message already recorded is reported as FAILED rather than being inserted a
                 // second time.
-                return ProcessResult.Fail;
+                return ProcessResult.FAILED;
             }
         }
 
@@ -169,15 +169,15 @@ namespace PostProcessBelberelCRM
                     // Writing to the Output Window of Microsoft Visual Studio ...
                     Trace.WriteLine("PostProcessBelberel >> PostProcessPlugin [" + _pluginId + "] >> InitInsertIntoExPamCrmEvent >> Email Data (" + ppDoc.DocSeqId + ") inserted to the 'ExPAMCrmEvent' table !");
                 }
-                return ProcessResult.Success;
+                return ProcessResult.OK;
             }
             catch (Exception ex)
             {
-                // Any failure, including one from the database, is logged and turned into Fail, so
+                // Any failure, including one from the database, is logged and turned into FAILED, so
                 // no exception reaches the caller.
                 string txt = "PostProcessBelberel >> PostProcessPlugin >> InsIntoExPamCrmEvent >> Exception :";
                 TraceError(txt, ex);
-                return ProcessResult.Fail;
+                return ProcessResult.FAILED;
             }
         }
 

@@ -67,18 +67,18 @@ namespace PostProcessBelberelCRM
 
                     // The SQL differs only in the bind prefix: Oracle names parameters with ':'
                     // and SQL Server with '@'. The parameter itself is added without a prefix.
-                    if (_dbType == DatabaseType.Oracle)
+                    if (_dbType == DatabaseType.ORACLE)
                     {
                         // The schema is joined into the text directly because an identifier cannot
                         // be bound as a parameter; only EID is passed as a value.
                         cmd.CommandText = "SELECT Count(*) FROM " + _schema + ".EXPAMCRMEVENT WHERE EID = :EID";
                     }
-                    else if (_dbType == DatabaseType.SqlServer)
+                    else if (_dbType == DatabaseType.MSSQL)
                     {
                         cmd.CommandText = "SELECT Count(*) FROM " + _schema + ".EXPAMCRMEVENT WHERE EID = @EID";
                     }
 
-                    cmd.AddParameter("EID", FieldType.String);
+                    cmd.AddParameter("EID", FieldType.NVARCHAR);
                     cmd.SetParameter("EID", eid);
 
                     // Convert.ToInt64 covers both providers, since COUNT(*) may come back as a
@@ -109,16 +109,16 @@ namespace PostProcessBelberelCRM
                     cmd.Connection = conn;
                     cmd.CommandType = System.Data.CommandType.Text;
 
-                    if (_dbType == DatabaseType.Oracle)
+                    if (_dbType == DatabaseType.ORACLE)
                     {
                         cmd.CommandText = string.Format("SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = :MAILBOXDN", _schema);
                     }
-                    else if (_dbType == DatabaseType.SqlServer)
+                    else if (_dbType == DatabaseType.MSSQL)
                     {
                         cmd.CommandText = string.Format("SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = @MAILBOXDN", _schema);
                     }
 
-                    cmd.AddParameter("MAILBOXDN", FieldType.AnsiString);
+                    cmd.AddParameter("MAILBOXDN", FieldType.VARCHAR);
                     // The DN is lower-cased here to match LOWER(MAILBOXDN) in the query. The
                     // parameter is set by index 0, so it has to be the first and only one added.
                     cmd.SetParameter(0, mailboxDN.ToLower());
@@ -171,16 +171,16 @@ namespace PostProcessBelberelCRM
                     cmd.Connection = conn;
                     cmd.CommandType = System.Data.CommandType.Text;
 
-                    if (_dbType == DatabaseType.Oracle)
+                    if (_dbType == DatabaseType.ORACLE)
                     {
                         cmd.CommandText = string.Format("SELECT EMAILADDRESS FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(DISPLAYNAME) = :DISPLAYNAME", _schema);
                     }
-                    else if (_dbType == DatabaseType.SqlServer)
+                    else if (_dbType == DatabaseType.MSSQL)
                     {
                         cmd.CommandText = string.Format("SELECT EMAILADDRESS FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(DISPLAYNAME) = @DISPLAYNAME", _schema);
                     }
 
-                    cmd.AddParameter("DISPLAYNAME", FieldType.String);
+                    cmd.AddParameter("DISPLAYNAME", FieldType.NVARCHAR);
                     // Lower-cased to match LOWER(DISPLAYNAME); a null displayName throws here.
                     cmd.SetParameter("DISPLAYNAME", displayName.ToLower());
 
@@ -219,7 +219,7 @@ namespace PostProcessBelberelCRM
 
                     StringBuilder sb = new StringBuilder(200);
 
-                    if (_dbType == DatabaseType.Oracle)
+                    if (_dbType == DatabaseType.ORACLE)
                     {
                         sb.Append("INSERT INTO " + _schema + ".EXPAMCRMEVENT");
                         sb.Append("( EID, SUBJECT, RECEIVE_DATE, MAILDATE, SENDER, REPLY_TO, RECIPIENT, BCC, CC, ARCHDATE, MAILBOX, BODYTEXT, ATTACHMENT_COUNT, MODIFIEDDATE, ");
@@ -228,7 +228,7 @@ namespace PostProcessBelberelCRM
                         sb.Append("( :EID, :SUBJECT, :RECEIVE_DATE, :MAILDATE, :SENDER, :REPLY_TO, :RECIPIENT, :BCC, :CC, :ARCHDATE, :MAILBOX, :BODYTEXT, :ATTACHMENT_COUNT, ");
                         sb.Append(":MODIFIEDDATE, :ACTIONDATE, :MESSAGECLASS, :PARENTFOLDER, :MBXID, :ENTRYID, :MESSAGESIZE, :MESSAGEFLAGS, :HTMLBODY, :IMPORTANCE, :ACTION)");
                     }
-                    else if (_dbType == DatabaseType.SqlServer)
+                    else if (_dbType == DatabaseType.MSSQL)
                     {
                         sb.Append("INSERT INTO " + _schema + ".EXPAMCRMEVENT");
                         sb.Append("( EID, SUBJECT, RECEIVE_DATE, MAILDATE, SENDER, REPLY_TO, RECIPIENT, BCC, CC, ARCHDATE, MAILBOX, BODYTEXT, ATTACHMENT_COUNT, MODIFIEDDATE, ");
@@ -241,31 +241,31 @@ namespace PostProcessBelberelCRM
 
                     // Parameters are added in the same order as the column list, and each is later
                     // filled by name.
-                    cmd.AddParameter("EID", FieldType.String);
-                    cmd.AddParameter("SUBJECT", FieldType.String);
-                    cmd.AddParameter("RECEIVE_DATE", FieldType.DateTime);
-                    cmd.AddParameter("MAILDATE", FieldType.DateTime);
-                    cmd.AddParameter("SENDER", FieldType.String);
-                    cmd.AddParameter("REPLY_TO", FieldType.String);
-                    cmd.AddParameter("RECIPIENT", FieldType.String);
-                    cmd.AddParameter("BCC", FieldType.String);
-                    cmd.AddParameter("CC", FieldType.String);
-                    cmd.AddParameter("ARCHDATE", FieldType.DateTime);
-                    cmd.AddParameter("MAILBOX", FieldType.String);
+                    cmd.AddParameter("EID", FieldType.NVARCHAR);
+                    cmd.AddParameter("SUBJECT", FieldType.NVARCHAR);
+                    cmd.AddParameter("RECEIVE_DATE", FieldType.DATE);
+                    cmd.AddParameter("MAILDATE", FieldType.DATE);
+                    cmd.AddParameter("SENDER", FieldType.NVARCHAR);
+                    cmd.AddParameter("REPLY_TO", FieldType.NVARCHAR);
+                    cmd.AddParameter("RECIPIENT", FieldType.NVARCHAR);
+                    cmd.AddParameter("BCC", FieldType.NVARCHAR);
+                    cmd.AddParameter("CC", FieldType.NVARCHAR);
+                    cmd.AddParameter("ARCHDATE", FieldType.DATE);
+                    cmd.AddParameter("MAILBOX", FieldType.NVARCHAR);
                     // The size 32000 matches the cut applied to BODYTEXT below.
-                    cmd.AddParameter("BODYTEXT", FieldType.String, 32000);
-                    cmd.AddParameter("ATTACHMENT_COUNT", FieldType.Int32);
-                    cmd.AddParameter("MODIFIEDDATE", FieldType.DateTime);
-                    cmd.AddParameter("ACTIONDATE", FieldType.DateTime);
-                    cmd.AddParameter("MESSAGECLASS", FieldType.String);
-                    cmd.AddParameter("PARENTFOLDER", FieldType.String);
-                    cmd.AddParameter("MBXID", FieldType.Int32);
-                    cmd.AddParameter("ENTRYID", FieldType.String);
-                    cmd.AddParameter("MESSAGESIZE", FieldType.Int32);
-                    cmd.AddParameter("MESSAGEFLAGS", FieldType.Int32);
-                    cmd.AddParameter("HTMLBODY", FieldType.String);
-                    cmd.AddParameter("IMPORTANCE", FieldType.Int32);
-                    cmd.AddParameter("ACTION", FieldType.Int32);
+                    cmd.AddParameter("BODYTEXT", FieldType.NVARCHAR, 32000);
+                    cmd.AddParameter("ATTACHMENT_COUNT", FieldType.INTEGER);
+                    cmd.AddParameter("MODIFIEDDATE", FieldType.DATE);
+                    cmd.AddParameter("ACTIONDATE", FieldType.DATE);
+                    cmd.AddParameter("MESSAGECLASS", FieldType.NVARCHAR);
+                    cmd.AddParameter("PARENTFOLDER", FieldType.NVARCHAR);
+                    cmd.AddParameter("MBXID", FieldType.INTEGER);
+                    cmd.AddParameter("ENTRYID", FieldType.NVARCHAR);
+                    cmd.AddParameter("MESSAGESIZE", FieldType.INTEGER);
+                    cmd.AddParameter("MESSAGEFLAGS", FieldType.INTEGER);
+                    cmd.AddParameter("HTMLBODY", FieldType.NVARCHAR);
+                    cmd.AddParameter("IMPORTANCE", FieldType.INTEGER);
+                    cmd.AddParameter("ACTION", FieldType.INTEGER);
 
                     // Agregamos los datos
                     cmd.SetParameter("EID", "EXPAM|" + ppMsg.DOCGUID);

@@ -51,7 +51,7 @@ namespace PostProcessBelberelFax
 			{
 				System.Diagnostics.Trace.WriteLine("PostProcessBelberelFax >> ProcessMessage >> Exception: " + ex.ToString());
 
-				return ProcessResult.Failure;
+				return ProcessResult.FAILED;
 			}
 		}
 
@@ -104,14 +104,14 @@ namespace PostProcessBelberelFax
 				DB.InsertIntoCWDEventStore(DateTime.Now, 0, hsmid, ppMsg.DOCGUID, ppMsg.DisplayFrom, primaryRecipient, messageType, ppMsg.SentDate);
 
 				System.Diagnostics.Trace.WriteLine(string.Format("PostProcessBelberelFax [{0}] >> InsIntoCwdEventStore >> Object Key ({1}) inserted to the 'CwdEventStore' table !", _pluginId, ppDoc.DocSeqId));
-				// Returning Done_RemoveDoc after the insert tells the gateway the document is
-				// finished. Any exception above yields Failure instead.
-				return ProcessResult.Done_RemoveDoc;
+				// Returning OK after the insert tells the gateway the document is
+				// finished. Any exception above yields FAILED instead.
+				return ProcessResult.OK;
 			}
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine(string.Format("PostProcessBelberelFax [{0}] >> InsIntoCwdEventStore >> Exception: {1}", _pluginId, ex.ToString()));
-				return ProcessResult.Failure;
+				return ProcessResult.FAILED;
 			}
 		}
 	}

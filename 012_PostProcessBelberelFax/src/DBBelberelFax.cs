@@ -53,17 +53,17 @@ namespace PostProcessBelberelFax
 					cmd.Connection = conn;
 					cmd.CommandType = System.Data.CommandType.Text;
 
-					// Only Oracle1011g and MsSql set CommandText; any other DatabaseType leaves
+					// Only ORACLE and MSSQL set CommandText; any other DatabaseType leaves
 					// the command without SQL text. The schema is concatenated into the text, not
 					// bound, so it must be a plain identifier.
-					if (_dbType == DatabaseType.Oracle1011g)
+					if (_dbType == DatabaseType.ORACLE)
 						cmd.CommandText = "SELECT HSMID FROM " + this._schema + ".EXCHANGEPAMCONTENTS WHERE DOCSEQID = :DOCSEQID AND ATTACHMENTINDEX != -1";
-					else if (_dbType == DatabaseType.MsSql)
+					else if (_dbType == DatabaseType.MSSQL)
 						cmd.CommandText = "SELECT HSMID FROM " + this._schema + ".EXCHANGEPAMCONTENTS WHERE DOCSEQID = @DOCSEQID AND ATTACHMENTINDEX != -1";
 
 					// The parameter is named without a prefix; the ':' or '@' marker appears only
 					// in the SQL text above.
-					cmd.AddParameter("DOCSEQID", FieldType.Numeric);
+					cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
 					cmd.SetParameter("DOCSEQID", docseqid);
 
 					string ret = string.Empty;
@@ -93,12 +93,12 @@ namespace PostProcessBelberelFax
 					cmd.Connection = conn;
 					cmd.CommandType = System.Data.CommandType.Text;
 
-					if (_dbType == DatabaseType.Oracle1011g)
+					if (_dbType == DatabaseType.ORACLE)
 						cmd.CommandText = string.Format("SELECT MESSAGETYPE FROM {0}.PP_MESSAGETYPE_MAPPING WHERE EMAIL_TO = :EMAIL_TO", _schema);
-					else if (_dbType == DatabaseType.MsSql)
+					else if (_dbType == DatabaseType.MSSQL)
 						cmd.CommandText = string.Format("SELECT MESSAGETYPE FROM {0}.PP_MESSAGETYPE_MAPPING WHERE EMAIL_TO = @EMAIL_TO", _schema);
 
-					cmd.AddParameter("EMAIL_TO", FieldType.AlphaNumeric);
+					cmd.AddParameter("EMAIL_TO", FieldType.VARCHAR);
 					cmd.SetParameter("EMAIL_TO", emailAddress);
 
 					// Convert.ToString turns a missing row (null) into an empty string, so callers
@@ -121,12 +121,12 @@ namespace PostProcessBelberelFax
 					cmd.Connection = conn;
 					cmd.CommandType = System.Data.CommandType.Text;
 
-					if (_dbType == DatabaseType.Oracle1011g)
+					if (_dbType == DatabaseType.ORACLE)
 						cmd.CommandText = string.Format("SELECT DISPLAYNAME FROM {0}.EXCHANGEPAMMAILBOXES WHERE UPPER(MAILBOXDN) = :MAILBOXDN", _schema);
-					else if (_dbType == DatabaseType.MsSql)
+					else if (_dbType == DatabaseType.MSSQL)
 						cmd.CommandText = string.Format("SELECT DISPLAYNAME FROM {0}.EXCHANGEPAMMAILBOXES WHERE UPPER(MAILBOXDN) = @MAILBOXDN", _schema);
 
-					cmd.AddParameter("MAILBOXDN", FieldType.AlphaNumeric);
+					cmd.AddParameter("MAILBOXDN", FieldType.VARCHAR);
 					// Both sides are upper-cased, so the DN match ignores case. A null mailboxDN
 					// throws here.
 					cmd.SetParameter("MAILBOXDN", mailboxDN.ToUpper());
@@ -151,14 +151,14 @@ namespace PostProcessBelberelFax
 
 					System.Text.StringBuilder sB = new System.Text.StringBuilder(200);
 
-					if (_dbType == DatabaseType.Oracle1011g)
+					if (_dbType == DatabaseType.ORACLE)
 					{
 						sB.Append("INSERT INTO " + _schema + ".CWDEVENTSTORE");
 						sB.Append("( EVENT_TIME, EVENT_STATUS, HSMID, DOCGUID, EMAIL_FROM, EMAIL_TO, MESSAGETYPE, RECEIVED_AT )");
 						sB.Append(" VALUES ");
 						sB.Append("( :EVENT_TIME, :EVENT_STATUS, :HSMID, :DOCGUID, :EMAIL_FROM, :EMAIL_TO, :MESSAGETYPE, :RECEIVED_AT )");
 					}
-					else if (_dbType == DatabaseType.MsSql)
+					else if (_dbType == DatabaseType.MSSQL)
 					{
 						sB.Append("INSERT INTO " + _schema + ".CWDEVENTSTORE");
 						sB.Append("( EVENT_TIME, EVENT_STATUS, HSMID, DOCGUID, EMAIL_FROM, EMAIL_TO, MESSAGETYPE, RECEIVED_AT )");
@@ -168,14 +168,14 @@ namespace PostProcessBelberelFax
 
 					cmd.CommandText = sB.ToString();
 
-					cmd.AddParameter("EVENT_TIME", FieldType.Date);
-					cmd.AddParameter("EVENT_STATUS", FieldType.Integer);
-					cmd.AddParameter("HSMID", FieldType.AlphaNumeric);
-					cmd.AddParameter("DOCGUID", FieldType.AlphaNumeric);
-					cmd.AddParameter("EMAIL_FROM", FieldType.AlphaNumeric);
-					cmd.AddParameter("EMAIL_TO", FieldType.AlphaNumeric);
-					cmd.AddParameter("MESSAGETYPE", FieldType.AlphaNumeric);
-					cmd.AddParameter("RECEIVED_AT", FieldType.Date);
+					cmd.AddParameter("EVENT_TIME", FieldType.DATE);
+					cmd.AddParameter("EVENT_STATUS", FieldType.INTEGER);
+					cmd.AddParameter("HSMID", FieldType.VARCHAR);
+					cmd.AddParameter("DOCGUID", FieldType.VARCHAR);
+					cmd.AddParameter("EMAIL_FROM", FieldType.VARCHAR);
+					cmd.AddParameter("EMAIL_TO", FieldType.VARCHAR);
+					cmd.AddParameter("MESSAGETYPE", FieldType.VARCHAR);
+					cmd.AddParameter("RECEIVED_AT", FieldType.DATE);
 
 					cmd.SetParameter("EVENT_TIME", eventTime);
 					cmd.SetParameter("EVENT_STATUS", eventStatus);

@@ -3,7 +3,6 @@ using System.Diagnostics;
 
 using ScriptAPI;
 using PAMPostProcessAssembly;
-using BraroRo.Constants;
 using BraroRo.Data;
 
 namespace PostProcessObratra
@@ -27,7 +26,7 @@ namespace PostProcessObratra
             {
                 String szMessage = "PostProcessObratra >> PostProcessPlugin >> ProcessMessage >> Exception :" + ex.ToString();
                 TraceError(szMessage, ex);
-                return PostProcessBase.ProcessResult.bpResult_Error;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
 
@@ -79,14 +78,14 @@ namespace PostProcessObratra
                 String szSql = String.Empty;
                 // Oracle binds with ':' and SQL Server with '@'. Any other database type leaves
                 // the SQL empty, so the command fails and the method returns false.
-                if ((int)this._config.dbType[this._programID] == (int)enmDataSource.amORALCE)
+                if ((int)this._config.dbType[this._programID] == (int)DatabaseType.ORACLE)
                 {
                     szSql = "INSERT INTO " + _config.schema[this._programID] + ".PAM_TMPCONIMPORTTYPES ";
                     szSql += "(CONTENTID, CONIMPORTTYPE)";
                     szSql += " VALUES ";
                     szSql += "(:CONTENTID, :CONIMPORTTYPE)";
                 }
-                else if ((int)this._config.dbType[this._programID] == (int)enmDataSource.amSQLSERVER)
+                else if ((int)this._config.dbType[this._programID] == (int)DatabaseType.MSSQL)
                 {
                     szSql = "INSERT INTO " + _config.schema[this._programID] + ".PAM_TMPCONIMPORTTYPES ";
                     szSql += "(CONTENTID, CONIMPORTTYPE)";
@@ -96,8 +95,8 @@ namespace PostProcessObratra
                 }
 
                 objCmd.CommandText = szSql;
-                objCmd.AddParameter("CONTENTID", FieldType.amINT_TYPE);
-                objCmd.AddParameter("CONIMPORTTYPE", FieldType.amINT);
+                objCmd.AddParameter("CONTENTID", FieldType.LONGINT);
+                objCmd.AddParameter("CONIMPORTTYPE", FieldType.INTEGER);
 
                 objCmd.Connection.Open();
 
@@ -137,12 +136,41 @@ namespace PostProcessObratra
         }
 
         /// <summary>
+        /// Types the document's attachments (its EXCHANGEPAMCONTENTS rows other than the message
+        /// itself) in the temp table and returns how many went in. A read error is thrown.
+        /// </summary>
+        protected Int32 ProcessMailDocContents(Int64 docSeqId)
+        {
+            Int32 iCount = 0;
+            using (BraroRo.Data.PamDBConnection objConn = new BraroRo.Data.PamDBConnection((DatabaseType)this._config.dbType[this._programID]))
+            using (BraroRo.Data.PamDBCommand objCmd = new BraroRo.Data.PamDBCommand())
+            {
+                objCmd.Connection = objConn;
+                objCmd.Connection.ConnectionString = this._config.connString[this._programID];
+                String szSql = "SELECT CONTENTID, ATTACHMENTFILENAME FROM " + _config.schema[this._programID] + ".EXCHANGEPAMCONTENTS WHERE DOCSEQID = ";
+                if ((int)this._config.dbType[this._programID] == (int)DatabaseType.ORACLE)
+                    szSql += ":DOCSEQID AND ATTACHMENTINDEX != -1";
+                else if ((int)this._config.dbType[this._programID] == (int)DatabaseType.MSSQL)
+                    szSql += "@DOCSEQID AND ATTACHMENTINDEX != -1";
+                objCmd.CommandText = szSql;
+                objCmd.AddParameter("DOCSEQID", FieldType.LONGINT);
+                objCmd.SetParameter("DOCSEQID", docSeqId);
+                objCmd.Connection.Open();
+                using (System.Data.IDataReader objReader = objCmd.ExecuteReader())
+                    while (objReader.Read())
+                        if (InsIntoTmpContentTypeTab(Convert.ToInt64(objReader["CONTENTID"]), Convert.ToString(objReader["ATTACHMENTFILENAME"])))
+                            iCount++;
+            }
+            return iCount;
+        }
+
+        /// <summary>
         /// Passes the document and message fields to SP_PAM_DOCSFROMEXPAMTOPAM4 in a single call.
-        /// Returns bpResult_Error when the call fails.
+        /// Returns FAILED when the call fails.
         /// </summary>
         protected PostProcessBase.ProcessResult CopyToPAM4(SMessageInfo ppMsg, PostProcessDocument ppDoc, Int32 contentsCnt)
         {
-            PostProcessBase.ProcessResult status = PostProcessBase.ProcessResult.bpResult_OK;
+            PostProcessBase.ProcessResult status = PostProcessBase.ProcessResult.OK;
             Trace.WriteLine("PostProcessObratra >> PostProcessPlugin [" + _pluginId + "] >> CopyToPAM4 >> ENTERED >> DOCSEQID=" + ppDoc.DocSeqId.ToString() + ", ENTRYID=" + ppDoc.EntryId.ToString());
             BraroRo.Data.PamDBCommand cmd = null;
             try
@@ -156,26 +184,26 @@ namespace PostProcessObratra
 
                 // Parameters are bound by position: the SetParameter indexes below must stay in
                 // the same order as these declarations.
-                cmd.AddParameter("DOCSEQID", FieldType.amINT_TYPE);
-                cmd.AddParameter("ENTRYID", FieldType.amSTRING);
-                cmd.AddParameter("MBXID", FieldType.amINT_TYPE);
-                cmd.AddParameter("DOCVERSION", FieldType.amINT);
-                cmd.AddParameter("CREATIONDATE", FieldType.amDATETIME);
-                cmd.AddParameter("ISPUBLICFOLDER", FieldType.amBOOLEAN);  
-                cmd.AddParameter("PARENTFOLDER", FieldType.amSTRING);  
-                cmd.AddParameter("MESSAGECLASS", FieldType.amSTRING); 
-                cmd.AddParameter("CONTENTCLASS", FieldType.amSTRING);
-                cmd.AddParameter("SUBJECT", FieldType.amSTRING); 
-                cmd.AddParameter("DISPLAYFROM", FieldType.amSTRING);  
-                cmd.AddParameter("DISPLAYTO", FieldType.amSTRING); 
-                cmd.AddParameter("DISPLAYBCC", FieldType.amSTRING);
-                cmd.AddParameter("DISPLAYCC", FieldType.amSTRING);
-                cmd.AddParameter("REPLYTO", FieldType.amSTRING);
-                cmd.AddParameter("RECEIVED", FieldType.amDATETIME);
-                cmd.AddParameter("MESSAGESIZE", FieldType.amINT_TYPE);
-                cmd.AddParameter("ARCHIVESIZE", FieldType.amINT_TYPE);
-                cmd.AddParameter("ATTACHMENTCOUNT", FieldType.amBOOLEAN);
-                cmd.AddParameter("MBXDISPLAYNAME", FieldType.amSTRING);
+                cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
+                cmd.AddParameter("ENTRYID", FieldType.VARCHAR);
+                cmd.AddParameter("MBXID", FieldType.INTEGER);
+                cmd.AddParameter("DOCVERSION", FieldType.INTEGER);
+                cmd.AddParameter("CREATIONDATE", FieldType.DATE);
+                cmd.AddParameter("ISPUBLICFOLDER", FieldType.BOOLEAN);  
+                cmd.AddParameter("PARENTFOLDER", FieldType.VARCHAR);  
+                cmd.AddParameter("MESSAGECLASS", FieldType.VARCHAR); 
+                cmd.AddParameter("CONTENTCLASS", FieldType.VARCHAR);
+                cmd.AddParameter("SUBJECT", FieldType.VARCHAR); 
+                cmd.AddParameter("DISPLAYFROM", FieldType.VARCHAR);  
+                cmd.AddParameter("DISPLAYTO", FieldType.VARCHAR); 
+                cmd.AddParameter("DISPLAYBCC", FieldType.VARCHAR);
+                cmd.AddParameter("DISPLAYCC", FieldType.VARCHAR);
+                cmd.AddParameter("REPLYTO", FieldType.VARCHAR);
+                cmd.AddParameter("RECEIVED", FieldType.DATE);
+                cmd.AddParameter("MESSAGESIZE", FieldType.INTEGER);
+                cmd.AddParameter("ARCHIVESIZE", FieldType.INTEGER);
+                cmd.AddParameter("ATTACHMENTCOUNT", FieldType.INTEGER);
+                cmd.AddParameter("MBXDISPLAYNAME", FieldType.VARCHAR);
 
                 // The connection is opened before the values are set, so a connection failure
                 // skips all of the SetParameter calls.
@@ -210,7 +238,7 @@ namespace PostProcessObratra
             {
                 String szMessage = "PostProcessObratra >> PostProcessPlugin [" + _pluginId + "] >> CopyToPAM4 >> Exception :" + ex.ToString();
                 TraceError(szMessage, ex);
-                status = PostProcessBase.ProcessResult.bpResult_Error;
+                status = PostProcessBase.ProcessResult.FAILED;
             }
             finally
             {

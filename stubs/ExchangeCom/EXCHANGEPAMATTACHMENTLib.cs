@@ -127,7 +127,8 @@ namespace EXCHANGEPAMATTACHMENTLib
 
         public string Subject { get { return _message.Subject ?? ""; } }
         public int Action { get { return 0; } }
-        public object ActionDate { get { return null; } }
+        // never acted on: MAPI's unset time, FILETIME zero
+        public object ActionDate { get { return new DateTime(1601, 1, 1); } }
         public string ContentClass { get { return _message.Headers["Content-Class"] ?? "urn:content-classes:message"; } }
         public string DisplayBcc { get { return Display(_message.Bcc); } }
         public string DisplayCc { get { return Display(_message.Cc); } }

@@ -17,13 +17,18 @@ CREATE TABLE dbo.ppplugins (
     description varchar(1000), assemblyname varchar(255) NOT NULL, classname varchar(255) NOT NULL,
     active boolean NOT NULL DEFAULT true);
 
-CREATE TABLE dbo.mailboxes (mbxid integer PRIMARY KEY, rdn varchar(255), displayname varchar(255));
+CREATE TABLE dbo.exchangepammailboxes (mbxid integer PRIMARY KEY, rdn varchar(255), displayname varchar(255),
+    mailboxdn varchar(1000), emailaddress varchar(255));
 
 CREATE TABLE dbo.documents (
     docseqid bigserial PRIMARY KEY, docversion integer NOT NULL DEFAULT 1, docguid varchar(32) NOT NULL,
     message_size integer NOT NULL DEFAULT 0, archive_size integer NOT NULL DEFAULT 0,
-    mbxid integer NOT NULL REFERENCES dbo.mailboxes, parentfolder varchar(2000), creationdate timestamp NOT NULL,
+    mbxid integer NOT NULL REFERENCES dbo.exchangepammailboxes, parentfolder varchar(2000), creationdate timestamp NOT NULL,
     entryid varchar(255));
+
+-- The stored parts of a document: ATTACHMENTINDEX -1 is the message itself, 0.. its attachments
+CREATE TABLE dbo.exchangepamcontents (contentid bigserial PRIMARY KEY, docseqid bigint NOT NULL, attachmentindex integer NOT NULL,
+    attachmentfilename varchar(1000), hsmid bigint);
 
 -- DOCVER is 0 where a plug-in works on documents rather than their versions
 CREATE TABLE dbo.ppprocessed (
@@ -56,7 +61,7 @@ RETURNS SETOF dbo.ppdoc
 LANGUAGE sql AS $$
     SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
         d.parentfolder, d.creationdate, p.docseqid, d.entryid
-    FROM dbo.documents d JOIN dbo.mailboxes m ON m.mbxid = d.mbxid
+    FROM dbo.documents d JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
     LEFT JOIN dbo.ppprocessed p ON p.pluginid = p_pluginid AND p.docseqid = d.docseqid
         AND p.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
     LEFT JOIN dbo.pperrors e ON e.pluginid = p_pluginid AND e.docseqid = d.docseqid
@@ -73,7 +78,7 @@ LANGUAGE sql AS $$
         d.parentfolder, d.creationdate, NULL::bigint, d.entryid
     FROM dbo.pperrors e JOIN dbo.documents d ON d.docseqid = e.docseqid
         AND e.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
-    JOIN dbo.mailboxes m ON m.mbxid = d.mbxid
+    JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
     WHERE e.pluginid = p_pluginid AND e.errcount < p_attempts AND NOT EXISTS (SELECT 1 FROM dbo.ppprocessed p
         WHERE p.pluginid = e.pluginid AND p.docseqid = e.docseqid AND p.docver = e.docver)
     ORDER BY d.creationdate, d.docseqid LIMIT p_max $$;
@@ -188,3 +193,57 @@ BEGIN
         RETURNING extdocuments.extdocseqid INTO extdocseqid;
     result := 0;
 END $$;
+
+-- Auto-tagging (007): rules, tags (OWNER_MBXID null for a global tag) and the tags of documents per mailbox.
+-- CONDITIONOPERAND 1 is AND, else OR; TAGOWNER 1 tags the owner's mailbox; ADDITIONALUSERS is a comma
+-- list of MBXIDs; CONDITION an XmlSerializer ArrayOfConditionItem
+CREATE TABLE dbo.tagconditions (id integer PRIMARY KEY, conditionoperand integer NOT NULL, tag varchar(255) NOT NULL,
+    tagowner integer NOT NULL, additionalusers varchar(1000), condition text);
+CREATE TABLE dbo.tags (tag_id serial PRIMARY KEY, tag_name varchar(255) NOT NULL, tag_commonguid varchar(32), owner_mbxid integer);
+CREATE TABLE dbo.doctags (tag_id integer NOT NULL, docseqid bigint NOT NULL, mbxid integer NOT NULL,
+    PRIMARY KEY (tag_id, docseqid, mbxid));
+
+CREATE FUNCTION dbo.sp_expam_gettags(mbxid integer)
+RETURNS TABLE (tag_id integer, tag_name varchar, tag_commonguid varchar, doccount integer, owner_mbxid integer)
+LANGUAGE sql AS $$
+    SELECT t.tag_id, t.tag_name, t.tag_commonguid, (SELECT count(*)::integer FROM dbo.doctags d
+        WHERE d.tag_id = t.tag_id AND d.mbxid = sp_expam_gettags.mbxid), t.owner_mbxid
+    FROM dbo.tags t WHERE t.owner_mbxid IS NULL OR t.owner_mbxid = sp_expam_gettags.mbxid ORDER BY t.tag_id $$;
+CREATE FUNCTION dbo.sp_expam_addtag(mbxid integer, tag_name varchar, tag_commonguid varchar)
+RETURNS void LANGUAGE sql AS 'INSERT INTO dbo.tags (tag_name, tag_commonguid, owner_mbxid) VALUES (tag_name, tag_commonguid, mbxid)';
+CREATE FUNCTION dbo.sp_expam_adddoctag(tag_id integer, docseqid bigint, mbxid integer)
+RETURNS void LANGUAGE sql AS 'INSERT INTO dbo.doctags VALUES (tag_id, docseqid, mbxid) ON CONFLICT DO NOTHING';
+
+-- CRM events (011), one a message by EID
+CREATE TABLE dbo.expamcrmevent (eid varchar(255) PRIMARY KEY, subject varchar(256), receive_date timestamp, maildate timestamp,
+    sender varchar(2048), reply_to varchar(256), recipient varchar(1000), bcc varchar(1000), cc varchar(1000), archdate timestamp,
+    mailbox varchar(255), bodytext text, attachment_count integer, modifieddate timestamp, actiondate timestamp,
+    messageclass varchar(255), parentfolder varchar(2000), mbxid integer, entryid varchar(255), messagesize integer,
+    messageflags integer, htmlbody text, importance integer, action integer);
+
+-- Fax events (012): the message type of a primary recipient, and the events the fax vendor collects
+CREATE TABLE dbo.pp_messagetype_mapping (email_to varchar(255) PRIMARY KEY, messagetype varchar(255));
+CREATE TABLE dbo.cwdeventstore (event_time timestamp, event_status integer, hsmid text, docguid varchar(32),
+    email_from varchar(2048), email_to varchar(2048), messagetype varchar(255), received_at timestamp);
+
+-- Copy into the second archive (017): attachments' types by CONTENTID, filled before each copy
+CREATE TABLE dbo.pam_tmpconimporttypes (contentid bigint, conimporttype integer);
+CREATE TABLE dbo.pam4documents (docseqid bigint, entryid varchar(255), mbxid integer, docversion integer, creationdate timestamp,
+    ispublicfolder boolean, parentfolder varchar(2000), messageclass varchar(255), contentclass varchar(255), subject varchar(2048),
+    displayfrom varchar(2048), displayto varchar(4000), displaybcc varchar(4000), displaycc varchar(4000), replyto varchar(2048),
+    received timestamp, messagesize integer, archivesize integer, attachmentcount integer, mbxdisplayname varchar(255),
+    PRIMARY KEY (docseqid, docversion));
+CREATE TABLE dbo.pam4contents (docseqid bigint NOT NULL, contentid bigint NOT NULL, hsmid bigint, filename varchar(1000),
+    conimporttype integer);
+
+CREATE FUNCTION dbo.sp_pam_docsfromexpamtopam4(docseqid bigint, entryid varchar, mbxid integer, docversion integer,
+    creationdate timestamp, ispublicfolder boolean, parentfolder varchar, messageclass varchar, contentclass varchar,
+    subject varchar, displayfrom varchar, displayto varchar, displaybcc varchar, displaycc varchar, replyto varchar,
+    received timestamp, messagesize integer, archivesize integer, attachmentcount integer, mbxdisplayname varchar)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO dbo.pam4documents VALUES (docseqid, entryid, mbxid, docversion, creationdate, ispublicfolder, parentfolder,
+        messageclass, contentclass, subject, displayfrom, displayto, displaybcc, displaycc, replyto, received, messagesize,
+        archivesize, attachmentcount, mbxdisplayname);
+    INSERT INTO dbo.pam4contents SELECT c.docseqid, c.contentid, c.hsmid, c.attachmentfilename, t.conimporttype
+    FROM dbo.exchangepamcontents c LEFT JOIN dbo.pam_tmpconimporttypes t ON t.contentid = c.contentid
+    WHERE c.docseqid = sp_pam_docsfromexpamtopam4.docseqid AND c.attachmentindex <> -1 $$;
