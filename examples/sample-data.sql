@@ -6,7 +6,8 @@ INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemb
     (2, 1, 'Auto-tagging', 'Tags archived messages by rules', 'PostProcessAutoTagging.dll', 'PostProcessAutoTagging.AutoTagging'),
     (3, 1, 'CRM events', 'Records each archived message for the CRM', 'PostProcessBelberelCRM.dll', 'PostProcessBelberelCRM.BelberelCRM'),
     (4, 1, 'Fax events', 'Queues each archived message for the fax vendor', 'PostProcessBelberelFax.dll', 'PostProcessBelberelFax.BelberelFax'),
-    (5, 1, 'Second archive', 'Copies each archived message into the second archive', 'PostProcessObratra.dll', 'PostProcessObratra.PostProcessPlugin');
+    (5, 1, 'Second archive', 'Copies each archived message into the second archive', 'PostProcessObratra.dll', 'PostProcessObratra.PostProcessPlugin'),
+    (6, 1, 'eDiscovery', 'Records each archived message with its recipients for eDiscovery', 'JalvaTo.dll', 'JalvaTo.FrontlineDiscovery');
 
 INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
     (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),
@@ -17,16 +18,28 @@ INSERT INTO dbo.documents (docguid, message_size, archive_size, mbxid, parentfol
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F2', 4096, 2048, 1, '/Inbox/Projects/', '2024-01-10 09:05:00', '00000002'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 1024, 512, 1, '/Sent Items/', '2024-01-11 14:30:00', '00000003'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F4', 8192, 4096, 2, '/Inbox/', '2024-01-12 08:15:00', '00000004'),
-    ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', 3072, 1536, 2, '/Archive/2023/', '2024-01-12 08:20:00', '00000005');
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', 3072, 1536, 2, '/Archive/2023/', '2024-01-12 08:20:00', '00000005'),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F6', 1536, 768, 2, '/Sent Items/', '2024-01-15 10:01:00', '00000006'),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F7', 6144, 3072, 2, '/Inbox/', '2024-01-15 11:31:00', '00000007'),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F8', 1024, 512, 1, '/Sent Items/', '2024-01-16 09:01:00', '00000008'),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F9', 2048, 1024, 1, '/Inbox/', '2024-01-16 12:01:00', '00000009'),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8FA', 1024, 512, 1, '/Inbox/', '2024-01-17 08:01:00', '0000000A');
 
--- The stored parts: each message (ATTACHMENTINDEX -1) and the attachments of the first and third
+-- The stored parts: each message (ATTACHMENTINDEX -1) and the attachments of the first, third and seventh
 INSERT INTO dbo.exchangepamcontents (docseqid, attachmentindex, attachmentfilename, hsmid)
 SELECT d.docseqid, c.attachmentindex, c.filename, c.hsmid FROM dbo.documents d JOIN (VALUES
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', -1, NULL, 1001), ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', 0, 'invoice.pdf', 1002),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F2', -1, NULL, 1003),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', -1, NULL, 1004), ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 0, 'order.doc', 1005),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F4', -1, NULL, 1006),
-    ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', -1, NULL, 1007)) AS c (docguid, attachmentindex, filename, hsmid) USING (docguid);
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F5', -1, NULL, 1007),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F6', -1, NULL, 1008),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F7', -1, NULL, 1009), ('0A1B2C3D4E5F60718293A4B5C6D7E8F7', 0, 'minutes.txt', 1010),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F7', 1, 'actions.txt', 1011),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F8', -1, NULL, 1012),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8F9', -1, NULL, 1013),
+    ('0A1B2C3D4E5F60718293A4B5C6D7E8FA', -1, NULL, 1014)) AS c (docguid, attachmentindex, filename, hsmid) USING (docguid)
+ORDER BY c.hsmid;
 
 -- Auto-tagging (007): invoices in subject and body for the owner and mailbox 2, and fax messages
 INSERT INTO dbo.tagconditions (id, conditionoperand, tag, tagowner, additionalusers, condition) VALUES

@@ -72,15 +72,15 @@ namespace JalvaTo
             catch (Exception ex)
             {
                 this.TraceError("ProcessDocument", ex);
-                return ProcessResult.Failed;
+                return ProcessResult.FAILED;
             }
 
-            return ProcessResult.Succeeded;
+            return ProcessResult.OK;
         }
 
         protected override ProcessResult ProcessMessage(SMessageInfo ppMsg, PostProcessDocument ppDoc)
         {
-            return ProcessResult.Succeeded;
+            return ProcessResult.OK;
         }
 
         private ProcessResult ProcessFrontlineMessage(MessageInfo.DiscoveryMessageInfo discoveryInfo, PostProcessDocument ppDoc)
@@ -184,27 +184,27 @@ namespace JalvaTo
 
                         trans = conn.BeginTransaction();
 
-                        if (CheckRecipients(addrFrom, conn, trans) == ProcessResult.Failed)
+                        if (CheckRecipients(addrFrom, conn, trans) == ProcessResult.FAILED)
                         {
                             throw new Exception(string.Format("Failed to process 'from' recipients. {0}", ppDoc.DocGuid));
                         }
 
-                        if (CheckRecipients(addrTo, conn, trans) == ProcessResult.Failed)
+                        if (CheckRecipients(addrTo, conn, trans) == ProcessResult.FAILED)
                         {
                             throw new Exception(string.Format("Failed to process 'to' recipients. {0}", ppDoc.DocGuid));
                         }
 
-                        if (CheckRecipients(addrCc, conn, trans) == ProcessResult.Failed)
+                        if (CheckRecipients(addrCc, conn, trans) == ProcessResult.FAILED)
                         {
                             throw new Exception(string.Format("Failed to process 'cc' recipients. {0}", ppDoc.DocGuid));
                         }
 
-                        if (CheckRecipients(addrBcc, conn, trans) == ProcessResult.Failed)
+                        if (CheckRecipients(addrBcc, conn, trans) == ProcessResult.FAILED)
                         {
                             throw new Exception(string.Format("Failed to process 'bcc' recipients. {0}", ppDoc.DocGuid));
                         }
 
-                        if (CheckRecipients(addrReplyTo, conn, trans) == ProcessResult.Failed)
+                        if (CheckRecipients(addrReplyTo, conn, trans) == ProcessResult.FAILED)
                         {
                             throw new Exception(string.Format("Failed to process 'replyto' recipients. {0}", ppDoc.DocGuid));
                         }
@@ -230,18 +230,18 @@ namespace JalvaTo
                     recipientsFromDiscovery.AddRecipientsBcc(this.GetRecipientIdsByAddress(addrBcc, conn, trans));
                     recipientsFromDiscovery.AddRecipientsReplyTo(this.GetRecipientIdsByAddress(addrReplyTo, conn, trans));
                     long discoveryRecId;
-                    if (DB.InsertIntoDiscoveryTable(discoveryInfo, ppDoc, attachmentsXml, out discoveryRecId, conn, trans) == ProcessResult.Failed)
+                    if (DB.InsertIntoDiscoveryTable(discoveryInfo, ppDoc, attachmentsXml, out discoveryRecId, conn, trans) == ProcessResult.FAILED)
                     {
                         throw new Exception(string.Format("Failed to insert dicovery record for document {0}.", ppDoc.DocGuid));
                     }
 
-                    if (DB.InsertIntoDiscoveryRecipRefTable(discoveryRecId, recipientsFromDiscovery, conn, trans) == ProcessResult.Failed)
+                    if (DB.InsertIntoDiscoveryRecipRefTable(discoveryRecId, recipientsFromDiscovery, conn, trans) == ProcessResult.FAILED)
                     {
                         throw new Exception(string.Format("Failed to fill recipient references for document {0}.", ppDoc.DocGuid));
                     }
 
                     trans.Commit(); // Commit the transaction if all previous actions passed succesfully.
-                    return ProcessResult.Succeeded;
+                    return ProcessResult.OK;
                 }
                 catch (Exception ex)
                 {
@@ -253,7 +253,7 @@ namespace JalvaTo
                     }
 
                     this.TraceError("ProcessFrontlineMessage", ex);
-                    return ProcessResult.Failed;
+                    return ProcessResult.FAILED;
                 }
             }
         }
@@ -325,7 +325,7 @@ namespace JalvaTo
                     // -1 from the lookup means the address is not in the database yet.
                     if (idR1 == -1)
                     {
-                        if (DB.InsertIntoRecipientsTable(Recipient.UNDISCLOSED, Recipient.UNDISCLOSED, out idR1, conn, trans) == ProcessResult.Failed)
+                        if (DB.InsertIntoRecipientsTable(Recipient.UNDISCLOSED, Recipient.UNDISCLOSED, out idR1, conn, trans) == ProcessResult.FAILED)
                         {
                             // On a failed insert the transaction is rolled back and neither
                             // default goes into the cache.
@@ -342,7 +342,7 @@ namespace JalvaTo
 
                     if (idR2 == -1)
                     {
-                        if (DB.InsertIntoRecipientsTable(Recipient.UNDEFINED, Recipient.UNDEFINED, out idR2, conn, trans) == ProcessResult.Failed)
+                        if (DB.InsertIntoRecipientsTable(Recipient.UNDEFINED, Recipient.UNDEFINED, out idR2, conn, trans) == ProcessResult.FAILED)
                         {
                             if (trans != null)
                             {
@@ -383,7 +383,7 @@ namespace JalvaTo
             // Null or empty lists need no inserts and count as success.
             if (string.IsNullOrEmpty(address))
             {
-                return ProcessResult.Succeeded;
+                return ProcessResult.OK;
             }
 
             string resolvedAddress;
@@ -412,9 +412,9 @@ namespace JalvaTo
                     {
                         // The first failed insert stops the loop. The caller then rolls back all
                         // inserts made so far.
-                        if (DB.InsertIntoRecipientsTable(recipName, resolvedAddress, out recipientId, conn, trans) == ProcessResult.Failed)
+                        if (DB.InsertIntoRecipientsTable(recipName, resolvedAddress, out recipientId, conn, trans) == ProcessResult.FAILED)
                         {
-                            return ProcessResult.Failed;
+                            return ProcessResult.FAILED;
                         }
 
                         AddRecipientToTempCache(resolvedAddress, recipientId);
@@ -429,7 +429,7 @@ namespace JalvaTo
                 }
             }
 
-            return ProcessResult.Succeeded;
+            return ProcessResult.OK;
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace JalvaTo
 
         protected void CheckRequirements()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 throw new NotImplementedException("This functionality is not implemented for the Oracle DB.");
             }
@@ -786,19 +786,19 @@ namespace JalvaTo
                 {
                     switch (contact.Type)
                     {
-                        case MessageInfo.DiscoveryRecipientType.To:
+                        case (int)RecipientType.To:
                             if (sbTo.Length > 0)
                                 sbTo.Append(";");
                             sbTo.Append(email);
                             break;
-                        case MessageInfo.DiscoveryRecipientType.Cc:
+                        case (int)RecipientType.Cc:
                             if (sbCC.Length > 0)
                                 sbCC.Append(";");
                             sbCC.Append(email);
                             break;
-                        case MessageInfo.DiscoveryRecipientType.Bcc:
+                        case (int)RecipientType.Bcc:
                         // The Sender contact is placed in the Bcc list.
-                        case MessageInfo.DiscoveryRecipientType.Sender:
+                        case (int)RecipientType.From:
                             if (sbBcc.Length > 0)
                                 sbBcc.Append(";");
                             sbBcc.Append(email);

@@ -66,14 +66,11 @@ namespace JalvaTo
 
             try
             {
-                // This result is overwritten when a later branch matches, unless the French check
-                // below also matches.
+                // The English and the French undisclosed texts head the if/else chain.
                 if (address.ToLower().Contains(UNDISCLOSED))
                     strDisplayName = strEmail = UNDISCLOSED;
 
-                // Only this check heads the if/else chain, so an English undisclosed string still
-                // falls through to the bracket parsing below.
-                if (address.ToLower().Contains(UNDISCLOSED_FRENCH.ToLower()) || address.ToLower().Contains(UNDISCLOSED_FRENCH2))
+                else if (address.ToLower().Contains(UNDISCLOSED_FRENCH.ToLower()) || address.ToLower().Contains(UNDISCLOSED_FRENCH2))
                     strDisplayName = strEmail = UNDISCLOSED;
 
                 else if (address.Trim().Equals("<>"))

@@ -46,12 +46,12 @@ namespace JalvaTo
 
                 // No command text is set for any other database type, so the query fails and the
                 // catch returns null.
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = :MAILBOXDN", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = @MAILBOXDN", _schema);
 
-                cmd.AddParameter("MAILBOXDN", FieldType.DT_LONGSTRING);
+                cmd.AddParameter("MAILBOXDN", FieldType.NVARCHAR);
 
                 cmd.Connection.Open();
 
@@ -110,12 +110,12 @@ namespace JalvaTo
                 cmd.Connection = connection;
                 cmd.Connection.ConnectionString = _connectionString;
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT EMAILADDRESS FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(DISPLAYNAME) = :DISPLAYNAME", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT EMAILADDRESS FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(DISPLAYNAME) = @DISPLAYNAME", _schema);
 
-                cmd.AddParameter("DISPLAYNAME", FieldType.DT_STRING);
+                cmd.AddParameter("DISPLAYNAME", FieldType.NVARCHAR);
 
                 cmd.Connection.Open();
 
@@ -158,12 +158,12 @@ namespace JalvaTo
                 cmd.Connection = connection;
                 cmd.Connection.ConnectionString = _connectionString;
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT COUNT(*) FROM {0}.EXPAMEDISCOVERYEVENT WHERE EID = :EID", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT COUNT(*) FROM {0}.EXPAMEDISCOVERYEVENT WHERE EID = @EID", _schema);
 
-                cmd.AddParameter("EID", FieldType.DT_STRING);
+                cmd.AddParameter("EID", FieldType.NVARCHAR);
 
                 cmd.Connection.Open();
 
@@ -217,14 +217,14 @@ namespace JalvaTo
 
                 StringBuilder sb = new StringBuilder(1000);
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMEDISCOVERYEVENT ", _schema);
                     sb.Append("(EID, SUBJECT, RECEIVE_DATE, MAILDATE, MAILBOX, BODYTEXT, ATTACHMENT_COUNT, MESSAGECLASS, PARENTFOLDER, MBXID, MESSAGESIZE, MESSAGEFLAGS, IMPORTANCE, ACTION, ATTACHMENTS)");
                     sb.Append(" VALUES ");
                     sb.Append("(:EID, :SUBJECT, :RECEIVE_DATE, :MAILDATE, :MAILBOX, :BODYTEXT, :ATTACHMENT_COUNT, :MESSAGECLASS, :PARENTFOLDER, :MBXID, :MESSAGESIZE, :MESSAGEFLAGS, :IMPORTANCE, :ACTION, :ATTACHMENTS)");
                 }
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMEDISCOVERYEVENT", _schema);
                     sb.Append("( EID, SUBJECT, RECEIVE_DATE, MAILDATE,  MAILBOX, BODYTEXT, ATTACHMENT_COUNT, MESSAGECLASS, PARENTFOLDER, MBXID, MESSAGESIZE, MESSAGEFLAGS, IMPORTANCE, ACTION, ATTACHMENTS)");
@@ -235,21 +235,21 @@ namespace JalvaTo
 
                 cmd.CommandText = sb.ToString();
 
-                cmd.AddParameter("EID", FieldType.DT_STRING);
-                cmd.AddParameter("SUBJECT", FieldType.DT_LONGSTRING);
-                cmd.AddParameter("RECEIVE_DATE", FieldType.DT_DATETIME);
-                cmd.AddParameter("MAILDATE", FieldType.DT_DATETIME);
-                cmd.AddParameter("MAILBOX", FieldType.DT_STRING);
-                cmd.AddParameter("BODYTEXT", FieldType.DT_LONGSTRING);
-                cmd.AddParameter("ATTACHMENT_COUNT", FieldType.DT_LONG);
-                cmd.AddParameter("MESSAGECLASS", FieldType.DT_STRING);
-                cmd.AddParameter("PARENTFOLDER", FieldType.DT_LONGSTRING);
-                cmd.AddParameter("MBXID", FieldType.DT_LONG);
-                cmd.AddParameter("MESSAGESIZE", FieldType.DT_LONG);
-                cmd.AddParameter("MESSAGEFLAGS", FieldType.DT_LONG);
-                cmd.AddParameter("IMPORTANCE", FieldType.DT_LONG);
-                cmd.AddParameter("ACTION", FieldType.DT_LONG);
-                cmd.AddParameter("ATTACHMENTS", FieldType.DT_LONGSTRING);
+                cmd.AddParameter("EID", FieldType.NVARCHAR);
+                cmd.AddParameter("SUBJECT", FieldType.NVARCHAR);
+                cmd.AddParameter("RECEIVE_DATE", FieldType.DATE);
+                cmd.AddParameter("MAILDATE", FieldType.DATE);
+                cmd.AddParameter("MAILBOX", FieldType.NVARCHAR);
+                cmd.AddParameter("BODYTEXT", FieldType.NVARCHAR);
+                cmd.AddParameter("ATTACHMENT_COUNT", FieldType.LONGINT);
+                cmd.AddParameter("MESSAGECLASS", FieldType.NVARCHAR);
+                cmd.AddParameter("PARENTFOLDER", FieldType.NVARCHAR);
+                cmd.AddParameter("MBXID", FieldType.LONGINT);
+                cmd.AddParameter("MESSAGESIZE", FieldType.LONGINT);
+                cmd.AddParameter("MESSAGEFLAGS", FieldType.LONGINT);
+                cmd.AddParameter("IMPORTANCE", FieldType.LONGINT);
+                cmd.AddParameter("ACTION", FieldType.LONGINT);
+                cmd.AddParameter("ATTACHMENTS", FieldType.NVARCHAR);
 
                 cmd.SetParameter("EID", ppMsg.DOCGUID);
                 // Cuts to 2047 characters, one under the limit, e.g. a 3000-character subject
@@ -276,12 +276,12 @@ namespace JalvaTo
                 TraceInfo(String.Format("InsertIntoDiscoveryTable >> Document [{0} {1}] was inserted to the EXPAMEDISCOVERYEVENT table.", ppDoc.DocGuid, ppDoc.DocSeqId));
                 PostProcessBase.Log.Info(String.Format("InsertIntoDiscoveryTable >> Document [{0} {1}] was inserted to the EXPAMEDISCOVERYEVENT table.", ppDoc.DocGuid, ppDoc.DocSeqId));
                 Statistics.EndItem(itemId);
-                return PostProcessBase.ProcessResult.PROCESS_SUCCESS;
+                return PostProcessBase.ProcessResult.OK;
             }
             catch (Exception en)
             {
                 TraceError("InsertIntoDiscoveryTable", en);
-                return PostProcessBase.ProcessResult.PROCESS_FAILURE;
+                return PostProcessBase.ProcessResult.FAILED;
             }
             finally
             {
@@ -301,9 +301,9 @@ namespace JalvaTo
                 cmd.Connection = connection;
                 cmd.Connection.ConnectionString = _connectionString;
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT RECIPID, RECIPNAME, ADDRESS FROM {0}.EXPAMDISCOVERYRECIPIENTS", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT RECIPID, RECIPNAME, ADDRESS FROM {0}.EXPAMDISCOVERYRECIPIENTS", _schema);
 
                 cmd.Connection.Open();
@@ -352,14 +352,14 @@ namespace JalvaTo
 
                 StringBuilder sb = new StringBuilder(1000);
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMDISCOVERYRECIPIENTS ", _schema);
                     sb.Append("(RECIPNAME, ADDRESS)");
                     sb.Append(" VALUES ");
                     sb.Append("(:RECIPNAME, :ADDRESS)");
                 }
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMDISCOVERYRECIPIENTS", _schema);
                     sb.Append("( RECIPNAME, ADDRESS)");
@@ -370,8 +370,8 @@ namespace JalvaTo
 
                 cmd.CommandText = sb.ToString();
 
-                cmd.AddParameter("RECIPNAME", FieldType.DT_LONGSTRING);
-                cmd.AddParameter("ADDRESS", FieldType.DT_LONGSTRING);
+                cmd.AddParameter("RECIPNAME", FieldType.NVARCHAR);
+                cmd.AddParameter("ADDRESS", FieldType.NVARCHAR);
 
                 string recip_name = String.IsNullOrEmpty(recipName) ? String.Empty : recipName.Trim();
                 string recip_addr = String.IsNullOrEmpty(address) ? String.Empty : address.Trim();
@@ -393,12 +393,12 @@ namespace JalvaTo
                 // The log shows the raw address argument, not the cleaned value that was stored.
                 TraceInfo(String.Format("InsertIntoRecipientsTable >> Record [RECIPNAME = '{0}' ADDRESS = '{1}'] was inserted to the EXPAMDISCOVERYRECIPIENTS table. Thread id = '{2}'", recip_name, address, Thread.CurrentThread.ManagedThreadId));
                 PostProcessBase.Log.Info(String.Format("InsertIntoRecipientsTable >> Record [RECIPNAME = '{0}' ADDRESS = '{1}'] was inserted to the EXPAMDISCOVERYRECIPIENTS table. Thread id = '{2}'", recip_name, address, Thread.CurrentThread.ManagedThreadId));
-                return PostProcessBase.ProcessResult.PROCESS_SUCCESS;
+                return PostProcessBase.ProcessResult.OK;
             }
             catch (Exception en)
             {
                 TraceError("InsertIntoRecipientsTable", en);
-                return PostProcessBase.ProcessResult.PROCESS_FAILURE;
+                return PostProcessBase.ProcessResult.FAILED;
             }
             finally
             {
@@ -415,7 +415,7 @@ namespace JalvaTo
             PamDBCommand cmd = null;
 
             if (recipients == null || recipients.EmailRecipients.Count == 0)
-                return PostProcessBase.ProcessResult.PROCESS_SUCCESS;
+                return PostProcessBase.ProcessResult.OK;
 
             try
             {
@@ -427,14 +427,14 @@ namespace JalvaTo
 
                 StringBuilder sb = new StringBuilder(1000);
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMEDISCOVERYRECIPREF ", _schema);
                     sb.Append("(EVENTID, RECIPID, RECIPTYPE)");
                     sb.Append(" VALUES ");
                     sb.Append("(:EVENTID, :RECIPID, :RECIPTYPE)");
                 }
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     sb.AppendFormat("INSERT INTO {0}.EXPAMEDISCOVERYRECIPREF", _schema);
                     sb.Append("( EVENTID, RECIPID, RECIPTYPE)");
@@ -445,9 +445,9 @@ namespace JalvaTo
                 cmd.CommandText = sb.ToString();
 
                 // Ids are bound as doubles, which is exact only up to 2^53.
-                cmd.AddParameter("EVENTID", FieldType.DT_DOUBLE);
-                cmd.AddParameter("RECIPID", FieldType.DT_DOUBLE);
-                cmd.AddParameter("RECIPTYPE", FieldType.DT_LONG);
+                cmd.AddParameter("EVENTID", FieldType.FLOAT);
+                cmd.AddParameter("RECIPID", FieldType.FLOAT);
+                cmd.AddParameter("RECIPTYPE", FieldType.LONGINT);
 
                 foreach (var recip in recipients.EmailRecipients)
                 {
@@ -460,12 +460,12 @@ namespace JalvaTo
                 }
 
                 Statistics.EndItem(itemId);
-                return PostProcessBase.ProcessResult.PROCESS_SUCCESS;
+                return PostProcessBase.ProcessResult.OK;
             }
             catch (Exception en)
             {
                 TraceError("InsertIntoDiscoveryRecipRefTable", en);
-                return PostProcessBase.ProcessResult.PROCESS_FAILURE;
+                return PostProcessBase.ProcessResult.FAILED;
             }
             finally
             {
@@ -486,12 +486,12 @@ namespace JalvaTo
                 cmd.Connection = connection;
                 cmd.Connection.ConnectionString = _connectionString;
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT ATTACHMENTINDEX, CONTENTID FROM {0}.EXCHANGEPAMCONTENTS WHERE DOCSEQID = :DOCSEQID", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT ATTACHMENTINDEX, CONTENTID FROM {0}.EXCHANGEPAMCONTENTS WHERE DOCSEQID = @DOCSEQID", _schema);
 
-                cmd.AddParameter("DOCSEQID", FieldType.DT_DOUBLE);
+                cmd.AddParameter("DOCSEQID", FieldType.FLOAT);
 
                 cmd.Connection.Open();
 
@@ -538,12 +538,12 @@ namespace JalvaTo
                 cmd.Connection = conn;
                 cmd.Transaction = trans;
 
-                if (_dbType == DatabaseType.DT_ORACLE)
+                if (_dbType == DatabaseType.ORACLE)
                     cmd.CommandText = String.Format("SELECT RECIPID FROM {0}.EXPAMDISCOVERYRECIPIENTS WHERE LOWER(ADDRESS) = :ADDRESS", _schema);
-                else if (_dbType == DatabaseType.DT_MANAGED)
+                else if (_dbType == DatabaseType.MSSQL)
                     cmd.CommandText = String.Format("SELECT RECIPID FROM {0}.EXPAMDISCOVERYRECIPIENTS WHERE LOWER(ADDRESS) = @ADDRESS", _schema);
 
-                cmd.AddParameter("ADDRESS", FieldType.DT_LONGSTRING);
+                cmd.AddParameter("ADDRESS", FieldType.NVARCHAR);
 
                 // No Open here; the caller's connection must already be open.
                 cmd.SetParameter(0, address.ToLower());

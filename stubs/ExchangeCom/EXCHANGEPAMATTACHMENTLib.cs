@@ -195,7 +195,8 @@ namespace EXCHANGEPAMATTACHMENTLib
 
         /// <summary>
         /// The property named by its hex tag (id and type): the internet header (007D), subject
-        /// (0037), body (1000) and message class (001A); null for any other.
+        /// (0037), body (1000), message class (001A) and content identifier (0008, the
+        /// Content-Identifier header, which MimeKit keeps with the body's headers); null for any other.
         /// </summary>
         public object GetPropertyByName(string tag)
         {
@@ -210,6 +211,7 @@ namespace EXCHANGEPAMATTACHMENTLib
                 case "0037": return Subject;
                 case "1000": return TextBody;
                 case "001A": return MessageClass;
+                case "0008": return _message.Body == null ? null : _message.Body.Headers["Content-Identifier"];
                 default: return null;
             }
         }

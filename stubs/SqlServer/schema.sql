@@ -247,3 +247,13 @@ RETURNS void LANGUAGE sql AS $$
     INSERT INTO dbo.pam4contents SELECT c.docseqid, c.contentid, c.hsmid, c.attachmentfilename, t.conimporttype
     FROM dbo.exchangepamcontents c LEFT JOIN dbo.pam_tmpconimporttypes t ON t.contentid = c.contentid
     WHERE c.docseqid = sp_pam_docsfromexpamtopam4.docseqid AND c.attachmentindex <> -1 $$;
+
+-- eDiscovery (010): one event a message by EID, the recipients by address, and the event's recipients
+-- by type (0 from, 1 to, 2 cc, 3 bcc, 4 reply-to; RECIPID -1 for an address not known)
+CREATE TABLE dbo.expamediscoveryevent (eventid bigserial PRIMARY KEY, eid varchar(255) NOT NULL, subject varchar(2048),
+    receive_date timestamp, maildate timestamp, mailbox varchar(255), messageclass varchar(255), parentfolder varchar(2000),
+    bodytext text, attachments text, attachment_count integer, mbxid integer, messagesize integer, messageflags integer,
+    importance integer, action integer);
+CREATE TABLE dbo.expamdiscoveryrecipients (recipid bigserial PRIMARY KEY, recipname varchar(255), address varchar(255));
+CREATE TABLE dbo.expamediscoveryrecipref (eventid bigint NOT NULL REFERENCES dbo.expamediscoveryevent, recipid bigint NOT NULL,
+    reciptype integer NOT NULL);
