@@ -7,7 +7,8 @@ INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemb
     (3, 1, 'CRM events', 'Records each archived message for the CRM', 'PostProcessBelberelCRM.dll', 'PostProcessBelberelCRM.BelberelCRM'),
     (4, 1, 'Fax events', 'Queues each archived message for the fax vendor', 'PostProcessBelberelFax.dll', 'PostProcessBelberelFax.BelberelFax'),
     (5, 1, 'Second archive', 'Copies each archived message into the second archive', 'PostProcessObratra.dll', 'PostProcessObratra.PostProcessPlugin'),
-    (6, 1, 'eDiscovery', 'Records each archived message with its recipients for eDiscovery', 'JalvaTo.dll', 'JalvaTo.FrontlineDiscovery');
+    (6, 1, 'eDiscovery', 'Records each archived message with its recipients for eDiscovery', 'JalvaTo.dll', 'JalvaTo.FrontlineDiscovery'),
+    (7, 1, 'Recipients', 'Stores the sender and recipients of each archived message', 'PostProcessRecipients.dll', 'PostProcessRecipients.PostProcessPlugin');
 
 INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
     (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),

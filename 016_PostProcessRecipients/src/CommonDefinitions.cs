@@ -8,6 +8,7 @@ namespace PostProcessRecipients
     /// </summary>
     internal enum RecipientType
     {
+        Unknown = -1,
         From = 0 ,
         To = 1 ,
         Cc = 2,

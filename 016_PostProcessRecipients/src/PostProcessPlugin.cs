@@ -202,11 +202,11 @@ namespace PostProcessRecipients
             if (string.IsNullOrEmpty(resolvedMailbox)) { resolvedMailbox = ppMsg.DisplayFrom; }
             
             var from = new SContactInfo(ppMsg.SenderAddressType, ppMsg.DisplayFrom, resolvedMailbox, 0, 0);            
-            var result = ProcessResult.Failed;
+            var result = ProcessResult.FAILED;
 
-            if (DB.InsertWithDetails(ppDoc.DocSeqId, from, RecipientType.From) == ProcessResult.Success)
+            if (DB.InsertWithDetails(ppDoc.DocSeqId, from, RecipientType.From) == ProcessResult.OK)
             {
-                result = ProcessResult.Success;
+                result = ProcessResult.OK;
             }
             
             if (addrTo.Count > 0)
@@ -215,9 +215,9 @@ namespace PostProcessRecipients
                 var addrAdditional = DB.InsertFirstAttempt(ppDoc.DocSeqId, addrTo, RecipientType.To);
                 foreach (SContactInfo item in addrAdditional)
                 {
-                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.To) == ProcessResult.Success)
+                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.To) == ProcessResult.OK)
                     {
-                        result = ProcessResult.Success;
+                        result = ProcessResult.OK;
                     }
                 }
                 // Groups are expanded after their own rows are written, so the recipient lookup
@@ -229,9 +229,9 @@ namespace PostProcessRecipients
                 var addrAdditional = DB.InsertFirstAttempt(ppDoc.DocSeqId, addrCc, RecipientType.Cc);
                 foreach (SContactInfo item in addrAdditional)
                 {
-                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.Cc) == ProcessResult.Success)
+                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.Cc) == ProcessResult.OK)
                     {
-                        result = ProcessResult.Success;
+                        result = ProcessResult.OK;
                     }
                 }
                 ResolvingDLMembers(ppDoc.DocSeqId, addrCc);
@@ -241,9 +241,9 @@ namespace PostProcessRecipients
                 var addrAdditional = DB.InsertFirstAttempt(ppDoc.DocSeqId, addrBcc, RecipientType.Bcc);
                 foreach (SContactInfo item in addrAdditional)
                 {
-                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.Bcc) == ProcessResult.Success)
+                    if (DB.InsertWithDetails(ppDoc.DocSeqId, item, RecipientType.Bcc) == ProcessResult.OK)
                     {
-                        result = ProcessResult.Success;
+                        result = ProcessResult.OK;
                     }
                 }
                 ResolvingDLMembers(ppDoc.DocSeqId, addrBcc);

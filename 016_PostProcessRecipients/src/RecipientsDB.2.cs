@@ -52,24 +52,24 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.ADDRECIPIENTATTEMPT";
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_ADDRECIPIENTATTEMPT";
                 }
 
                 cmd.CommandText = procedure;
 
-                cmd.AddParameter("DOCSEQID", FieldType.Long);
-                cmd.AddParameter("ADDRESSLIST", FieldType.String);
-                cmd.AddParameter("RECIP_TYPE", FieldType.Int);
+                cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
+                cmd.AddParameter("ADDRESSLIST", FieldType.NVARCHAR);
+                cmd.AddParameter("RECIP_TYPE", FieldType.INTEGER);
 
                 // ERRORLIST comes back as ';'-separated zero-based positions within the page just
                 // sent, capped at 4000 characters like the address list.
-                cmd.AddParameter("ERRORLIST", FieldType.VarChar, 4000, "ERRORLIST");
+                cmd.AddParameter("ERRORLIST", FieldType.VARCHAR, 4000, "ERRORLIST");
                 cmd.SetParameterDirection("ERRORLIST", ParameterDirection.Output);
 
                 cmd.Connection.Open();
@@ -213,7 +213,7 @@ namespace PostProcessRecipients
 
         /// <summary>
         /// Inserts one recipient with name and address type; a contact with neither display name
-        /// nor email is skipped and still counts as Success.
+        /// nor email is skipped and still counts as OK.
         /// </summary>
         public PostProcessBase.ProcessResult InsertWithDetails(long docseqid, SContactInfo contactInfo, RecipientType recipType)
         {
@@ -230,7 +230,7 @@ namespace PostProcessRecipients
                 if(contactInfo.Email == null || string.IsNullOrEmpty(contactInfo.Email.Trim()))
                 {
                     TraceInfo($"InsertWithDetails >> Skipped recipient of type '{recipType.ToString()}' for DOCSEQID '{docseqid}'. Display name and email address are empty.");
-                    return PostProcessBase.ProcessResult.Success;
+                    return PostProcessBase.ProcessResult.OK;
                 }
 
             }
@@ -247,24 +247,24 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.ADDRECIPIENTDETAILS";
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_ADDRECIPIENTDETAILS";
                 }
 
                 cmd.CommandText = procedure;
 
-                cmd.AddParameter("DOCSEQID", FieldType.Long);
-                cmd.AddParameter("NAME", FieldType.String);
-                cmd.AddParameter("ADDRESS", FieldType.String);
+                cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
+                cmd.AddParameter("NAME", FieldType.NVARCHAR);
+                cmd.AddParameter("ADDRESS", FieldType.NVARCHAR);
                 // Maps the address type to 1 for EX, 2 for SMTP and 0 for empty or anything else,
                 // case-insensitively.
-                cmd.AddParameter("ADDRESS_TYPE", FieldType.Int);
-                cmd.AddParameter("RECIP_TYPE", FieldType.Int);
+                cmd.AddParameter("ADDRESS_TYPE", FieldType.INTEGER);
+                cmd.AddParameter("RECIP_TYPE", FieldType.INTEGER);
 
                 cmd.Connection.Open();
 
@@ -298,14 +298,14 @@ namespace PostProcessRecipients
 
                 TraceInfo($"InsertWithDetails >> **** Type: {recipType.ToString()} Address: {contactInfo.Email} Name: {contactInfo.DisplayName} Document: {docseqid}");
 
-                return PostProcessBase.ProcessResult.Success;
+                return PostProcessBase.ProcessResult.OK;
             }
             catch (Exception ex)
             {
                 TraceError("InsertWithDetails", ex);
                 TraceInfo("InsertWithDetails >> Info: " + docseqid.ToString() + "|" + contactInfo.DisplayName + "|" + contactInfo.Email);
 
-                return PostProcessBase.ProcessResult.Failed;
+                return PostProcessBase.ProcessResult.FAILED;
             }
             finally
             {
@@ -333,24 +333,24 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.GETIDREC_MEMBERS";
                     // On Oracle the rows come back through an output ref cursor, which has to be
                     // declared before the input parameters; SQL Server returns the result set
                     // directly.
-                    cmd.AddParameter("RESULTCURSOR", FieldType.Ref, 0, "RESULTCURSOR");
+                    cmd.AddParameter("RESULTCURSOR", FieldType.CURSOR, 0, "RESULTCURSOR");
                     cmd.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
 
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_GETIDREC_MEMBERS";
                 }
 
                 cmd.CommandText = procedure;
                                
-                cmd.AddParameter("RECIPIENT_ID", FieldType.Int, 0, "RECIPIENT_ID");
+                cmd.AddParameter("RECIPIENT_ID", FieldType.INTEGER, 0, "RECIPIENT_ID");
 
                 cmd.Connection.Open();
 
@@ -420,13 +420,13 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.GETONEREC_MEMBERS";
-                    cmd.AddParameter("RESULTCURSOR", FieldType.Ref, 0, "RESULTCURSOR");
+                    cmd.AddParameter("RESULTCURSOR", FieldType.CURSOR, 0, "RESULTCURSOR");
                     cmd.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_GETONEREC_MEMBERS";
                 }
@@ -434,7 +434,7 @@ namespace PostProcessRecipients
                 cmd.CommandText = procedure;
                 
                 // 36 characters fits a GUID in its hyphenated string form.
-                cmd.AddParameter("DL_RECIPID", FieldType.VarChar, 36, "DL_RECIPID");
+                cmd.AddParameter("DL_RECIPID", FieldType.VARCHAR, 36, "DL_RECIPID");
 
                 cmd.Connection.Open();
 
@@ -509,22 +509,22 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.GETRECIPIENTS";
-                    cmd.AddParameter("RESULTCURSOR", FieldType.Ref, 0, "RESULTCURSOR");
+                    cmd.AddParameter("RESULTCURSOR", FieldType.CURSOR, 0, "RESULTCURSOR");
                     cmd.SetParameterDirection("RESULTCURSOR", ParameterDirection.Output);
 
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_GETRECIPIENTS";
                 }
 
                 cmd.CommandText = procedure;
 
-                cmd.AddParameter("RECIPIENT", FieldType.String , 255, "RECIPIENT");
-                cmd.AddParameter("ADDRESS_TYPE", FieldType.Int, 0, "ADDRESS_TYPE");
+                cmd.AddParameter("RECIPIENT", FieldType.NVARCHAR , 255, "RECIPIENT");
+                cmd.AddParameter("ADDRESS_TYPE", FieldType.INTEGER, 0, "ADDRESS_TYPE");
 
                 cmd.Connection.Open();
 
@@ -606,22 +606,22 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.ADDREC_MEMBERS";
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_ADDREC_MEMBERS";
                 }
 
                 cmd.CommandText = procedure;
                 
-                cmd.AddParameter("DL_RECIPID", FieldType.VarChar, 36, "DL_RECIPID");
-                cmd.AddParameter("RECIPIENT_ID", FieldType.Int, 0, "RECIPIENT_ID");
-                cmd.AddParameter("SID", FieldType.VarChar, 184, "SID");
-                cmd.AddParameter("DISPLAYNAME", FieldType.String, 256, "DISPLAYNAME");
-                cmd.AddParameter("ODL_RECIPID", FieldType.VarChar, 36, "ODL_RECIPID");
+                cmd.AddParameter("DL_RECIPID", FieldType.VARCHAR, 36, "DL_RECIPID");
+                cmd.AddParameter("RECIPIENT_ID", FieldType.INTEGER, 0, "RECIPIENT_ID");
+                cmd.AddParameter("SID", FieldType.VARCHAR, 184, "SID");
+                cmd.AddParameter("DISPLAYNAME", FieldType.NVARCHAR, 256, "DISPLAYNAME");
+                cmd.AddParameter("ODL_RECIPID", FieldType.VARCHAR, 36, "ODL_RECIPID");
                 cmd.SetParameterDirection("ODL_RECIPID", ParameterDirection.Output);
                 cmd.Connection.Open();
 
@@ -682,20 +682,20 @@ namespace PostProcessRecipients
 
                 string procedure = string.Empty;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     procedure = _schema + ".EXCHANGEPAM.ADDDOCS_RMEMBERS";
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     procedure = _schema + ".SP_EXPAM_ADDDOCS_RMEMBERS";
                 }
 
                 cmd.CommandText = procedure;
 
-                cmd.AddParameter("DOCSEQID", FieldType.Long, 0, "DOCSEQID");
-                cmd.AddParameter("DL_RECIPID", FieldType.VarChar, 36, "DL_RECIPID");
-                cmd.AddParameter("RESULT",FieldType.Int, 0, "RESULT");
+                cmd.AddParameter("DOCSEQID", FieldType.LONGINT, 0, "DOCSEQID");
+                cmd.AddParameter("DL_RECIPID", FieldType.VARCHAR, 36, "DL_RECIPID");
+                cmd.AddParameter("RESULT",FieldType.INTEGER, 0, "RESULT");
                 cmd.SetParameterDirection("RESULT", ParameterDirection.Output);
 
                 cmd.Connection.Open();
@@ -749,17 +749,17 @@ namespace PostProcessRecipients
                 cmd.Connection = connection;
                 cmd.Connection.ConnectionString = _connectionString;
 
-                if (_dbType == DatabaseType.Oracle)
+                if (_dbType == DatabaseType.ORACLE)
                 {
                     // Both sides are lowercased so the DN match ignores case.
                     cmd.CommandText = string.Format(@"SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = :MAILBOXDN", _schema);
                 }
-                else if (_dbType == DatabaseType.SQLServer)
+                else if (_dbType == DatabaseType.MSSQL)
                 {
                     cmd.CommandText = string.Format(@"SELECT EMAILADDRESS, MBXID FROM {0}.EXCHANGEPAMMAILBOXES WHERE LOWER(MAILBOXDN) = @MAILBOXDN", _schema);
                 }
 
-                cmd.AddParameter("MAILBOXDN", FieldType.String);
+                cmd.AddParameter("MAILBOXDN", FieldType.NVARCHAR);
 
                 cmd.Connection.Open();
 

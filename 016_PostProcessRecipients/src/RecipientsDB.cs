@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ScriptAPI;
-using DataAcess;
+using BraroRo.Data;
 using PAMPostProcessAssembly;
 
 namespace PostProcessRecipients

@@ -257,3 +257,64 @@ CREATE TABLE dbo.expamediscoveryevent (eventid bigserial PRIMARY KEY, eid varcha
 CREATE TABLE dbo.expamdiscoveryrecipients (recipid bigserial PRIMARY KEY, recipname varchar(255), address varchar(255));
 CREATE TABLE dbo.expamediscoveryrecipref (eventid bigint NOT NULL REFERENCES dbo.expamediscoveryevent, recipid bigint NOT NULL,
     reciptype integer NOT NULL);
+
+-- Recipients (016): one row an address in any case (ADDRESS_TYPE 0 other, 1 EX, 2 SMTP), the documents'
+-- recipients by RECIP_TYPE (0 from, 1 to, 2 cc, 3 bcc), the member sets of distribution lists and the
+-- documents' sets
+CREATE TABLE dbo.recipients (id serial PRIMARY KEY, recip_name varchar(256), address varchar(1000) NOT NULL, address_type integer);
+CREATE UNIQUE INDEX recipients_address ON dbo.recipients (lower(address));
+CREATE TABLE dbo.docrecipients (docseqid bigint NOT NULL, recipient_id integer NOT NULL, recip_type integer NOT NULL,
+    PRIMARY KEY (docseqid, recipient_id, recip_type));
+CREATE TABLE dbo.recmembers (dl_recipid varchar(36) NOT NULL, recipient_id integer NOT NULL, sid varchar(184), displayname varchar(256));
+CREATE TABLE dbo.docrecmembers (docseqid bigint NOT NULL, dl_recipid varchar(36) NOT NULL, PRIMARY KEY (docseqid, dl_recipid));
+
+-- Links the document to the known addresses of the '|'-separated list; ERRORLIST gives the 0-based
+-- positions of the others, ';'-separated
+CREATE FUNCTION dbo.sp_expam_addrecipientattempt(docseqid bigint, addresslist varchar, recip_type integer, OUT errorlist varchar)
+LANGUAGE plpgsql AS $$
+DECLARE
+    v_addresses text[] := string_to_array(addresslist, '|');
+    v_id integer;
+BEGIN
+    errorlist := '';
+    FOR i IN 1 .. coalesce(array_length(v_addresses, 1), 0) LOOP
+        SELECT r.id INTO v_id FROM dbo.recipients r WHERE lower(r.address) = lower(v_addresses[i]);
+        IF v_id IS NULL THEN
+            errorlist := errorlist || (i - 1) || ';';
+        ELSE
+            INSERT INTO dbo.docrecipients VALUES (docseqid, v_id, recip_type) ON CONFLICT DO NOTHING;
+        END IF;
+    END LOOP;
+END $$;
+
+CREATE FUNCTION dbo.sp_expam_addrecipientdetails(docseqid bigint, name varchar, address varchar, address_type integer, recip_type integer)
+RETURNS void LANGUAGE sql AS $$
+    INSERT INTO dbo.recipients (recip_name, address, address_type) VALUES (name, address, address_type)
+        ON CONFLICT ((lower(address))) DO NOTHING;
+    INSERT INTO dbo.docrecipients SELECT docseqid, r.id, recip_type FROM dbo.recipients r
+        WHERE lower(r.address) = lower(sp_expam_addrecipientdetails.address) ON CONFLICT DO NOTHING $$;
+
+CREATE FUNCTION dbo.sp_expam_getrecipients(recipient varchar, address_type integer)
+RETURNS SETOF dbo.recipients LANGUAGE sql AS $$
+    SELECT * FROM dbo.recipients r WHERE lower(r.address) = lower(recipient)
+        AND (sp_expam_getrecipients.address_type = -1 OR r.address_type = sp_expam_getrecipients.address_type) $$;
+
+CREATE FUNCTION dbo.sp_expam_getidrec_members(recipient_id integer)
+RETURNS TABLE (dl_recipid varchar) LANGUAGE sql AS $$
+    SELECT DISTINCT m.dl_recipid FROM dbo.recmembers m WHERE m.recipient_id = sp_expam_getidrec_members.recipient_id $$;
+
+CREATE FUNCTION dbo.sp_expam_getonerec_members(dl_recipid varchar)
+RETURNS SETOF dbo.recmembers LANGUAGE sql AS $$
+    SELECT * FROM dbo.recmembers m WHERE m.dl_recipid = sp_expam_getonerec_members.dl_recipid $$;
+
+-- A member of the set DL_RECIPID; no DL_RECIPID opens a new set. ODL_RECIPID is the member's set
+CREATE FUNCTION dbo.sp_expam_addrec_members(dl_recipid varchar, recipient_id integer, sid varchar, displayname varchar,
+    OUT odl_recipid varchar)
+LANGUAGE sql AS $$
+    INSERT INTO dbo.recmembers VALUES (coalesce(nullif(dl_recipid, ''), gen_random_uuid()::varchar), recipient_id, sid, displayname)
+    RETURNING recmembers.dl_recipid $$;
+
+CREATE FUNCTION dbo.sp_expam_adddocs_rmembers(docseqid bigint, dl_recipid varchar, OUT result integer)
+LANGUAGE sql AS $$
+    INSERT INTO dbo.docrecmembers VALUES (docseqid, dl_recipid) ON CONFLICT DO NOTHING;
+    SELECT 0 $$;
