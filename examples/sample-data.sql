@@ -8,7 +8,9 @@ INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemb
     (4, 1, 'Fax events', 'Queues each archived message for the fax vendor', 'PostProcessBelberelFax.dll', 'PostProcessBelberelFax.BelberelFax'),
     (5, 1, 'Second archive', 'Copies each archived message into the second archive', 'PostProcessObratra.dll', 'PostProcessObratra.PostProcessPlugin'),
     (6, 1, 'eDiscovery', 'Records each archived message with its recipients for eDiscovery', 'JalvaTo.dll', 'JalvaTo.FrontlineDiscovery'),
-    (7, 1, 'Recipients', 'Stores the sender and recipients of each archived message', 'PostProcessRecipients.dll', 'PostProcessRecipients.PostProcessPlugin');
+    (7, 1, 'Recipients', 'Stores the sender and recipients of each archived message', 'PostProcessRecipients.dll', 'PostProcessRecipients.PostProcessPlugin'),
+    (8, 1, 'Case links', 'Copies each archived message into the second archive, linked to its case', 'PostProcessSelvono.dll', 'PostProcessSelvono.PostProcessPlugin'),
+    (9, 1, 'Offensive words', 'Alerts by mail to archived messages with offensive words', 'PostProcessNotifier.dll', 'PostProcessNotifier.PostProcessPlugin');
 
 INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
     (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),
@@ -52,3 +54,9 @@ INSERT INTO dbo.tags (tag_name, tag_commonguid) VALUES ('Invoice', '6F1C0A56D2A4
 
 -- Fax events (012): the message type of the fax gateway
 INSERT INTO dbo.pp_messagetype_mapping (email_to, messagetype) VALUES ('Fax Gateway', 'FAX');
+
+-- Case links (008): the case of the second document's subject; the sixth names an unknown one
+INSERT INTO dbo.ec_stamm_sv_vorgang (sv_vorgang_id, vorgangsnummer) VALUES (7, 'K1-SV-2024-00042-20240110090000123');
+
+-- Offensive words (013): in the fifth document's body and the eighth's subject
+INSERT INTO dbo.expamnotifier_word (id, word) VALUES (1, 'idiot'), (2, 'Stupid'), (3, 'moron');

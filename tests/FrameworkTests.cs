@@ -10,10 +10,16 @@ using Xunit;
 // The framework (002, 003, 005) as the example host joins it, against the SQL Server stand-in.
 public class FrameworkTests
 {
-    internal static DBConfiguration Configure()
+    /// <summary>The stand-in's database, as a section's settings.</summary>
+    internal static string Database
     {
-        DBConfigurationTests.WriteConfig("", "", "<add key=\"connectionstring\" value=\"" + SqlServerFixture.ConnectionString + "\" />" +
-            "<add key=\"dbschema\" value=\"dbo\" /><add key=\"maxdocprocattempts\" value=\"3\" /><add key=\"debugplugin\" value=\"0\" />" +
+        get { return "<add key=\"connectionstring\" value=\"" + SqlServerFixture.ConnectionString + "\" /><add key=\"dbschema\" value=\"dbo\" />"; }
+    }
+
+    /// <summary>The mail archive on the stand-in; file holds the file archive's section.</summary>
+    internal static DBConfiguration Configure(string appSettings = "", string file = "")
+    {
+        DBConfigurationTests.WriteConfig(appSettings, file, Database + "<add key=\"maxdocprocattempts\" value=\"3\" /><add key=\"debugplugin\" value=\"0\" />" +
             "<add key=\"pluginspath\" value=\"" + AppDomain.CurrentDomain.BaseDirectory + "\" />", "");
         return new DBConfiguration();
     }

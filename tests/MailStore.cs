@@ -44,12 +44,12 @@ public sealed class MailStore : IDisposable
     }
 
     /// <summary>The only plug-in of the mail archive, as the host loads it, with nothing processed yet.</summary>
-    public static IPAMPostProcessPlugIn Plugin(int pluginId, string assembly, string className)
+    public static IPAMPostProcessPlugIn Plugin(int pluginId, string assembly, string className, BraroRo.Data.DBConfiguration config = null)
     {
         FrameworkTests.Sql("DELETE FROM dbo.ppplugins; INSERT INTO dbo.ppplugins (pluginid, programid, displayname, assemblyname, classname) VALUES (" +
             pluginId + ", 1, 'plug-in', '" + assembly + ".dll', '" + assembly + "." + className + "'); DELETE FROM dbo.ppprocessed WHERE pluginid = " + pluginId +
             "; DELETE FROM dbo.pperrors WHERE pluginid = " + pluginId + "; DELETE FROM dbo.ppbookmarks WHERE pluginid = " + pluginId);
-        return PostProcessHost.Program.LoadPlugins(FrameworkTests.Configure(), 1).Single();
+        return PostProcessHost.Program.LoadPlugins(config ?? FrameworkTests.Configure(), 1).Single();
     }
 
     public void Dispose()

@@ -10,6 +10,10 @@ public static class SqlServerFixture
     {
         get
         {
+            // an application domain of a test's own (AlertTests) uses the listener of the tests' domain
+            string shared = (string)System.AppDomain.CurrentDomain.GetData("connectionstring");
+            if (shared != null)
+                return shared;
             lock (typeof(SqlServerFixture))
             {
                 if (_server == null)

@@ -9,8 +9,7 @@ using System.Security.Cryptography;
 
 using PAMPostProcessAssembly;
 using BraroRo.Data;
-using BraroRo.Path;
-using ScriptAPIForDotNet;
+using ScriptAPI;
 
 namespace PostProcessSelvono
 {
@@ -70,11 +69,11 @@ namespace PostProcessSelvono
                 sqlInsert += "(:DOCID, :CONID, '" + _conCreatorname + "', :CONCREATIONDATE, 1, :CONLASTMODIFIEDDATE, '" + _conCreatorname + "', :HSMID)";
                 sqlCmd.CommandText = sqlInsert;
 
-                sqlCmd.AddParameter("DOCID", FieldType.Char);
-                sqlCmd.AddParameter("CONID", FieldType.Char);
+                sqlCmd.AddParameter("DOCID", FieldType.CHAR);
+                sqlCmd.AddParameter("CONID", FieldType.CHAR);
                 sqlCmd.AddParameter("CONCREATIONDATE", FieldType.DATE);
                 sqlCmd.AddParameter("CONLASTMODIFIEDDATE", FieldType.DATE);
-                sqlCmd.AddParameter("HSMID", FieldType.Int);
+                sqlCmd.AddParameter("HSMID", FieldType.LONGINT);
 
                 sqlCmd.Connection.Open();
 
@@ -143,8 +142,8 @@ namespace PostProcessSelvono
                 sqlInsert += "(:DOCID, :DOCCONTENTCOUNT, '" + _docCreatorname + "', :DOCCREATIONDATE, 1, :DOCLASTMODIFIEDDATE, '" + _docCreatorname + "')";
                 sqlCmd.CommandText = sqlInsert;
 
-                sqlCmd.AddParameter("DOCID", FieldType.Char);
-                sqlCmd.AddParameter("DOCCONTENTCOUNT", FieldType.Long);
+                sqlCmd.AddParameter("DOCID", FieldType.CHAR);
+                sqlCmd.AddParameter("DOCCONTENTCOUNT", FieldType.INTEGER);
                 sqlCmd.AddParameter("DOCCREATIONDATE", FieldType.DATE);
                 sqlCmd.AddParameter("DOCLASTMODIFIEDDATE", FieldType.DATE);
 
@@ -198,7 +197,7 @@ namespace PostProcessSelvono
                 sqlInsert += "WHERE VORGANGSNUMMER = :VORGANGSNUMMER";
                 sqlCmd.CommandText = sqlInsert;
 
-                sqlCmd.AddParameter("VORGANGSNUMMER", FieldType.Char);
+                sqlCmd.AddParameter("VORGANGSNUMMER", FieldType.CHAR);
 
                 sqlCmd.Connection.Open();
 
@@ -254,8 +253,8 @@ namespace PostProcessSelvono
                 sqlInsert += "(:DOCID, :SV_VORGANG_ID)";
                 sqlCmd.CommandText = sqlInsert;
 
-                sqlCmd.AddParameter("DOCID", FieldType.Char);
-                sqlCmd.AddParameter("SV_VORGANG_ID", FieldType.Long);
+                sqlCmd.AddParameter("DOCID", FieldType.CHAR);
+                sqlCmd.AddParameter("SV_VORGANG_ID", FieldType.INTEGER);
 
                 // connectionOpen records whether this method opened the connection. finally closes
                 // it only in that case.
@@ -313,8 +312,8 @@ namespace PostProcessSelvono
                 sqlInsert += "(:DOCID, :VORGANGSNUMMER)";
                 sqlCmd.CommandText = sqlInsert;
 
-                sqlCmd.AddParameter("DOCID", FieldType.Char);
-                sqlCmd.AddParameter("VORGANGSNUMMER", FieldType.Char);
+                sqlCmd.AddParameter("DOCID", FieldType.CHAR);
+                sqlCmd.AddParameter("VORGANGSNUMMER", FieldType.CHAR);
 
                 sqlCmd.Connection.Open();
 

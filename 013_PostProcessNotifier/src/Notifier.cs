@@ -2,7 +2,10 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.Collections;
+using System.Collections.Specialized;
+using System.Net.Mail;
 using PAMPostProcessAssembly;
+using ScriptAPI;
 
 using BraroRo.Data;
 using System.Web.UI;
@@ -183,6 +186,7 @@ namespace PostProcessNotifier
 		#region protected section
 
 		private Hashtable _offensiveWords;
+		private readonly object _offensiveWordsLock = new object();
 
 		protected Hashtable offensiveWords
 		{
@@ -190,15 +194,19 @@ namespace PostProcessNotifier
 			{ 
 				// The table is created empty before LoadOffensiveWords runs, because that method
 				// clears and fills _offensiveWords directly; if the load fails the table stays
-				// empty and is never reloaded, so every lookup then misses.
-				if(_offensiveWords == null)
+				// empty and is never reloaded, so every lookup then misses. The other workers wait
+				// for the load.
+				lock(_offensiveWordsLock)
 				{
-					// don't waste time if we haven't really needed this
-					// Temporary word collection here
-					_offensiveWords = new Hashtable();
-				
-					// full initialise once it's needed (i.e. for future indexing)
-					LoadOffensiveWords();
+					if(_offensiveWords == null)
+					{
+						// don't waste time if we haven't really needed this
+						// Temporary word collection here
+						_offensiveWords = new Hashtable();
+					
+						// full initialise once it's needed (i.e. for future indexing)
+						LoadOffensiveWords();
+					}
 				}
 				return _offensiveWords;
 			}
@@ -208,7 +216,7 @@ namespace PostProcessNotifier
 
 		#region postprocessdb enhancement
 
-		protected bool IsNotified(long docguid, int wordid)
+		protected bool IsNotified(string docguid, int wordid)
 		{
 			if(_config.DebugPlugin[_programID])
 			{
@@ -231,7 +239,7 @@ namespace PostProcessNotifier
 
 				// Only Oracle and MSSQL set CommandText; any other DatabaseType runs the command
 				// with no text and ends in the catch.
-				if(_config.dbType[_programID] == DatabaseType.Oracle)
+				if(_config.dbType[_programID] == DatabaseType.ORACLE)
 				{
 					dbCommand.CommandText = "SELECT count(*) FROM " + _config.schema[_programID] + ".EXPAMENOTIFIER_ALERT A INNER JOIN " + _config.schema[_programID] + ".EXPAMNOTIFIER_ALERTWORD AW ON (A.ID = AW.ALERT_ID) WHERE AW.WORD_ID = :WORDID AND A.DOCGUID = :DOCGUID AND A.STATUS = 1";
 				}
@@ -240,8 +248,8 @@ namespace PostProcessNotifier
 					dbCommand.CommandText = "SELECT count(*) FROM " + _config.schema[_programID] + ".EXPAMENOTIFIER_ALERT A INNER JOIN " + _config.schema[_programID] + ".EXPAMNOTIFIER_ALERTWORD AW ON (A.ID = AW.ALERT_ID) WHERE AW.WORD_ID = @WORDID AND A.DOCGUID = @DOCGUID AND A.STATUS = 1";
 				}
 
-				dbCommand.AddParameter("WORDID",FieldType.integer);        
-				dbCommand.AddParameter("DOCGUID",FieldType.xint64);        
+				dbCommand.AddParameter("WORDID",FieldType.INTEGER);        
+				dbCommand.AddParameter("DOCGUID",FieldType.VARCHAR);        
 
 				dbCommand.Connection.Open();
     			
@@ -300,7 +308,7 @@ namespace PostProcessNotifier
 				// Connection String
 				dbCommand.Connection.ConnectionString = _config.connString[_programID];
 
-				if(_config.dbType[_programID] == DatabaseType.Oracle)
+				if(_config.dbType[_programID] == DatabaseType.ORACLE)
 				{
 					dbCommand.CommandText = "SELECT ID, LOWER(WORD) AS WORD FROM " + _config.schema[_programID] + ".EXPAMNOTIFIER_WORD";
 				}
@@ -383,7 +391,7 @@ namespace PostProcessNotifier
 				// Command Type
 				dbCommand.CommandType = CommandType.StoredProcedure;
 				
-				if(_config.dbType[_programID] == DatabaseType.Oracle)
+				if(_config.dbType[_programID] == DatabaseType.ORACLE)
 				{
 					dbCommand.CommandText = "SELECT ID, WORD FROM " + _config.schema[_programID] + ".EXPAMNOTIFIER_WORD";
 				}
@@ -393,13 +401,13 @@ namespace PostProcessNotifier
 					dbCommand.CommandText = _config.schema[_programID] + ".SP_EXPAMNOTIFIER_INSERTWORD";
 				}
 
-				dbCommand.AddParameter("WORDID",FieldType.integer,0,"WORDID");                              					                                    
-				dbCommand.AddParameter("DOCGUID",FieldType.xint64,32,"DOCGUID");                  					    
-				dbCommand.AddParameter("MBXID",FieldType.integer,0,"MBXID");							    
-				dbCommand.AddParameter("MAILBOX",FieldType.string_type,128,"MAILBOX");					    	            
-				dbCommand.AddParameter("RESULT",FieldType.integer,0,"RESULT");                              					    				
+				dbCommand.AddParameter("WORDID",FieldType.INTEGER,0,"WORDID");                              					                                    
+				dbCommand.AddParameter("DOCGUID",FieldType.VARCHAR,32,"DOCGUID");                  					    
+				dbCommand.AddParameter("MBXID",FieldType.INTEGER,0,"MBXID");							    
+				dbCommand.AddParameter("MAILBOX",FieldType.VARCHAR,128,"MAILBOX");					    	            
+				dbCommand.AddParameter("RESULT",FieldType.INTEGER,0,"RESULT");                              					    				
 				dbCommand.SetParameterDirection("RESULT", ParameterDirection.Output);                                
-				dbCommand.AddParameter("READY",FieldType.integer,0,"READY");                              					    
+				dbCommand.AddParameter("READY",FieldType.INTEGER,0,"READY");                              					    
 				dbCommand.SetParameterDirection("READY", ParameterDirection.Output);                                
                                                       
 				// Open Connection 
@@ -466,7 +474,7 @@ namespace PostProcessNotifier
 				// Command Type
 				dbCommand.CommandType = CommandType.StoredProcedure;
 				
-				if(_config.dbType[_programID] == DatabaseType.Oracle)
+				if(_config.dbType[_programID] == DatabaseType.ORACLE)
 				{
 					dbCommand.CommandText = "SELECT ID, WORD FROM " + _config.schema[_programID] + ".EXPAMNOTIFIER_WORD";
 				}
@@ -476,7 +484,7 @@ namespace PostProcessNotifier
 					dbCommand.CommandText = _config.schema[_programID] + ".SP_EXPAMNOTIFIER_GETREADY";
 				}
 
-				dbCommand.AddParameter("TOPCOUNT",FieldType.integer,0,"TOPCOUNT");                              
+				dbCommand.AddParameter("TOPCOUNT",FieldType.INTEGER,0,"TOPCOUNT");                              
                                                       
 				// Open Connection 
 				dbCommand.Connection.Open();
@@ -559,6 +567,59 @@ namespace PostProcessNotifier
 			}
 			
 			return result;
+		}
+
+		/// <summary>
+		/// Records each offensive word of the subject and text not alerted yet for the document,
+		/// then sends what is ready to send.
+		/// </summary>
+		protected override ProcessResult ProcessMessage(SMessageInfo ppMsg, PostProcessDocument ppDoc)
+		{
+			int ready = 0;
+			foreach(DictionaryEntry hit in IsOffensive(ppMsg.Subject + "\n" + ppMsg.TEXT))
+			{
+				int wordid = (int)hit.Value;
+				if(IsNotified(ppDoc.DocGuid, wordid))
+					continue;
+
+				int result;
+				int wordReady = InsertWord(ppDoc.DocGuid, ppDoc.MBXID, ppDoc.MbxRDN, wordid, out result);
+				if(wordReady == -1)
+					return ProcessResult.FAILED;
+				ready = Math.Max(ready, wordReady);
+			}
+
+			if(ready > 0 && !SendReady())
+				return ProcessResult.FAILED;
+			return ProcessResult.OK;
+		}
+
+		/// <summary>
+		/// One HTML mail for each batch of chunksize alerts ready to send, until none is left; false
+		/// when a batch cannot be read or sent.
+		/// </summary>
+		protected bool SendReady()
+		{
+			NameValueCollection settings = _config.appsetting;
+			ArrayList batch;
+			while((batch = GetReadyToSend(Notifier.ChunkSize(settings["chunksize"]))) != null && batch.Count > 0)
+			{
+				try
+				{
+					using(MailMessage mail = new MailMessage(Notifier.Senders(settings["senders"]), Notifier.Recipients(settings["recipients"]),
+						"Offensive words in archived messages", Notifier.RenderTable(batch)))
+					{
+						mail.IsBodyHtml = true;
+						new SmtpClient(Notifier.SmtpServer(settings["smtpserver"])).Send(mail);
+					}
+				}
+				catch(Exception ex)
+				{
+					TraceError("PostProcessNotifier >> PostProcessPlugin >> SendReady >> Exception :", ex);
+					return false;
+				}
+			}
+			return batch != null;
 		}
 
 		#endregion	

@@ -28,7 +28,7 @@ CREATE TABLE dbo.documents (
 
 -- The stored parts of a document: ATTACHMENTINDEX -1 is the message itself, 0.. its attachments
 CREATE TABLE dbo.exchangepamcontents (contentid bigserial PRIMARY KEY, docseqid bigint NOT NULL, attachmentindex integer NOT NULL,
-    attachmentfilename varchar(1000), hsmid bigint);
+    attachmentfilename varchar(1000), hsmid bigint, attachmenttype integer);
 
 -- DOCVER is 0 where a plug-in works on documents rather than their versions
 CREATE TABLE dbo.ppprocessed (
@@ -318,3 +318,45 @@ CREATE FUNCTION dbo.sp_expam_adddocs_rmembers(docseqid bigint, dl_recipid varcha
 LANGUAGE sql AS $$
     INSERT INTO dbo.docrecmembers VALUES (docseqid, dl_recipid) ON CONFLICT DO NOTHING;
     SELECT 0 $$;
+
+-- The second archive (008), keyed by DOCID (creation date and DOCSEQID, 28 characters): documents,
+-- their contents, the cases with their case numbers, the documents' cases and unknown case numbers
+CREATE TABLE dbo.pamunit01desc (docid char(28), doccontentcount integer, doccreatorname varchar(255), doccreationdate timestamp,
+    docver integer, doclastmodifieddate timestamp, doclastmodifiedname varchar(255));
+CREATE TABLE dbo.pamunit01cont (docid char(28), conid char(28), concreatorname varchar(255), concreationdate timestamp,
+    docver integer, conlastmodifieddate timestamp, conlastmodifiedname varchar(255), hsm_id bigint);
+CREATE TABLE dbo.ec_stamm_sv_vorgang (sv_vorgang_id integer, vorgangsnummer varchar(255));
+CREATE TABLE dbo.pamdoctreelink_sv_vorgang (docid char(28), sv_vorgang_id integer);
+CREATE TABLE dbo.unknownvorgangsnummer (docid char(28), vorgangsnummer varchar(255));
+
+-- Offensive-word alerts (013): the words, an alert a document (STATUS 0 waiting, 1 sent) and its words
+CREATE TABLE dbo.expamnotifier_word (id integer PRIMARY KEY, word varchar(255) NOT NULL);
+CREATE TABLE dbo.expamenotifier_alert (id serial PRIMARY KEY, docguid varchar(32) NOT NULL, mbxid integer, mailbox varchar(128),
+    status integer NOT NULL DEFAULT 0);
+CREATE TABLE dbo.expamnotifier_alertword (alert_id integer, word_id integer, PRIMARY KEY (alert_id, word_id));
+
+-- The word on the document's waiting alert, which is added if there is none: RESULT 0, or 1 when it
+-- had the word already; READY is the number of waiting alerts
+CREATE FUNCTION dbo.sp_expamnotifier_insertword(wordid integer, docguid varchar, mbxid integer, mailbox varchar,
+    OUT result integer, OUT ready integer)
+LANGUAGE plpgsql AS $$
+DECLARE v_alert integer;
+BEGIN
+    SELECT a.id INTO v_alert FROM dbo.expamenotifier_alert a WHERE a.docguid = sp_expamnotifier_insertword.docguid AND a.status = 0;
+    IF v_alert IS NULL THEN
+        INSERT INTO dbo.expamenotifier_alert (docguid, mbxid, mailbox) VALUES (docguid, mbxid, mailbox) RETURNING id INTO v_alert;
+    END IF;
+    INSERT INTO dbo.expamnotifier_alertword VALUES (v_alert, wordid) ON CONFLICT DO NOTHING;
+    result := CASE WHEN FOUND THEN 0 ELSE 1 END;
+    SELECT count(*) INTO ready FROM dbo.expamenotifier_alert a WHERE a.status = 0;
+END $$;
+
+-- The words of the oldest TOPCOUNT waiting alerts, which are set to sent; alerts another caller is
+-- taking are skipped, so none is sent twice
+CREATE FUNCTION dbo.sp_expamnotifier_getready(topcount integer)
+RETURNS TABLE (mbxid integer, docguid varchar, word_id integer, word varchar, mailbox varchar)
+LANGUAGE sql AS $$
+    WITH sent AS (UPDATE dbo.expamenotifier_alert a SET status = 1 WHERE a.id IN (SELECT b.id FROM dbo.expamenotifier_alert b
+        WHERE b.status = 0 ORDER BY b.id LIMIT topcount FOR UPDATE SKIP LOCKED) RETURNING a.*)
+    SELECT s.mbxid, s.docguid, w.id, w.word, s.mailbox FROM sent s JOIN dbo.expamnotifier_alertword aw ON aw.alert_id = s.id
+        JOIN dbo.expamnotifier_word w ON w.id = aw.word_id ORDER BY s.id, w.id $$;
