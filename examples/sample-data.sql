@@ -10,13 +10,17 @@ INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemb
     (6, 1, 'eDiscovery', 'Records each archived message with its recipients for eDiscovery', 'JalvaTo.dll', 'JalvaTo.FrontlineDiscovery'),
     (7, 1, 'Recipients', 'Stores the sender and recipients of each archived message', 'PostProcessRecipients.dll', 'PostProcessRecipients.PostProcessPlugin'),
     (8, 1, 'Case links', 'Copies each archived message into the second archive, linked to its case', 'PostProcessSelvono.dll', 'PostProcessSelvono.PostProcessPlugin'),
-    (9, 1, 'Offensive words', 'Alerts by mail to archived messages with offensive words', 'PostProcessNotifier.dll', 'PostProcessNotifier.PostProcessPlugin');
+    (9, 1, 'Offensive words', 'Alerts by mail to archived messages with offensive words', 'PostProcessNotifier.dll', 'PostProcessNotifier.PostProcessPlugin'),
+    (10, 1, 'Search index', 'Indexes each archived message in the search server', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPlugin'),
+    (11, 1, 'Search index of deleted messages', 'Indexes each deleted message again', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPluginDel'),
+    (12, 1, 'Search index of deleted messages (2)', 'Indexes each deleted message again', 'PostProcessPAMSearchIndexDel.dll', 'PostProcessPAMSearchIndexDel.SearchIndexPluginDel'),
+    (13, 1, 'Search index of purged messages', 'Removes each purged message from the search server', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPluginPurged');
 
 INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
     (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),
     (2, 'bob', 'Bob Example', '/o=Example/ou=Exchange/cn=Recipients/cn=bob', 'bob@example.com');
 
-INSERT INTO dbo.documents (docguid, message_size, archive_size, mbxid, parentfolder, creationdate, entryid) VALUES
+INSERT INTO dbo.exchangepamdocuments (docguid, message_size, archive_size, mbxid, parentfolder, creationdate, entryid) VALUES
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', 2048, 1024, 1, '/Inbox/', '2024-01-10 09:00:00', '00000001'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F2', 4096, 2048, 1, '/Inbox/Projects/', '2024-01-10 09:05:00', '00000002'),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 1024, 512, 1, '/Sent Items/', '2024-01-11 14:30:00', '00000003'),
@@ -30,7 +34,7 @@ INSERT INTO dbo.documents (docguid, message_size, archive_size, mbxid, parentfol
 
 -- The stored parts: each message (ATTACHMENTINDEX -1) and the attachments of the first, third and seventh
 INSERT INTO dbo.exchangepamcontents (docseqid, attachmentindex, attachmentfilename, hsmid)
-SELECT d.docseqid, c.attachmentindex, c.filename, c.hsmid FROM dbo.documents d JOIN (VALUES
+SELECT d.docseqid, c.attachmentindex, c.filename, c.hsmid FROM dbo.exchangepamdocuments d JOIN (VALUES
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', -1, NULL, 1001), ('0A1B2C3D4E5F60718293A4B5C6D7E8F1', 0, 'invoice.pdf', 1002),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F2', -1, NULL, 1003),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', -1, NULL, 1004), ('0A1B2C3D4E5F60718293A4B5C6D7E8F3', 0, 'order.doc', 1005),
@@ -43,6 +47,21 @@ SELECT d.docseqid, c.attachmentindex, c.filename, c.hsmid FROM dbo.documents d J
     ('0A1B2C3D4E5F60718293A4B5C6D7E8F9', -1, NULL, 1013),
     ('0A1B2C3D4E5F60718293A4B5C6D7E8FA', -1, NULL, 1014)) AS c (docguid, attachmentindex, filename, hsmid) USING (docguid)
 ORDER BY c.hsmid;
+
+-- Their types (search index, 014 and 015): the first message kept as its envelope, the others as the
+-- original, the second in GUID storage, the attachments as attachments; and the fifth's vCard
+UPDATE dbo.exchangepamcontents SET attachmenttype = CASE WHEN attachmentindex >= 0 THEN 0 WHEN hsmid = 1001 THEN -2 ELSE -1 END;
+UPDATE dbo.exchangepamcontents SET hsmid = NULL, externalid = '8D2C1F0A6B3E4D59A7C8B9E0F1A2B3C4' WHERE hsmid = 1003;
+INSERT INTO dbo.exchangepamcontents (docseqid, attachmentindex, attachmentfilename, hsmid, attachmenttype)
+SELECT docseqid, 0, 'contact.vcf', 1015, 11 FROM dbo.exchangepamdocuments WHERE docguid = '0A1B2C3D4E5F60718293A4B5C6D7E8F5';
+
+-- Two deleted documents with their parts; the second is purged as well
+INSERT INTO dbo.exchangepamdeldocuments (docseqid, docversion, docguid, message_size, archive_size, mbxid, parentfolder, creationdate, entryid) VALUES
+    (101, 1, '0A1B2C3D4E5F60718293A4B5C6D7E901', 2048, 1024, 1, '/Deleted Items/', '2023-12-01 10:00:00', '00000101'),
+    (102, 1, '0A1B2C3D4E5F60718293A4B5C6D7E902', 1024, 512, 2, '/Deleted Items/', '2023-12-02 10:00:00', '00000102');
+INSERT INTO dbo.exchangepamdelcontents (contentid, docseqid, attachmentindex, attachmentfilename, hsmid, attachmenttype) VALUES
+    (901, 101, -1, NULL, 2001, -1), (902, 101, 0, 'report.xls', 2002, 0), (903, 102, -1, NULL, 2003, -1);
+INSERT INTO dbo.exchangepampurgeddocuments SELECT * FROM dbo.exchangepamdeldocuments WHERE docseqid = 102;
 
 -- Auto-tagging (007): invoices in subject and body for the owner and mailbox 2, and fax messages
 INSERT INTO dbo.tagconditions (id, conditionoperand, tag, tagowner, additionalusers, condition) VALUES

@@ -27,7 +27,7 @@ public class CaseLinkTests
             plugin.ProcessElements(4, new int[1]);
 
             // DOCID: the creation date and DOCSEQID; CONID: the creation date and HSMID
-            Assert.Equal("2,1,0", Sql("SELECT string_agg(CAST(p.doccontentcount AS text), ',' ORDER BY p.docid) FROM dbo.pamunit01desc p JOIN dbo.documents d " +
+            Assert.Equal("2,1,0", Sql("SELECT string_agg(CAST(p.doccontentcount AS text), ',' ORDER BY p.docid) FROM dbo.pamunit01desc p JOIN dbo.exchangepamdocuments d " +
                 "ON p.docid = to_char(d.creationdate, 'YYYYMMDDHH24MISS') || lpad(CAST(d.docseqid AS text), 14, '0')"));
             Assert.Equal("2024010100000000000000000042/42,2024010100000000000000000043/43,2024010100010000000000000044/44",
                 Sql("SELECT string_agg(conid || '/' || hsm_id, ',' ORDER BY hsm_id) FROM dbo.pamunit01cont"));
@@ -131,10 +131,11 @@ public class AlertTests : IClassFixture<MailServer>
         catch (Exception e) { AppDomain.CurrentDomain.SetData("failure", e.ToString()); }
     }
 
+    /// <summary>The files of the mails received so far.</summary>
     private static string[] Mails()
     {
         string box = (string)AppDomain.CurrentDomain.GetData("mails");
-        return Directory.Exists(box) ? Directory.GetFiles(box).Select(File.ReadAllText).ToArray() : new string[0];
+        return Directory.Exists(box) ? Directory.GetFiles(box) : new string[0];
     }
 
     private static DBConfiguration Settings()
@@ -154,23 +155,23 @@ public class AlertTests : IClassFixture<MailServer>
         using (new MailStore(973, MailStore.Mime("From: a@example.com\r\nSubject: Hello", "You IDIOT, stupid."), MailStore.Mime("From: a@example.com\r\nSubject: moron!", "Hi"),
             MailStore.Mime("From: a@example.com\r\nSubject: MORON,", "Hi"), MailStore.Mime("From: a@example.com\r\nSubject: Clean", "Hi")))
         {
-            int mails = Mails().Length;
+            string[] mails = Mails();
             IPAMPostProcessPlugIn plugin = MailStore.Plugin(983, "PostProcessNotifier", "PostProcessPlugin", Settings());
             plugin.ProcessElements(4, new int[1]);
 
             Assert.Equal(Guid(973, 0) + "/1/rdn," + Guid(973, 0) + "/2/rdn," + Guid(973, 2) + "/3/rdn", Sql("SELECT string_agg(a.docguid || '/' || w.word_id || '/' || a.mailbox, ',' " +
                 "ORDER BY a.docguid, w.word_id) FROM dbo.expamenotifier_alert a JOIN dbo.expamnotifier_alertword w ON w.alert_id = a.id WHERE a.status = 1"));
-            string sent = string.Join("", Mails().Skip(mails));
+            string sent = string.Join("", Mails().Except(mails).Select(File.ReadAllText));
             foreach (string text in new[] { Guid(973, 0), Guid(973, 2), ">idiot<", ">Stupid<", ">moron<", ">rdn<", "To: c@example.com, s@example.com" })
                 Assert.Contains(text, sent);
             Assert.Equal(4L, Sql("SELECT count(*) FROM dbo.ppprocessed WHERE pluginid = 983 AND success"));
 
             // the words alerted already are not recorded or sent again
-            mails = Mails().Length;
+            mails = Mails();
             Sql("DELETE FROM dbo.ppprocessed WHERE pluginid = 983; DELETE FROM dbo.ppbookmarks WHERE pluginid = 983");
             plugin.ProcessElements(4, new int[1]);
-            Assert.Equal(2L, Sql("SELECT count(*) FROM dbo.expamenotifier_alert"));
-            Assert.Equal(mails, Mails().Length);
+            Assert.Equal(3L, Sql("SELECT count(*) FROM dbo.expamnotifier_alertword"));
+            Assert.Equal(mails.Length, Mails().Length);
         }
     }
 

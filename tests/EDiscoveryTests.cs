@@ -44,7 +44,7 @@ public class EDiscoveryTests
             "--b\r\nContent-Disposition: attachment; filename=\"b.txt\"\r\n\r\nB\r\n--b--"),
             MailStore.Mime("From: ann@example.com\r\nTo: Ab <ab@example.com>\r\nSubject: Two", "Body")))
         {
-            Sql("UPDATE dbo.documents SET message_size = 777");
+            Sql("UPDATE dbo.exchangepamdocuments SET message_size = 777");
             store.Content(0, -1, null, 1);
             store.Content(0, 0, "a.txt", 2);
             IPAMPostProcessPlugIn plugin = Load(940);

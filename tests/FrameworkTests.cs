@@ -16,10 +16,10 @@ public class FrameworkTests
         get { return "<add key=\"connectionstring\" value=\"" + SqlServerFixture.ConnectionString + "\" /><add key=\"dbschema\" value=\"dbo\" />"; }
     }
 
-    /// <summary>The mail archive on the stand-in; file holds the file archive's section.</summary>
-    internal static DBConfiguration Configure(string appSettings = "", string file = "")
+    /// <summary>The mail archive on the stand-in, with the further settings exchange; file holds the file archive's section.</summary>
+    internal static DBConfiguration Configure(string appSettings = "", string file = "", string exchange = "")
     {
-        DBConfigurationTests.WriteConfig(appSettings, file, Database + "<add key=\"maxdocprocattempts\" value=\"3\" /><add key=\"debugplugin\" value=\"0\" />" +
+        DBConfigurationTests.WriteConfig(appSettings, file, Database + exchange + "<add key=\"maxdocprocattempts\" value=\"3\" /><add key=\"debugplugin\" value=\"0\" />" +
             "<add key=\"pluginspath\" value=\"" + AppDomain.CurrentDomain.BaseDirectory + "\" />", "");
         return new DBConfiguration();
     }
@@ -33,10 +33,10 @@ public class FrameworkTests
     /// <summary>The only mailbox of the archive, with documents in the folders given, one minute apart.</summary>
     internal static void Mailbox(int mbxid, params string[] folders)
     {
-        Sql("DELETE FROM dbo.documents; DELETE FROM dbo.exchangepammailboxes;" +
+        Sql("DELETE FROM dbo.exchangepamdocuments; DELETE FROM dbo.exchangepammailboxes;" +
             "INSERT INTO dbo.exchangepammailboxes VALUES (" + mbxid + ", 'rdn', 'Mailbox " + mbxid + "')");
         for (int i = 0; i < folders.Length; i++)
-            Sql("INSERT INTO dbo.documents (docguid, mbxid, parentfolder, creationdate) VALUES ('" + Guid(mbxid, i) + "', " + mbxid +
+            Sql("INSERT INTO dbo.exchangepamdocuments (docguid, mbxid, parentfolder, creationdate) VALUES ('" + Guid(mbxid, i) + "', " + mbxid +
                 ", '" + folders[i] + "', date '2024-01-01' + interval '" + i + " minutes')");
     }
 
@@ -150,7 +150,7 @@ public class FrameworkTests
     {
         TestPlugin plugin = new TestPlugin(Configure(), 904);
         Mailbox(904, "/Inbox/");
-        Sql("INSERT INTO dbo.ppprocessed SELECT 904, docseqid, 0, docguid, true, localtimestamp FROM dbo.documents WHERE mbxid = 904");
+        Sql("INSERT INTO dbo.ppprocessed SELECT 904, docseqid, 0, docguid, true, localtimestamp FROM dbo.exchangepamdocuments WHERE mbxid = 904");
 
         plugin.Round(4);
 

@@ -29,7 +29,7 @@ public class MailPluginTests
     private static object Tags()
     {
         return Sql("SELECT string_agg(t.tag_name || '/' || right(d.docguid, 1) || '/' || dt.mbxid, ',' ORDER BY d.docguid, dt.mbxid) " +
-            "FROM dbo.doctags dt JOIN dbo.tags t USING (tag_id) JOIN dbo.documents d USING (docseqid)");
+            "FROM dbo.doctags dt JOIN dbo.tags t USING (tag_id) JOIN dbo.exchangepamdocuments d USING (docseqid)");
     }
 
     [Fact]

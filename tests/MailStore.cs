@@ -20,7 +20,7 @@ public sealed class MailStore : IDisposable
         Mbxid = mbxid;
         Directory.CreateDirectory(Path.Combine(Root, "archive"));
         FrameworkTests.Mailbox(mbxid, messages.Select(m => "/Inbox/").ToArray());
-        FrameworkTests.Sql("UPDATE dbo.documents SET entryid = 'E-' || docguid; DELETE FROM dbo.exchangepamcontents");
+        FrameworkTests.Sql("UPDATE dbo.exchangepamdocuments SET entryid = 'E-' || docguid; DELETE FROM dbo.exchangepamcontents");
         for (int i = 0; i < messages.Length; i++)
             if (messages[i] != null)
                 File.WriteAllText(Path.Combine(Root, "archive", FrameworkTests.Guid(mbxid, i) + ".eml"), messages[i]);
@@ -34,7 +34,7 @@ public sealed class MailStore : IDisposable
 
     public string DocSeqId(int index)
     {
-        return "(SELECT docseqid FROM dbo.documents WHERE docguid = '" + FrameworkTests.Guid(Mbxid, index) + "')";
+        return "(SELECT docseqid FROM dbo.exchangepamdocuments WHERE docguid = '" + FrameworkTests.Guid(Mbxid, index) + "')";
     }
 
     public void Content(int index, int attachmentIndex, string fileName, long hsmid)

@@ -79,7 +79,7 @@ namespace PostProcessPAMSearchIndex
                     cmd.CommandText = sb.ToString();
                     // The same two named parameters serve both halves of the union, so each is
                     // added once.
-                    cmd.AddParameter("DOCSEQID", FieldType.GUID);
+                    cmd.AddParameter("DOCSEQID", FieldType.LONGINT);
                     cmd.SetParameter("DOCSEQID", docSeqId);
                     cmd.AddParameter("DOCVERSION", FieldType.INTEGER);
                     cmd.SetParameter("DOCVERSION", docVersion);

@@ -59,18 +59,18 @@ namespace PostProcessPAMSearchIndex
         /// Method check Lucene FulltextServer status.
         /// Return PluginStatus value.
         /// </summary>
-        /// <returns>Status of plugin (Ok, or Error)</returns>
+        /// <returns>Status of plugin (RUNNING, or NOTAVAILABLE)</returns>
         public override PluginStatus GetStatus()
         {
             try
             {
                 this._ftproxy.FTSv.Status();
-                return PluginStatus.Ok;
+                return PluginStatus.RUNNING;
             }
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e);
-                return PluginStatus.Error;
+                return PluginStatus.NOTAVAILABLE;
             }
         }
 
@@ -80,11 +80,11 @@ namespace PostProcessPAMSearchIndex
 
             try
             {
-                // Checking status first makes an unreachable server give Repeat rather than a
+                // Checking status first makes an unreachable server give FAILED rather than a
                 // half-built request.
-                if (this.GetStatus() == PluginStatus.Error)
+                if (this.GetStatus() == PluginStatus.NOTAVAILABLE)
                 {
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
                 }
 
                 // Reads from the live tables; the deleted-message plugin passes true instead.
@@ -141,17 +141,17 @@ namespace PostProcessPAMSearchIndex
                 // A false return from the server is treated like an error and retried.
                 if (this._ftproxy.FTSv.InsertEPamDocument(indexDocument))
                 {
-                    return PostProcessBase.ProcessResult.Ok;
+                    return PostProcessBase.ProcessResult.OK;
                 }
                 else
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
             }
             catch (System.Exception ex)
             {
                 // Any failure, including "No contents found.", is logged and retried later.
                 this.TraceError($"SearchIndexPlugin >> ProcessDocument >> Worker[{workerId}] >> Document: {ppDoc.DocSeqId}_{ppDoc.DocVersion}", ex);
 
-                return PostProcessBase.ProcessResult.Repeat;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
 
@@ -182,7 +182,7 @@ namespace PostProcessPAMSearchIndex
 
         protected override PostProcessBase.ProcessResult ProcessMessage(ScriptAPI.SMessageInfo ppMsg, PostProcessDocumentVer ppDoc)
         {
-            return PostProcessBase.ProcessResult.Ok;
+            return PostProcessBase.ProcessResult.OK;
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace PostProcessPAMSearchIndex
         /// </summary>
         protected override string SPGetDocuments()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELDELDOCSFORPPPLUGINEX";
             }
@@ -231,13 +231,13 @@ namespace PostProcessPAMSearchIndex
         /// </summary>
         protected override string SPGetDocumentsErr()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELDELDOCSPPPLUGINEXERR";
             }
             else
             {
-                return _config.schema[_programID] + ".SP_EXPAM_SELDOCSPPPLUGINEXERR";
+                return _config.schema[_programID] + ".SP_EXPAM_SELDELDOCSPPPLUGINEXERR";
             }
         }
 
@@ -264,11 +264,11 @@ namespace PostProcessPAMSearchIndex
             try
             {
                 this._ftproxy.FTSv.Status();
-                return PluginStatus.Ok;
+                return PluginStatus.RUNNING;
             }
             catch
             {
-                return PluginStatus.Error;
+                return PluginStatus.NOTAVAILABLE;
             }
         }
 
@@ -295,10 +295,10 @@ namespace PostProcessPAMSearchIndex
 
             try
             {
-                // If plugin is not Ok => Repeat
-                if (this.GetStatus() == PluginStatus.Error)
+                // If plugin is not RUNNING => FAILED
+                if (this.GetStatus() == PluginStatus.NOTAVAILABLE)
                 {
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
                 }
 
                 // Reads the deleted-tables copy of the message, since the live rows are gone.
@@ -359,15 +359,15 @@ namespace PostProcessPAMSearchIndex
                 // The deleted message is sent as an insert, so the index keeps it with its new
                 // data.
                 if (this._ftproxy.FTSv.InsertEPamDocument(indexDocument))
-                    return PostProcessBase.ProcessResult.Ok;
+                    return PostProcessBase.ProcessResult.OK;
                 else
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
             }
             catch (System.Exception ex)
             {
                 Trace.WriteLine("SearchIndexPlugin >> ProcessDocument >> " + ex.ToString());
 
-                return PostProcessBase.ProcessResult.Repeat;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
 
@@ -381,7 +381,7 @@ namespace PostProcessPAMSearchIndex
 
         protected override PostProcessBase.ProcessResult ProcessMessage(ScriptAPI.SMessageInfo ppMsg, PostProcessDocumentVer ppDoc)
         {
-            return PostProcessBase.ProcessResult.Ok;
+            return PostProcessBase.ProcessResult.OK;
         }
     }
 
@@ -400,7 +400,7 @@ namespace PostProcessPAMSearchIndex
         /// </summary>
         protected override string SPGetDocuments()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELPURGEDDOCSFORPPPLUGINEX";
             }
@@ -412,7 +412,7 @@ namespace PostProcessPAMSearchIndex
 
         protected override string SPGetDocumentsErr()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELPURGEDDOCSPPPLUGINEXERR";
             }
@@ -440,11 +440,11 @@ namespace PostProcessPAMSearchIndex
             try
             {
                 this._ftproxy.FTSv.Status();
-                return PluginStatus.Ok;
+                return PluginStatus.RUNNING;
             }
             catch
             {
-                return PluginStatus.Error;
+                return PluginStatus.NOTAVAILABLE;
             }
         }
 
@@ -461,10 +461,10 @@ namespace PostProcessPAMSearchIndex
         {
             try
             {
-                // If plugin is not Ok => Repeat
-                if (this.GetStatus() == PluginStatus.Error)
+                // If plugin is not RUNNING => FAILED
+                if (this.GetStatus() == PluginStatus.NOTAVAILABLE)
                 {
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
                 }
 
                 // Only mailbox, GUID, sequence id and version are set; these identify the entry to
@@ -477,20 +477,20 @@ namespace PostProcessPAMSearchIndex
 
                 // A false return is retried like an error.
                 if (this._ftproxy.FTSv.DeleteEPamDocument(indexDocument))
-                    return PostProcessBase.ProcessResult.Ok;
+                    return PostProcessBase.ProcessResult.OK;
                 else
-                    return PostProcessBase.ProcessResult.Repeat;
+                    return PostProcessBase.ProcessResult.FAILED;
             }
             catch (System.Exception ex)
             {
                 Log.Error(ex.ToString());
-                return PostProcessBase.ProcessResult.Repeat;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
 
         protected override PostProcessBase.ProcessResult ProcessMessage(ScriptAPI.SMessageInfo ppMsg, PostProcessDocumentVer ppDoc)
         {
-            return PostProcessBase.ProcessResult.Ok;
+            return PostProcessBase.ProcessResult.OK;
         }
     }
 }

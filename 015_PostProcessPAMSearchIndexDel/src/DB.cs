@@ -56,7 +56,7 @@ namespace PostProcessPAMSearchIndexDel
 
                     // The two query variants differ only in the NOLOCK hints, which are used only
                     // for DatabaseType.SQL; keep their column lists and order identical.
-                    if (_dbType == DatabaseType.SQL)
+                    if (_dbType == DatabaseType.MSSQL)
                     {
                         sb.Append("SELECT ATTACHMENTFILENAME, ATTACHMENTINDEX, ATTACHMENTTYPE, HSMID, EXTERNALID FROM ("); 
                         sb.Append(" SELECT CONT.ATTACHMENTFILENAME, CONT.ATTACHMENTINDEX, CONT.ATTACHMENTTYPE, CONT.HSMID, CONT.EXTERNALID");
@@ -88,9 +88,9 @@ namespace PostProcessPAMSearchIndexDel
                     cmd.CommandText = sb.ToString();
                     // Both parameters occur twice in the query text but are declared and set once
                     // by name.
-                    cmd.AddParameter("DOCSEQID", FieldType.Int64); 
+                    cmd.AddParameter("DOCSEQID", FieldType.LONGINT); 
                     cmd.SetParameter("DOCSEQID", docSeqId); 
-                    cmd.AddParameter("DOCVERSION", FieldType.Int32); 
+                    cmd.AddParameter("DOCVERSION", FieldType.INTEGER); 
                     cmd.SetParameter("DOCVERSION", docVersion); 
                     using (IDataReader reader = cmd.ExecuteReader())
                     {
@@ -146,24 +146,24 @@ namespace PostProcessPAMSearchIndexDel
                     // For any database type other than SQL or Oracle no CommandText is set.
                     switch (_dbType)
                     {
-                        case DatabaseType.SQL:
+                        case DatabaseType.MSSQL:
                             cmd.CommandText = _schema + ".SP_EXPAM_FS_GETACCESSORS";
                             break;
-                        case DatabaseType.Oracle:
+                        case DatabaseType.ORACLE:
                             cmd.CommandText = _schema + ".EXCHANGEPAM.SP_EXPAM_FS_GETACCESSORS";
                             break;
                     }
 
                     // The trailing numbers are the positional indexes used by SetParameter below,
                     // so the AddParameter order must stay fixed.
-                    cmd.AddParameter("FOLDER_PATH", FieldType.String, 4000, "FOLDER_PATH"); //0 
-                    cmd.AddParameter("OWNER_MBXID", FieldType.Int32, 0, "OWNER_MBXID"); //1 
-                    cmd.AddParameter("MIN_REQ_RIGHT_MASK", FieldType.UInt32, 0, "MIN_REQ_RIGHT_MASK"); //2
-                    if (_dbType == DatabaseType.Oracle)
+                    cmd.AddParameter("FOLDER_PATH", FieldType.NVARCHAR, 4000, "FOLDER_PATH"); //0 
+                    cmd.AddParameter("OWNER_MBXID", FieldType.INTEGER, 0, "OWNER_MBXID"); //1 
+                    cmd.AddParameter("MIN_REQ_RIGHT_MASK", FieldType.LONGINT, 0, "MIN_REQ_RIGHT_MASK"); //2
+                    if (_dbType == DatabaseType.ORACLE)
                     {
                         // Oracle returns the rows through an output ref cursor, which has to be
                         // declared after the three input parameters to keep their indexes.
-                        cmd.AddParameter("DATA_CURSOR", FieldType.Cursor);
+                        cmd.AddParameter("DATA_CURSOR", FieldType.CURSOR);
                         cmd.SetParameterDirection("DATA_CURSOR", ParameterDirection.Output);
                     }
 

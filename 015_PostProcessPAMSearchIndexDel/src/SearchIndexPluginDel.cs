@@ -44,7 +44,7 @@ namespace PostProcessPAMSearchIndexDel
         /// </summary>
         protected override string SPGetDocuments()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELDELDOCSFORPPPLUGINEX";
             }
@@ -56,13 +56,13 @@ namespace PostProcessPAMSearchIndexDel
 
         protected override string SPGetDocumentsErr()
         {
-            if (_config.dbType[_programID] == DatabaseType.Oracle)
+            if (_config.dbType[_programID] == DatabaseType.ORACLE)
             {
                 return _config.schema[_programID] + ".EXCHANGEPAM.SELDELDOCSPPPLUGINEXERR";
             }
             else
             {
-                return _config.schema[_programID] + ".SP_EXPAM_SELDOCSPPPLUGINEXERR";
+                return _config.schema[_programID] + ".SP_EXPAM_SELDELDOCSPPPLUGINEXERR";
             }
         }
 
@@ -132,7 +132,7 @@ namespace PostProcessPAMSearchIndexDel
 
             try
             {
-                // Throws when the message has no contents; the catch below turns that into Failed.
+                // Throws when the message has no contents; the catch below turns that into FAILED.
                 List<HsmDoc> contents = _db.GetContents(ppDoc.DocSeqId, ppDoc.DocVersion); 
 
                 IndexingMsg msg = new IndexingMsg(); 
@@ -144,7 +144,7 @@ namespace PostProcessPAMSearchIndexDel
                 msg.Version = ppDoc.DocVersion; 
                 msg.Size = ppDoc.MessageSize; 
                 msg.Folder = ppDoc.ParentFolder;
-                msg.RetrieveType = FileRetrieveType.FileServer;
+                msg.RetrieveType = FileRetrieveType.FILESERVER;
                 msg.FileServer = HsmServer;
 
                 List<Attachment> attachments = new List<Attachment>(); 
@@ -188,22 +188,22 @@ namespace PostProcessPAMSearchIndexDel
                 msg.Attachments = attachments.ToArray(); 
 
                 msg.LocationId = _config.LocationId; 
-                // Only a true return marks the document as Success; false and any exception both
-                // give Failed.
+                // Only a true return marks the document as OK; false and any exception both
+                // give FAILED.
                 bool ret = FTSv.InsertEPamDocument(msg);
                 if (ret == true)
                 {
-                    return PostProcessBase.ProcessResult.Success; 
+                    return PostProcessBase.ProcessResult.OK; 
                 }
                 else 
                 {
-                    return PostProcessBase.ProcessResult.Failed; 
+                    return PostProcessBase.ProcessResult.FAILED; 
                 }
             }
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine("SearchIndexPlugin >> ProcessDocument >> " + e.ToString());
-                return PostProcessBase.ProcessResult.Failed;
+                return PostProcessBase.ProcessResult.FAILED;
             }
         }
 
@@ -228,7 +228,7 @@ namespace PostProcessPAMSearchIndexDel
         /// </summary>
         protected override PostProcessBase.ProcessResult ProcessMessage(ScriptAPI.SMessageInfo ppMsg, PostProcessDocumentVer ppDoc)
         {
-            return PostProcessBase.ProcessResult.Success; 
+            return PostProcessBase.ProcessResult.OK; 
         }
     }
 }

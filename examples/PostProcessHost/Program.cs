@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Remoting;
 using System.Threading;
 using BraroRo.Data;
 using PAMPostProcessAssembly;
@@ -19,6 +20,8 @@ namespace PostProcessHost
         public static void Main(string[] args)
         {
             bool once = Array.IndexOf(args, "--once") >= 0;
+            // the client channels that the plug-ins look for by name (system.runtime.remoting in the .config)
+            RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
             DBConfiguration config = new DBConfiguration();
             List<IPAMPostProcessPlugIn> plugins = new List<IPAMPostProcessPlugIn>();
             for (int program = 0; program < config.ProgramsCount; program++)

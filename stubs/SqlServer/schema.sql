@@ -20,15 +20,26 @@ CREATE TABLE dbo.ppplugins (
 CREATE TABLE dbo.exchangepammailboxes (mbxid integer PRIMARY KEY, rdn varchar(255), displayname varchar(255),
     mailboxdn varchar(1000), emailaddress varchar(255));
 
-CREATE TABLE dbo.documents (
+CREATE TABLE dbo.exchangepamdocuments (
     docseqid bigserial PRIMARY KEY, docversion integer NOT NULL DEFAULT 1, docguid varchar(32) NOT NULL,
     message_size integer NOT NULL DEFAULT 0, archive_size integer NOT NULL DEFAULT 0,
     mbxid integer NOT NULL REFERENCES dbo.exchangepammailboxes, parentfolder varchar(2000), creationdate timestamp NOT NULL,
     entryid varchar(255));
 
--- The stored parts of a document: ATTACHMENTINDEX -1 is the message itself, 0.. its attachments
+-- The stored parts of a document: ATTACHMENTINDEX -1 is the message itself, 0.. its attachments;
+-- ATTACHMENTTYPE -2 the envelope, -1 the original message, 10 a stream, 11 a vCard, others attachments;
+-- HSMID on the file server, or EXTERNALID in GUID storage
 CREATE TABLE dbo.exchangepamcontents (contentid bigserial PRIMARY KEY, docseqid bigint NOT NULL, attachmentindex integer NOT NULL,
-    attachmentfilename varchar(1000), hsmid bigint, attachmenttype integer);
+    attachmentfilename varchar(1000), hsmid bigint, attachmenttype integer, externalid varchar(255));
+
+-- Earlier versions of documents with their parts, the deleted documents (DEL) and the purged ones
+CREATE TABLE dbo.exchangepamdocuments_ver (docverseqid bigserial PRIMARY KEY, docseqid bigint NOT NULL, docversion integer NOT NULL);
+CREATE TABLE dbo.exchangepamcontents_ver (docverseqid bigint NOT NULL, LIKE dbo.exchangepamcontents);
+CREATE TABLE dbo.exchangepamdeldocuments (LIKE dbo.exchangepamdocuments);
+CREATE TABLE dbo.exchangepamdelcontents (LIKE dbo.exchangepamcontents);
+CREATE TABLE dbo.exchangepamdeldocuments_ver (LIKE dbo.exchangepamdocuments_ver);
+CREATE TABLE dbo.exchangepamdelcontents_ver (LIKE dbo.exchangepamcontents_ver);
+CREATE TABLE dbo.exchangepampurgeddocuments (LIKE dbo.exchangepamdocuments);
 
 -- DOCVER is 0 where a plug-in works on documents rather than their versions
 CREATE TABLE dbo.ppprocessed (
@@ -61,7 +72,7 @@ RETURNS SETOF dbo.ppdoc
 LANGUAGE sql AS $$
     SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
         d.parentfolder, d.creationdate, p.docseqid, d.entryid
-    FROM dbo.documents d JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
+    FROM dbo.exchangepamdocuments d JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
     LEFT JOIN dbo.ppprocessed p ON p.pluginid = p_pluginid AND p.docseqid = d.docseqid
         AND p.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
     LEFT JOIN dbo.pperrors e ON e.pluginid = p_pluginid AND e.docseqid = d.docseqid
@@ -76,7 +87,7 @@ RETURNS SETOF dbo.ppdoc
 LANGUAGE sql AS $$
     SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
         d.parentfolder, d.creationdate, NULL::bigint, d.entryid
-    FROM dbo.pperrors e JOIN dbo.documents d ON d.docseqid = e.docseqid
+    FROM dbo.pperrors e JOIN dbo.exchangepamdocuments d ON d.docseqid = e.docseqid
         AND e.docver = CASE WHEN ver THEN d.docversion ELSE 0 END
     JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
     WHERE e.pluginid = p_pluginid AND e.errcount < p_attempts AND NOT EXISTS (SELECT 1 FROM dbo.ppprocessed p
@@ -91,6 +102,30 @@ CREATE FUNCTION dbo.sp_expam_seldocsforpppluginex(pluginid integer, maxdocsperro
 RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocs(pluginid, maxdocsperround, maxdocprocattempts, true)';
 CREATE FUNCTION dbo.sp_expam_seldocspppluginexerr(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
 RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.seldocserr(pluginid, maxdocsperround, maxdocprocattempts, true)';
+
+-- The deleted or purged documents of a round, in creation order and with no bookmark (deletion and
+-- purge do not follow creation order): those this plug-in has not tried (each attempt adds an error row
+-- first), or for the error round those tried, not processed and under MAXDOCPROCATTEMPTS errors
+CREATE FUNCTION dbo.selgonedocs(p_pluginid integer, p_max integer, p_attempts integer, purged boolean, err boolean)
+RETURNS SETOF dbo.ppdoc
+LANGUAGE sql AS $$
+    SELECT d.docseqid, d.docversion, d.docguid, d.message_size, d.archive_size, d.mbxid, m.rdn, m.displayname,
+        d.parentfolder, d.creationdate, NULL::bigint, d.entryid
+    FROM (SELECT * FROM dbo.exchangepamdeldocuments WHERE NOT purged
+          UNION ALL SELECT * FROM dbo.exchangepampurgeddocuments WHERE purged) d
+    LEFT JOIN dbo.exchangepammailboxes m ON m.mbxid = d.mbxid
+    LEFT JOIN dbo.pperrors e ON e.pluginid = p_pluginid AND e.docseqid = d.docseqid AND e.docver = d.docversion
+    WHERE CASE WHEN err THEN e.errcount < p_attempts AND NOT EXISTS (SELECT 1 FROM dbo.ppprocessed p
+        WHERE p.pluginid = p_pluginid AND p.docseqid = d.docseqid AND p.docver = d.docversion) ELSE e.pluginid IS NULL END
+    ORDER BY d.creationdate, d.docseqid LIMIT p_max $$;
+CREATE FUNCTION dbo.sp_expam_seldeldocsforpppluginex(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.selgonedocs(pluginid, maxdocsperround, maxdocprocattempts, false, false)';
+CREATE FUNCTION dbo.sp_expam_seldeldocspppluginexerr(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.selgonedocs(pluginid, maxdocsperround, maxdocprocattempts, false, true)';
+CREATE FUNCTION dbo.sp_expam_selpurgeddocsforpppluginex(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.selgonedocs(pluginid, maxdocsperround, maxdocprocattempts, true, false)';
+CREATE FUNCTION dbo.sp_expam_selpurgeddocspppluginexerr(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS SETOF dbo.ppdoc LANGUAGE sql AS 'SELECT * FROM dbo.selgonedocs(pluginid, maxdocsperround, maxdocprocattempts, true, true)';
 
 -- An attempt at a document: RESULT is its error count so far
 CREATE FUNCTION dbo.adderror(p_docseqid bigint, p_docver integer, p_docguid varchar, p_pluginid integer)
@@ -181,7 +216,7 @@ CREATE FUNCTION dbo.sp_expam_insertextdocumentnew(docseqid bigint, mbxid integer
 LANGUAGE plpgsql AS $$
 DECLARE v_folderid integer;
 BEGIN
-    IF NOT EXISTS (SELECT 1 FROM dbo.documents d WHERE d.docseqid = sp_expam_insertextdocumentnew.docseqid) THEN
+    IF NOT EXISTS (SELECT 1 FROM dbo.exchangepamdocuments d WHERE d.docseqid = sp_expam_insertextdocumentnew.docseqid) THEN
         result := 1;
         RETURN;
     END IF;
