@@ -14,7 +14,8 @@ INSERT INTO dbo.ppplugins (pluginid, programid, displayname, description, assemb
     (10, 1, 'Search index', 'Indexes each archived message in the search server', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPlugin'),
     (11, 1, 'Search index of deleted messages', 'Indexes each deleted message again', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPluginDel'),
     (12, 1, 'Search index of deleted messages (2)', 'Indexes each deleted message again', 'PostProcessPAMSearchIndexDel.dll', 'PostProcessPAMSearchIndexDel.SearchIndexPluginDel'),
-    (13, 1, 'Search index of purged messages', 'Removes each purged message from the search server', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPluginPurged');
+    (13, 1, 'Search index of purged messages', 'Removes each purged message from the search server', 'PostProcessPAMSearchIndex.dll', 'PostProcessPAMSearchIndex.SearchIndexPluginPurged'),
+    (14, 0, 'File search index', 'Indexes each archived file with its readers in the search server', 'PFPostProcessLuceneIndex.dll', 'PFPostProcessLuceneIndex.PFPPLuceneIndexPlugin');
 
 INSERT INTO dbo.exchangepammailboxes (mbxid, rdn, displayname, mailboxdn, emailaddress) VALUES
     (1, 'alice', 'Alice Example', '/o=Example/ou=Exchange/cn=Recipients/cn=alice', 'alice@example.com'),
@@ -79,3 +80,14 @@ INSERT INTO dbo.ec_stamm_sv_vorgang (sv_vorgang_id, vorgangsnummer) VALUES (7, '
 
 -- Offensive words (013): in the fifth document's body and the eighth's subject
 INSERT INTO dbo.expamnotifier_word (id, word) VALUES (1, 'idiot'), (2, 'Stupid'), (3, 'moron');
+
+-- The file archive (006): a file on a share, one on a SharePoint site, and one whose parts are only
+-- among the earlier versions' (an attachment, FLAGS 1); each part of TYPE 1 is the file's metadata,
+-- which the archive web service answers from examples/filestore/HSM_ID.meta
+INSERT INTO dbo.pam_fs_document (pam_fs_doc_id, guid, doc_version, filenamea, filepath, file_size, created_on, created_by, owner, machinename) VALUES
+    (1, '3F2504E0-4F89-41D3-9A0C-0305E82C3301', 1, 'budget.xlsx', '\\fileserver\finance', 4096, '2024-01-20 10:00:00', 'EXAMPLE\alice', 'EXAMPLE\alice', 'FILESERVER'),
+    (2, '3F2504E0-4F89-41D3-9A0C-0305E82C3302', 1, 'policy.docx', 'https://sharepoint.example/sites/hr/Shared Documents', 2048, '2024-01-21 10:00:00', 'EXAMPLE\bob', 'EXAMPLE\bob', 'SHAREPOINT'),
+    (3, '3F2504E0-4F89-41D3-9A0C-0305E82C3303', 2, 'notes.txt', '\\fileserver\projects', 512, '2024-01-22 10:00:00', 'EXAMPLE\alice', 'EXAMPLE\alice', 'FILESERVER');
+INSERT INTO dbo.pam_fs_content (pam_fs_doc_id, hsm_id, type, flags) VALUES (1, 3001, 0, NULL), (1, 3002, 1, NULL), (2, 3011, 0, NULL), (2, 3012, 1, NULL);
+INSERT INTO dbo.pam_fs_document_ver (pam_fs_doc_id, doc_version, filepath, filenamea) VALUES (3, 1, '\\fileserver\projects', 'notes.txt');
+INSERT INTO dbo.pam_fs_content_ver (pam_fs_doc_id, doc_version, hsm_id, type, flags) VALUES (3, 1, 3021, 0, 1), (3, 1, 3022, 1, NULL);

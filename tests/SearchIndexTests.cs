@@ -13,8 +13,8 @@ using Xunit;
 using static FrameworkTests;
 
 /// <summary>
-/// The search server stand-in in this process, and the client channel the plug-ins look for by name,
-/// as the host's .config declares it.
+/// The search server stand-in in this process, and the client channels the plug-ins look for by name,
+/// as the host's .config declares them.
 /// </summary>
 public static class SearchServerFixture
 {
@@ -26,6 +26,7 @@ public static class SearchServerFixture
         int port = FreePort();
         SearchServerStandIn.SearchServer.Start(port, IndexFile);
         ChannelServices.RegisterChannel(new TcpClientChannel("PostProcessPAMSearchChannel", new BinaryClientFormatterSinkProvider()), false);
+        ChannelServices.RegisterChannel(new TcpClientChannel("PFPostProcessLuceneIndexChannel", new BinaryClientFormatterSinkProvider()), false);
         Uri = "tcp://127.0.0.1:" + port + "/FTServer";
     }
 

@@ -215,7 +215,7 @@ namespace PAMPostProcessAssembly
                 cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
                 cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.NVARCHAR);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR, 20);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 // A connection created just above would normally be closed. The check keeps the
@@ -312,7 +312,7 @@ namespace PAMPostProcessAssembly
                 cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
                 cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.BOOLEAN);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR, 20);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 if (cmd.Connection.State != System.Data.ConnectionState.Open)
@@ -506,7 +506,7 @@ namespace PAMPostProcessAssembly
                 cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
                 cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.AddParameter("MAXDOCPROCATTEMPTS", BraroRo.Data.FieldType.NVARCHAR);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR, 20);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 // Opening happens after the parameters are declared and before their values are
@@ -598,7 +598,7 @@ namespace PAMPostProcessAssembly
                 cmd.AddParameter("PAM_FS_DOC_ID", BraroRo.Data.FieldType.LONGINT);
                 cmd.AddParameter("PLUGINID", BraroRo.Data.FieldType.NVARCHAR);
                 cmd.AddParameter("SUCCESS", BraroRo.Data.FieldType.BOOLEAN);
-                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR);
+                cmd.AddParameter("RESULT", BraroRo.Data.FieldType.NVARCHAR, 20);
                 cmd.SetParameterDirection("RESULT", System.Data.ParameterDirection.Output);
 
                 if (cmd.Connection.State != System.Data.ConnectionState.Open)

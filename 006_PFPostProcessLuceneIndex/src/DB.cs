@@ -57,7 +57,7 @@ namespace PFPostProcessLuceneIndex
 						com.CommandText += "WHERE DOCVER.PAM_FS_DOC_ID = CONTVER.PAM_FS_DOC_ID AND CONTVER.PAM_FS_DOC_ID = :DOCID ";
 
 					com.CommandText += ") X";
-					com.AddParameter ("DOCID", FieldType.VARCHAR_INTEGER);
+					com.AddParameter ("DOCID", FieldType.LONGINT);
 					com.SetParameter ("DOCID", docId);
 
 					using (IDataReader reader = com.ExecuteReader (true))

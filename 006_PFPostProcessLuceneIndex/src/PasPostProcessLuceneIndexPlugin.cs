@@ -14,22 +14,22 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Resources;
 
-using BraroRo.Cryptography;
+using Cryptography;
 using BraroRo.Data;
 using Documents;
-using OfflineFTObjects;
 using FTObjects;
 
 
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting;
-using BraroRo.Classes;
 
 using System.Web.UI;
 using System.Web;
 
 using PFFTObjects;
+using IFTRemoteObject = PFFTObjects.IFTRemoteObject;
+using WorkItem = Documents.WorkItem;
 
 namespace PFPostProcessLuceneIndex
 {
@@ -107,7 +107,7 @@ namespace PFPostProcessLuceneIndex
 					else if (string.Compare (appSettings.Settings ["dbtype"].Value, "ORACLE", true) == 0)
 						return DatabaseType.ORACLE;
 					else
-						return DatabaseType.UNDEF;
+						return DatabaseType.NONE;
 				}
 				else throw new Exception ("PostProcessing >> PFPPLuceneIndexPlugin >> DBtype >> 'dbtype' property is not available in the config file");
 			}
@@ -200,11 +200,11 @@ namespace PFPostProcessLuceneIndex
 			try
 			{
 				FTSv.Status ();
-				return PAMPostProcessAssembly.PluginStatus.GOOD;
+				return PAMPostProcessAssembly.PluginStatus.RUNNING;
 			}
 			catch
 			{
-				return PAMPostProcessAssembly.PluginStatus.BAD;
+				return PAMPostProcessAssembly.PluginStatus.NOTAVAILABLE;
 			}
 		}
 
@@ -212,7 +212,7 @@ namespace PFPostProcessLuceneIndex
 		{
 			try
 			{
-				if (GetStatus () == PAMPostProcessAssembly.PluginStatus.BAD)
+				if (GetStatus () == PAMPostProcessAssembly.PluginStatus.NOTAVAILABLE)
 					return false;
 
 				if (_db == null)

@@ -1,6 +1,7 @@
 // Stand-in for the archive's full-text search server, which cannot be had here. It publishes one
-// object at tcp://127.0.0.1:PORT/FTServer over .NET Remoting that keeps what the plug-ins index or
-// delete (a message by DocSeqId and Version) and writes it to the index file as XML on SaveChanges.
+// object at tcp://127.0.0.1:PORT/FTServer over .NET Remoting, for the mail archive (FTObjects) and the
+// file archive (PFFTObjects), that keeps what the plug-ins index or delete (a message by DocSeqId and
+// Version, a file by DocGuid and Version) and writes it to the index file as XML on SaveChanges.
 // Status answers "" (running); the search members, which no plug-in calls, throw NotSupportedException.
 using System;
 using System.Collections;
@@ -16,10 +17,11 @@ using FTObjects;
 
 namespace SearchServerStandIn
 {
-    public class SearchServer : MarshalByRefObject, IFTRemoteObject
+    public class SearchServer : MarshalByRefObject, IFTRemoteObject, PFFTObjects.IFTRemoteObject
     {
         private readonly string _indexFile;
         private readonly Dictionary<string, IndexingMsg> _messages = new Dictionary<string, IndexingMsg>();
+        private readonly Dictionary<string, PFFTObjects.IndexingFile> _files = new Dictionary<string, PFFTObjects.IndexingFile>();
 
         public SearchServer(string indexFile)
         {
@@ -64,11 +66,22 @@ namespace SearchServerStandIn
             return true;
         }
 
+        public bool InsertFile(PFFTObjects.IndexingFile file)
+        {
+            lock (_messages) _files[file.DocGuid + "_" + file.Version] = file;
+            return true;
+        }
+
         public void SaveChanges()
         {
             lock (_messages)
             {
-                new XElement("index", _messages.Values.OrderBy(m => m.DocSeqId).ThenBy(m => m.Version).Select(m => new XElement("message",
+                new XElement("index", _files.Values.OrderBy(f => f.DocGuid).ThenBy(f => f.Version).Select(f => new XElement("file",
+                    new XAttribute("docguid", f.DocGuid ?? ""), new XAttribute("version", f.Version), new XAttribute("filepath", f.FilePath ?? ""),
+                    new XAttribute("filename", f.FileName ?? ""), new XAttribute("hsmid", f.HsmID), new XAttribute("metahsmid", f.MetaHsmID),
+                    new XAttribute("retrievetype", f.RetrieveType), new XAttribute("fileserver", f.FileServer ?? ""),
+                    new XAttribute("attachmenttype", f.AttachmentType), new XAttribute("acl", string.Join(";", f.ACL ?? new List<string>())))),
+                    _messages.Values.OrderBy(m => m.DocSeqId).ThenBy(m => m.Version).Select(m => new XElement("message",
                     new XAttribute("docseqid", m.DocSeqId), new XAttribute("version", m.Version), new XAttribute("docguid", m.DocGuid ?? ""),
                     new XAttribute("mbxid", m.MbxId), new XAttribute("folder", m.Folder ?? ""), new XAttribute("fileid", m.FileId ?? ""),
                     new XAttribute("filename", m.FileName ?? ""), new XAttribute("retrievetype", m.RetrieveType), new XAttribute("fileserver", m.FileServer ?? ""),
@@ -98,6 +111,12 @@ namespace SearchServerStandIn
         public void UpdateQueryHistory(SearchQuery query) { throw new NotSupportedException(); }
         public bool DeleteAllSearch(string userSID) { throw new NotSupportedException(); }
         public SearchSummary GetSearchSummary(string userSID, string searchId) { throw new NotSupportedException(); }
+        public bool DeleteFile(PFFTObjects.ArchivedFile file) { throw new NotSupportedException(); }
+        public PFFTObjects.SearchResult SearchFiles(SearchQuery query) { throw new NotSupportedException(); }
+        public List<PFFTObjects.BaseFile> SearchFileIDs(SearchQuery query) { throw new NotSupportedException(); }
+        public string GetHtmlHighlightsFiles(byte[] data, PFFTObjects.ResultFile file, SearchQuery query) { throw new NotSupportedException(); }
+        public string GetHtmlHighlightsFiles(SearchQuery query, string docGUID) { throw new NotSupportedException(); }
+        public bool NeedBinaryDataForHighlightFiles(PFFTObjects.ResultFile file) { throw new NotSupportedException(); }
 
         public static void Main(string[] args)
         {

@@ -160,11 +160,17 @@ RETURNS TABLE (sid varchar) LANGUAGE sql AS $$
         AND (a.folder IS NULL OR a.folder = parentfolder) $$;
 
 -- The file archive's documents and their post-processing
-CREATE TABLE dbo.fsdocuments (
+CREATE TABLE dbo.pam_fs_document (
     pam_fs_doc_id bigserial PRIMARY KEY, guid varchar(36) NOT NULL, doc_version integer NOT NULL DEFAULT 1,
     filenamea varchar(1000), filepath varchar(2000), file_size bigint NOT NULL DEFAULT 0, file_size_ondisc bigint,
     shortcut_size_ondisc bigint, doc_content_count integer, created_on timestamp, created_by varchar(255),
     owner varchar(255), deleted timestamp, machine_id smallint NOT NULL DEFAULT 1, machinename varchar(255));
+-- The stored parts of a file (TYPE 0 the file, any other its metadata; FLAGS 1 an attachment), and
+-- earlier versions of files with their parts
+CREATE TABLE dbo.pam_fs_content (pam_fs_doc_id bigint NOT NULL, hsm_id bigint NOT NULL, type integer NOT NULL, flags integer);
+CREATE TABLE dbo.pam_fs_document_ver (pam_fs_doc_id bigint NOT NULL, doc_version integer NOT NULL, filepath varchar(2000), filenamea varchar(1000));
+CREATE TABLE dbo.pam_fs_content_ver (pam_fs_doc_id bigint NOT NULL, doc_version integer NOT NULL, hsm_id bigint NOT NULL,
+    type integer NOT NULL, flags integer);
 CREATE TABLE dbo.fsprocessed (pluginid integer, pam_fs_doc_id bigint, success boolean, processed timestamp,
     PRIMARY KEY (pluginid, pam_fs_doc_id));
 CREATE TABLE dbo.fserrors (pluginid integer, pam_fs_doc_id bigint, errcount integer NOT NULL, lasterror timestamp,
@@ -179,14 +185,14 @@ LANGUAGE sql AS $$
 -- Documents the plug-in has not processed whose error count is under MAXDOCPROCATTEMPTS; the error
 -- round uses the same procedure
 CREATE FUNCTION dbo.sp_pam_fsppgetdocsforplugin(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
-RETURNS SETOF dbo.fsdocuments LANGUAGE sql AS $$
-    SELECT d.* FROM dbo.fsdocuments d
+RETURNS SETOF dbo.pam_fs_document LANGUAGE sql AS $$
+    SELECT d.* FROM dbo.pam_fs_document d
     WHERE NOT EXISTS (SELECT 1 FROM dbo.fsprocessed p WHERE p.pluginid = sp_pam_fsppgetdocsforplugin.pluginid AND p.pam_fs_doc_id = d.pam_fs_doc_id)
         AND coalesce((SELECT e.errcount FROM dbo.fserrors e WHERE e.pluginid = sp_pam_fsppgetdocsforplugin.pluginid
             AND e.pam_fs_doc_id = d.pam_fs_doc_id), 0) < maxdocprocattempts
     ORDER BY d.pam_fs_doc_id LIMIT maxdocsperround $$;
 CREATE FUNCTION dbo.sp_pam_fsppgetdocsforpluginver(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
-RETURNS SETOF dbo.fsdocuments LANGUAGE sql AS 'SELECT * FROM dbo.sp_pam_fsppgetdocsforplugin(pluginid, maxdocsperround, maxdocprocattempts)';
+RETURNS SETOF dbo.pam_fs_document LANGUAGE sql AS 'SELECT * FROM dbo.sp_pam_fsppgetdocsforplugin(pluginid, maxdocsperround, maxdocprocattempts)';
 
 CREATE FUNCTION dbo.sp_pam_fsppadderror(pam_fs_doc_id bigint, pluginid integer, maxdocprocattempts integer, OUT result integer)
 LANGUAGE sql AS $$
