@@ -383,7 +383,8 @@ CREATE FUNCTION dbo.sp_expamnotifier_insertword(wordid integer, docguid varchar,
 LANGUAGE plpgsql AS $$
 DECLARE v_alert integer;
 BEGIN
-    SELECT a.id INTO v_alert FROM dbo.expamenotifier_alert a WHERE a.docguid = sp_expamnotifier_insertword.docguid AND a.status = 0;
+    -- locked: an alert that another caller is sending gets no further word, which that mail would miss
+    SELECT a.id INTO v_alert FROM dbo.expamenotifier_alert a WHERE a.docguid = sp_expamnotifier_insertword.docguid AND a.status = 0 FOR UPDATE;
     IF v_alert IS NULL THEN
         INSERT INTO dbo.expamenotifier_alert (docguid, mbxid, mailbox) VALUES (docguid, mbxid, mailbox) RETURNING id INTO v_alert;
     END IF;
@@ -401,3 +402,23 @@ LANGUAGE sql AS $$
         WHERE b.status = 0 ORDER BY b.id LIMIT topcount FOR UPDATE SKIP LOCKED) RETURNING a.*)
     SELECT s.mbxid, s.docguid, w.id, w.word, s.mailbox FROM sent s JOIN dbo.expamnotifier_alertword aw ON aw.alert_id = s.id
         JOIN dbo.expamnotifier_word w ON w.id = aw.word_id ORDER BY s.id, w.id $$;
+
+-- The pool of mailbox items not archived yet (002's general base): STATUS 0 waiting, 1 done, 2 failed
+CREATE TABLE dbo.exchangepamindexpool (poolid bigserial PRIMARY KEY, entryid varchar(255) NOT NULL, insertdate timestamp NOT NULL,
+    mbxid integer NOT NULL, parentfolder varchar(2000), status integer NOT NULL DEFAULT 0);
+
+-- The waiting items this plug-in has not processed, oldest first, with the columns the dispatcher reads
+CREATE FUNCTION dbo.sp_expam_selpooldocsforppplugin(pluginid integer, maxdocsperround integer, maxdocprocattempts integer)
+RETURNS TABLE (poolid bigint, entryid varchar, insertdate timestamp, mbxid integer, parentfolder varchar,
+    processeddocseqid bigint, creationdate timestamp)
+LANGUAGE sql AS $$
+    SELECT i.poolid, i.entryid, i.insertdate, i.mbxid, i.parentfolder, NULL::bigint, i.insertdate FROM dbo.exchangepamindexpool i
+    WHERE i.status = 0 AND NOT EXISTS (SELECT 1 FROM dbo.ppprocessed p WHERE p.pluginid = sp_expam_selpooldocsforppplugin.pluginid
+        AND p.docseqid = i.poolid AND p.docver = 0)
+    ORDER BY i.insertdate, i.poolid LIMIT maxdocsperround $$;
+CREATE FUNCTION dbo.sp_expam_updateindexpoolitem(poolid bigint, status integer)
+RETURNS void LANGUAGE sql AS 'UPDATE dbo.exchangepamindexpool i SET status = sp_expam_updateindexpoolitem.status WHERE i.poolid = sp_expam_updateindexpoolitem.poolid';
+CREATE FUNCTION dbo.sp_expam_deleteoldindexpoolitems(timelimit timestamp)
+RETURNS void LANGUAGE sql AS 'DELETE FROM dbo.exchangepamindexpool i WHERE i.insertdate < timelimit';
+CREATE FUNCTION dbo.sp_expam_deleteindexpoolitem(entryid varchar)
+RETURNS void LANGUAGE sql AS 'DELETE FROM dbo.exchangepamindexpool i WHERE i.entryid = sp_expam_deleteindexpoolitem.entryid';
