@@ -3,7 +3,7 @@
 # (stubs/SqlServer/setup-postgres.sh, examples/sample-data.sql), builds, starts the SQL Server
 # stand-in on 127.0.0.1:14330, the search server stand-in on 127.0.0.1:14331 (index in
 # examples/search-index.xml), the archive web service stand-in on 127.0.0.1:14380 (metadata in
-# examples/filestore) and a mail server on 127.0.0.1:2525 (Debian's python3-aiosmtpd, each
+# examples/filestore, mailboxes in examples/exchangestore) and a mail server on 127.0.0.1:2525 (Debian's python3-aiosmtpd, each
 # mail into the Maildir examples/mail) and runs examples/PostProcessHost. Arguments go to the host:
 # --once runs one round and stops.
 set -euo pipefail
@@ -19,7 +19,7 @@ mono stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe &
 server=$!
 mono stubs/SearchServer/bin/Debug/net48/SearchServerStandIn.exe 14331 examples/search-index.xml &
 search=$!
-mono stubs/ArchiveWeb/bin/Debug/net48/ArchiveWebStandIn.exe 14380 examples/filestore &
+mono stubs/ArchiveWeb/bin/Debug/net48/ArchiveWebStandIn.exe 14380 examples/filestore examples/exchangestore &
 web=$!
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox examples/mail &
 mail=$!

@@ -91,8 +91,7 @@ public sealed class MailServer : IDisposable
     }
 }
 
-// Plug-in 013, offensive-word alerts by mail, as the host runs it. Mono reads appSettings once a domain: each test
-// runs in an application domain of its own, whose configuration file holds the test's settings from the start.
+// Plug-in 013, offensive-word alerts by mail, as the host runs it, each test in a domain of its own (IsolatedDomain).
 public class AlertTests : IClassFixture<MailServer>
 {
     private readonly MailServer _server;
@@ -106,41 +105,20 @@ public class AlertTests : IClassFixture<MailServer>
 
     private void Isolated(string smtpServer, int chunkSize, CrossAppDomainDelegate test)
     {
-        string folder = AppDomain.CurrentDomain.BaseDirectory, config = Path.Combine(folder, "alerts.config");
-        string appSettings = "<add key=\"smtpserver\" value=\"" + smtpServer + "\" /><add key=\"senders\" value=\"n@example.com\" />" +
-            "<add key=\"recipients\" value=\"c@example.com,s@example.com\" /><add key=\"chunksize\" value=\"" + chunkSize + "\" />";
-        File.WriteAllText(config, "<configuration><appSettings>" + appSettings + "</appSettings></configuration>");
-        AppDomain domain = AppDomain.CreateDomain("alerts", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = config });
-        domain.SetData("connectionstring", SqlServerFixture.ConnectionString);
-        domain.SetData("appsettings", appSettings);
-        domain.SetData("mails", Path.Combine(_server.Folder, "new"));
-        domain.SetData("test", test);
-        try
-        {
-            domain.DoCallBack(RunTest);
-            string failure = (string)domain.GetData("failure");
-            Assert.True(failure == null, failure);
-        }
-        finally { AppDomain.Unload(domain); }
+        IsolatedDomain.Run("<add key=\"smtpserver\" value=\"" + smtpServer + "\" /><add key=\"senders\" value=\"n@example.com\" />" +
+            "<add key=\"recipients\" value=\"c@example.com,s@example.com\" /><add key=\"chunksize\" value=\"" + chunkSize + "\" />",
+            test, "mails", Path.Combine(_server.Folder, "new"));
     }
 
-    /// <summary>In the test's domain: xunit's failures cannot cross domains, their text can.</summary>
-    private static void RunTest()
-    {
-        try { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("test"))(); }
-        catch (Exception e) { AppDomain.CurrentDomain.SetData("failure", e.ToString()); }
-    }
-
-    /// <summary>The files of the mails received so far.</summary>
     private static string[] Mails()
     {
-        string box = (string)AppDomain.CurrentDomain.GetData("mails");
+        string box = IsolatedDomain.Data("mails");
         return Directory.Exists(box) ? Directory.GetFiles(box) : new string[0];
     }
 
     private static DBConfiguration Settings()
     {
-        return Configure((string)AppDomain.CurrentDomain.GetData("appsettings"));
+        return Configure(IsolatedDomain.Data("appsettings"));
     }
 
     [Fact]
