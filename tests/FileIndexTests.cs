@@ -8,18 +8,29 @@ using PAMPostProcessAssembly;
 using Xunit;
 using static FrameworkTests;
 
+/// <summary>
+/// The archive web service stand-in in this process, set up as its App.config sets it, over a metadata folder
+/// (FileStore) and a store folder (Store) of the tests'.
+/// </summary>
+public static class ArchiveWebFixture
+{
+    public static readonly string FileStore = Path.Combine(Path.GetTempPath(), "filestore-" + System.Guid.NewGuid().ToString("N"));
+    public static readonly string Store = Path.Combine(Path.GetTempPath(), "webstore-" + System.Guid.NewGuid().ToString("N"));
+    public static readonly int Port = SearchServerFixture.FreePort();
+
+    static ArchiveWebFixture()
+    {
+        Directory.CreateDirectory(FileStore);
+        new ArchiveWebStandIn.ArchiveWebServer(Port, new NameValueCollection { { "filestore", FileStore }, { "exchangestore", Store },
+            { "passphrase", "PASSPHRASE_PLACEHOLDER" }, { "salt", "SALT_PLACEHOLDER" }, { "hash", "SHA1" }, { "iterations", "2" },
+            { "iv", "IV_PLACEHOLDER16" }, { "keysize", "256" } }).Start();
+    }
+}
+
 // The file archive's index plug-in (006) as the host runs it, on the SQL Server, search server and archive web service stand-ins.
 public class FileIndexTests
 {
-    private static readonly string FileStore = Path.Combine(Path.GetTempPath(), "filestore-" + System.Guid.NewGuid().ToString("N"));
-    private static readonly int WebPort = SearchServerFixture.FreePort();
-
-    static FileIndexTests()
-    {
-        Directory.CreateDirectory(FileStore);
-        new ArchiveWebStandIn.ArchiveWebServer(WebPort, new NameValueCollection { { "filestore", FileStore }, { "passphrase", "PASSPHRASE_PLACEHOLDER" },
-            { "salt", "SALT_PLACEHOLDER" }, { "hash", "SHA1" }, { "iterations", "2" }, { "iv", "IV_PLACEHOLDER16" }, { "keysize", "256" } }).Start();
-    }
+    private static readonly string FileStore = ArchiveWebFixture.FileStore;
 
     /// <summary>The file archive's only plug-in, as the host loads it, with nothing processed yet; lucenefturi as given.</summary>
     private static IPAMPostProcessPlugIn Plugin(int pluginId, string lucenefturi)
@@ -29,7 +40,7 @@ public class FileIndexTests
         DBConfiguration config = Configure("", Database + "<add key=\"dbuser\" value=\"pam\" /><add key=\"dbpassword\" value=\"" + Crypter.encrypt("pam") + "\" />" +
             "<add key=\"dbtype\" value=\"MSSQL\" /><add key=\"maxdocprocattempts\" value=\"3\" /><add key=\"debugplugin\" value=\"0\" /><add key=\"pluginspath\" value=\"" +
             System.AppDomain.CurrentDomain.BaseDirectory + "\" /><add key=\"lucenefturi\" value=\"" + lucenefturi + "\" /><add key=\"hsmserver\" value=\"127.0.0.1\" />" +
-            "<add key=\"downloadurlbase\" value=\"http://127.0.0.1:" + WebPort + "/fsaPAM\" />");
+            "<add key=\"downloadurlbase\" value=\"http://127.0.0.1:" + ArchiveWebFixture.Port + "/fsaPAM\" />");
         return PostProcessHost.Program.LoadPlugins(config, 0).Single();
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using PAMPostProcessAssembly;
@@ -7,19 +6,18 @@ using Xunit;
 using static FrameworkTests;
 
 // 002's base for plug-ins on the pool of mailbox items not archived yet, through a plug-in of the test's own that
-// downloads each item from the archive web service stand-in; a test that reads epamwsurl runs in a domain of its own.
+// downloads each item from the archive web service stand-in (ArchiveWebFixture); a test that reads epamwsurl runs in a
+// domain of its own.
 public class PoolTests
 {
-    private static readonly string Store = Path.Combine(Path.GetTempPath(), "pool-" + System.Guid.NewGuid().ToString("N"));
-    private static readonly int WebPort = SearchServerFixture.FreePort();
-
-    static PoolTests()
+    /// <summary>The messages P1 and P2 of mailbox 960 in the web service's store (written from the tests' domain).</summary>
+    private static void Messages()
     {
-        Directory.CreateDirectory(Path.Combine(Store, "mailboxes", "960", "Inbox"));
+        string inbox = Path.Combine(ArchiveWebFixture.Store, "mailboxes", "960", "Inbox");
+        Directory.CreateDirectory(inbox);
         foreach (string entryId in new[] { "P1", "P2" })
-            File.WriteAllText(Path.Combine(Store, "mailboxes", "960", "Inbox", entryId + ".eml"),
+            File.WriteAllText(Path.Combine(inbox, entryId + ".eml"),
                 MailStore.Mime("From: a@example.com\r\nMessage-ID: <" + entryId + "@example.com>\r\nSubject: Pool", "Body"));
-        new ArchiveWebStandIn.ArchiveWebServer(WebPort, new NameValueCollection { { "exchangestore", Store } }).Start();
     }
 
     /// <summary>OK when the downloaded file holds the item's message.</summary>
@@ -57,7 +55,8 @@ public class PoolTests
     [Fact]
     public void ARoundDownloadsEachPoolItemAndSetsItsStatus()
     {
-        IsolatedDomain.Run("<add key=\"epamwsurl\" value=\"http://127.0.0.1:" + WebPort + "/epam/download\" />", Round);
+        Messages();
+        IsolatedDomain.Run("<add key=\"epamwsurl\" value=\"http://127.0.0.1:" + ArchiveWebFixture.Port + "/epam/download\" />", Round);
     }
 
     private static void Round()
