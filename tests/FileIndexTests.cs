@@ -45,18 +45,20 @@ public class FileIndexTests
     }
 
     /// <summary>
-    /// Files 1 to 3 (the second on SharePoint, the third's parts only among the versions', an attachment), each with its
-    /// metadata part 9n. PamDBCommand reads a ':' in SQL text as a parameter's mark: the URL's comes from chr(58).
+    /// Files 1 to 3 (the second on SharePoint and of no known size, the third's parts only among the versions', an
+    /// attachment), each with its metadata part 9n. PamDBCommand reads a ':' in SQL text as a parameter's mark: the URL's
+    /// comes from chr(58).
     /// </summary>
     private static void Files()
     {
         Sql("DELETE FROM dbo.pam_fs_document; DELETE FROM dbo.pam_fs_content; DELETE FROM dbo.pam_fs_document_ver; DELETE FROM dbo.pam_fs_content_ver;" +
             "INSERT INTO dbo.pam_fs_document (pam_fs_doc_id, guid, filenamea, filepath) VALUES (1, 'F1', 'a.txt', '\\\\server\\share'), " +
-            "(2, 'F2', 'b.docx', 'https' || chr(58) || '//sharepoint.example/sites/x'), (3, 'F3', 'c.txt', '\\\\server\\old');" +
+            "(2, 'F2', 'b.docx', 'https' || chr(58) || '//sharepoint.example/sites/x'), (3, 'F3', 'c.txt', '\\\\server\\old'); UPDATE dbo.pam_fs_document SET file_size = NULL WHERE pam_fs_doc_id = 2;" +
             "INSERT INTO dbo.pam_fs_content VALUES (1, 11, 0, NULL), (1, 91, 1, NULL), (2, 12, 0, NULL), (2, 92, 1, NULL);" +
             "INSERT INTO dbo.pam_fs_document_ver VALUES (3, 1, '\\\\server\\old', 'c.txt'); INSERT INTO dbo.pam_fs_content_ver VALUES (3, 1, 13, 0, 1), (3, 1, 93, 1, NULL)");
-        // Everyone reads, the administrators may do all, the users only write (well-known SIDs: Mono names no others)
-        File.WriteAllText(Path.Combine(FileStore, "91.meta"), "O:BAG:SYD:(A;;FR;;;WD)(A;;FA;;;BA)(A;;FW;;;BU)\n");
+        // Everyone reads but the authenticated users, the administrators may do all, the users only write (well-known
+        // SIDs: Mono names no others)
+        File.WriteAllText(Path.Combine(FileStore, "91.meta"), "O:BAG:SYD:(D;;FR;;;AU)(A;;FR;;;WD)(A;;FA;;;BA)(A;;FW;;;BU)\n");
         File.WriteAllText(Path.Combine(FileStore, "92.meta"), "O:BAG:SYD:(A;;FA;;;BA)\nEXAMPLE\\a;EXAMPLE\\b\n");
         File.WriteAllText(Path.Combine(FileStore, "93.meta"), "O:BAG:SYD:(A;;FA;;;SY)\n");
     }
@@ -83,6 +85,20 @@ public class FileIndexTests
         // the processed files are not fetched again
         plugin.ProcessElements(4, new int[1]);
         Assert.Equal(3L, Sql("SELECT sum(errcount) FROM dbo.fserrors WHERE pluginid = 1010"));
+    }
+
+    [Fact]
+    public void AFileWithPartsInBothTablesIsNotIndexed()
+    {
+        Files();
+        Sql("DELETE FROM dbo.pam_fs_document WHERE pam_fs_doc_id <> 1; UPDATE dbo.pam_fs_document SET guid = 'F1V';" +
+            "INSERT INTO dbo.pam_fs_document_ver VALUES (1, 1, '\\\\server\\share', 'a.txt'); INSERT INTO dbo.pam_fs_content_ver VALUES (1, 1, 14, 0, NULL), (1, 1, 94, 1, NULL)");
+        File.Copy(Path.Combine(FileStore, "91.meta"), Path.Combine(FileStore, "94.meta"), true);
+        IPAMPostProcessPlugIn plugin = Plugin(1013, SearchServerFixture.Uri);
+        plugin.ProcessElements(4, new int[1]);
+
+        Assert.Null(Entry("F1V"));
+        Assert.Equal(1, Sql("SELECT errcount FROM dbo.fserrors WHERE pluginid = 1013"));
     }
 
     [Fact]

@@ -89,6 +89,7 @@ public class PamDBTests
             get.SetParameter("MINAMOUNT", 1000m);
             DataSet set = new DataSet();
             new PamDBDataAdapter(get).Fill(set, "ITEMS");
+            Assert.Equal(set.Tables[0].Rows.Count, new PamDBDataAdapter(get).Fill(new DataSet()));
             DataRow row = set.Tables[0].Select("ITEMID = " + id)[0];
             Assert.Equal("big", row["NAME"]);
             Assert.Equal(1000.25m, row["AMOUNT"]);
@@ -129,6 +130,25 @@ public class PamDBTests
         }
     }
 
+    [Fact]
+    public void ACommandThatFailsInATransactionLeavesItOpen()
+    {
+        using (PamDBConnection connection = SqlServerFixture.Open())
+        {
+            IDbTransaction transaction = connection.BeginTransaction();
+            int id = InsertIn(connection, transaction, "kept");
+            // a reader still open on the connection
+            using (PamDBDataReader reader = new PamDBCommand("SELECT itemid FROM pamdbtests.items", connection, transaction).ExecuteReader())
+                Assert.Throws<InvalidOperationException>(() => InsertIn(connection, transaction, "second"));
+            transaction.Commit();
+
+            PamDBCommand count = new PamDBCommand("SELECT count(*) FROM pamdbtests.items WHERE itemid = :ID", connection);
+            count.AddParameter("ID", FieldType.INTEGER);
+            count.SetParameter("ID", id);
+            Assert.Equal(1L, count.ExecuteScalar());
+        }
+    }
+
     private static int InsertIn(PamDBConnection connection, IDbTransaction transaction, string name)
     {
         PamDBCommand insert = new PamDBCommand("INSERT INTO pamdbtests.items (name) VALUES (:NAME) RETURNING itemid", connection, transaction);
@@ -165,11 +185,15 @@ public class PamDBTests
             int id = (int)last.ExecuteScalar();
             table.Rows[0]["ITEMID"] = id;
             table.AcceptChanges();
-            table.Rows[0]["AMOUNT"] = 4m;
+            // a value given with a decimal comma, in a culture that writes one
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { PamDBCommand.UpdateColumn(table.Rows[0], table.Columns["AMOUNT"], "4,5", null, null); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(1, PamDBCommand.GetUpdateCommand(connection, table, "user", "host").ExecuteNonQuery());
 
             PamDBCommand amount = new PamDBCommand("SELECT amount FROM pamdbtests.items WHERE itemid = " + id, connection);
-            Assert.Equal(4m, amount.ExecuteScalar());
+            Assert.Equal(4.5m, amount.ExecuteScalar());
 
             Assert.Equal(1, PamDBCommand.GetDeleteCommand(connection, table).ExecuteNonQuery());
             Assert.Null(amount.ExecuteScalar());

@@ -454,16 +454,18 @@ namespace BraroRo.Data {
         }
 
         /// <summary>
-        /// A command gets at most one retry. Error 11 means the connection was dropped; it is
-        /// reopened and checked before the original command runs again.
+        /// A command gets at most one retry, and none in a transaction, which the reconnect would
+        /// end. Error 11 means the connection was dropped; it is reopened and checked before the
+        /// original command runs again.
         /// </summary>
         private int ExecuteMSSQLNonQuery()
         {
+            bool inTransaction = _sqlcommand.Transaction != null;
             try
             {
                 return _sqlcommand.ExecuteNonQuery();
             }
-            catch (SqlException sqlException)
+            catch (SqlException sqlException) when (!inTransaction)
             {
                 if (sqlException.Number == 11) // A transport-level error has occurred when sending the request to the server.
                 {
@@ -480,8 +482,7 @@ namespace BraroRo.Data {
 
                     try
                     {
-                        // The probe carries no transaction, so it can fail if the original command
-                        // ran inside an open transaction.
+                        // The probe carries no transaction; a command in a transaction never gets here.
                         s.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
@@ -501,7 +502,7 @@ namespace BraroRo.Data {
                     throw sqlException;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Invalid Operation Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectMSSQL();
@@ -512,11 +513,12 @@ namespace BraroRo.Data {
 
         private PamDBDataReader ExecuteMSSQLReader()
         {
+            bool inTransaction = _sqlcommand.Transaction != null;
             try
             {
                 return new PamDBDataReader(_sqlcommand.ExecuteReader());
             }
-            catch (SqlException sqlException)
+            catch (SqlException sqlException) when (!inTransaction)
             {
                 if (sqlException.Number == 11) // A transport-level error has occurred when sending the request to the server.
                 {
@@ -549,7 +551,7 @@ namespace BraroRo.Data {
                     throw sqlException;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectMSSQL();
@@ -560,11 +562,12 @@ namespace BraroRo.Data {
 
         private PamDBDataReader ExecuteMSSQLReader(CommandBehavior cb)
         {
+            bool inTransaction = _sqlcommand.Transaction != null;
             try
             {
                 return new PamDBDataReader(_sqlcommand.ExecuteReader(cb));
             }
-            catch (SqlException sqlException)
+            catch (SqlException sqlException) when (!inTransaction)
             {
                 if (sqlException.Number == 11) // A transport-level error has occurred when sending the request to the server.
                 {
@@ -595,7 +598,7 @@ namespace BraroRo.Data {
                     throw sqlException;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectMSSQL();
@@ -606,11 +609,12 @@ namespace BraroRo.Data {
 
         private object ExecuteMSSQLScalar()
         {
+            bool inTransaction = _sqlcommand.Transaction != null;
             try
             {
                 return _sqlcommand.ExecuteScalar();
             }
-            catch (SqlException sqlException)
+            catch (SqlException sqlException) when (!inTransaction)
             {
                 if (sqlException.Number == 11) // A transport-level error has occurred when sending the request to the server.
                 {
@@ -641,7 +645,7 @@ namespace BraroRo.Data {
                     throw sqlException;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectMSSQL();
@@ -665,15 +669,17 @@ namespace BraroRo.Data {
 
         /// <summary>
         /// Oracle gets one reconnect-and-retry for error code 12571 and for
-        /// InvalidOperationException; it has no probe step like the SQL Server path.
+        /// InvalidOperationException, outside a transaction only; it has no probe step like the
+        /// SQL Server path.
         /// </summary>
         private int ExecuteOracleNonQuery()
         {
+            bool inTransaction = _oraclecommand.Transaction != null;
             try
             {
                 return _oraclecommand.ExecuteNonQuery();
             }
-            catch (OracleException exc)
+            catch (OracleException exc) when (!inTransaction)
             {
                 if (exc.Code == 12571)
                 {
@@ -686,7 +692,7 @@ namespace BraroRo.Data {
                     throw exc;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectOracle();
@@ -697,6 +703,7 @@ namespace BraroRo.Data {
 
         private PamDBDataReader ExecuteOracleReader()
         {
+            bool inTransaction = _oraclecommand.Transaction != null;
             try
             {
                 // Except for TableDirect, the CommandBehavior flags can be combined with each other. The CommandBehavior.SequentialAccess
@@ -704,7 +711,7 @@ namespace BraroRo.Data {
                 // OracleConnection does not support the CommandBehavior.CloseConnection.
                 return new PamDBDataReader(_oraclecommand.ExecuteReader());
             }
-            catch (OracleException exc)
+            catch (OracleException exc) when (!inTransaction)
             {
                 if (exc.Code == 12571)
                 {
@@ -718,7 +725,7 @@ namespace BraroRo.Data {
                     throw exc;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 System.Diagnostics.Trace.WriteLine("Trying reconnect ...");
@@ -730,11 +737,12 @@ namespace BraroRo.Data {
 
         private PamDBDataReader ExecuteOracleReader(CommandBehavior cb)
         {
+            bool inTransaction = _oraclecommand.Transaction != null;
             try
             {
                 return new PamDBDataReader(_oraclecommand.ExecuteReader(cb));
             }
-            catch (OracleException exc)
+            catch (OracleException exc) when (!inTransaction)
             {
                 if (exc.Code == 12571)
                 {
@@ -748,7 +756,7 @@ namespace BraroRo.Data {
                     throw exc;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectOracle();
@@ -759,11 +767,12 @@ namespace BraroRo.Data {
 
         private object ExecuteOracleScalar()
         {
+            bool inTransaction = _oraclecommand.Transaction != null;
             try
             {
                 return _oraclecommand.ExecuteScalar();
             }
-            catch (OracleException exc)
+            catch (OracleException exc) when (!inTransaction)
             {
                 if (exc.Code == 12571)
                 {
@@ -776,7 +785,7 @@ namespace BraroRo.Data {
                     throw exc;
                 }
             }
-            catch (InvalidOperationException exc)
+            catch (InvalidOperationException exc) when (!inTransaction)
             {
                 System.Diagnostics.Trace.WriteLine("Exception: " + exc.Message + "\nTrying reconnect ...");
                 ReconnectOracle();
@@ -1120,15 +1129,15 @@ namespace BraroRo.Data {
                     paramName = ConvertToMSSQLParamName(name);
                     // A null or DBNull value comes back as an empty string here;
                     // GetParameterValueEx returns the raw object instead.
-                    return _sqlcommand.Parameters[paramName].Value.ToString();
+                    return Convert.ToString(_sqlcommand.Parameters[paramName].Value);
                 case DatabaseType.ORACLE:
                     paramName = ConvertToOracleParamName(name, CommandType == CommandType.StoredProcedure);
-                    return _oraclecommand.Parameters[paramName].Value.ToString();
+                    return Convert.ToString(_oraclecommand.Parameters[paramName].Value);
                 case DatabaseType.OLEDB:
                     // Every OLE DB name maps to "?", so name lookups find the first parameter that
                     // has that name.
                     paramName = ConvertToOLEDBParamName(name);
-                    return _oledbcommand.Parameters[paramName].Value.ToString();
+                    return Convert.ToString(_oledbcommand.Parameters[paramName].Value);
                 default: throw new Exception(PamDBConnection.ErrorUnknownDatabaseType);
             }
         }
@@ -1594,13 +1603,18 @@ namespace BraroRo.Data {
                     // archivska datoteka ne mora imati primary key za sada
                     if (table.ExtendedProperties.Contains("archiveunit"))
                     {
-                        // For OLE DB the date function stays empty, which leaves
-                        // "DOCLASTMODIFIEDDATE = ," in the statement.
+                        // OLE DB has no one date function for all its providers: it gets this
+                        // machine's time as a parameter.
                         string getDateFunc = "";
                         if (connection.DBType == DatabaseType.MSSQL)
                             getDateFunc = "GetDate()";
                         else if (connection.DBType == DatabaseType.ORACLE)
                             getDateFunc = "SYSDATE";
+                        else
+                        {
+                            getDateFunc = ":DOCLASTMODIFIEDDATE_U";
+                            command.Parameters.Add("DOCLASTMODIFIEDDATE_U", FieldType.DATE).Value = DateTime.Now;
+                        }
 
                         // Archive rows also get a version increment and audit fields. The _U
                         // suffix keeps these parameter names apart from row columns that have the
@@ -1770,9 +1784,10 @@ namespace BraroRo.Data {
                     }
                     else
                     {
-                        // Dates are sent as text in the current culture's format and depend on the
-                        // server parsing that format back. TimeSpan also lands here.
-                        this.Parameters.Add(parameterName, FieldType.DATE).Value = row[column.ColumnName, rowVersion].ToString();
+                        // Dates are sent as they are, with their milliseconds; a TimeSpan, which
+                        // also lands here, as its text.
+                        object value = row[column.ColumnName, rowVersion];
+                        this.Parameters.Add(parameterName, FieldType.DATE).Value = value is DateTime ? value : value.ToString();
                     }
                 }
                 else
@@ -1881,7 +1896,7 @@ namespace BraroRo.Data {
                 else
                 {
                     string tempVal = val.Replace(',', '.');
-                    itemRow[column] = System.Convert.ToDecimal(tempVal);
+                    itemRow[column] = System.Convert.ToDecimal(tempVal, System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             else if (column.DataType == typeof(double))
@@ -1900,7 +1915,7 @@ namespace BraroRo.Data {
                 else
                 {
                     string tempVal = val.Replace(',', '.');
-                    itemRow[column] = System.Convert.ToDouble(tempVal);
+                    itemRow[column] = System.Convert.ToDouble(tempVal, System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             else if (column.DataType == typeof(System.DateTime) || column.DataType == typeof(System.TimeSpan))

@@ -83,7 +83,8 @@ namespace BraroRo.Data
 
 
         /// <summary>
-        /// Gets or sets the name of the source table to map to the DataTable.
+        /// Gets or sets the name of the source table to map to the DataTable; unset, the fills
+        /// take the providers' default name, "Table".
         /// </summary>  
         public string TableName
         {
@@ -102,11 +103,11 @@ namespace BraroRo.Data
             {
                 case DatabaseType.MSSQL:
                 {
-                    return _sqlda.Fill(_DS, tableName);
+                    return _sqlda.Fill(_DS, tableName ?? "Table");
                 }
                 case DatabaseType.ORACLE:
                 {
-                    return _oracleda.Fill(_DS, tableName);
+                    return _oracleda.Fill(_DS, tableName ?? "Table");
                 }
                 case DatabaseType.OLEDB:
                 {
@@ -129,11 +130,11 @@ namespace BraroRo.Data
             {
                 case DatabaseType.MSSQL:
                 {
-                    return _sqlda.Fill(dataSet, tableName);
+                    return _sqlda.Fill(dataSet, tableName ?? "Table");
                 }
                 case DatabaseType.ORACLE:
                 {
-                    return _oracleda.Fill(dataSet, tableName);
+                    return _oracleda.Fill(dataSet, tableName ?? "Table");
                 }
                 case DatabaseType.OLEDB:
                 {
@@ -204,9 +205,8 @@ namespace BraroRo.Data
                             tableName = srctable;
                             return _sqlda.Fill(dataSet, tableName);
                         }
-                        // Other errors are rethrown as a plain Exception holding only the message,
-                        // so callers lose the error number and the original stack.
-                        throw new Exception(e.Message);
+                        // Other errors go to the caller as they are.
+                        throw;
                     }
                 }
                 case DatabaseType.ORACLE:
@@ -227,7 +227,7 @@ namespace BraroRo.Data
                             tableName = srctable;
                             return _oracleda.Fill(dataSet, tableName);
                         }
-                        throw new Exception(e.Message);
+                        throw;
                     }
                 }
                 case DatabaseType.OLEDB:
@@ -276,7 +276,7 @@ namespace BraroRo.Data
                             tableName = srctable;
                             return _sqlda.Fill(dataSet, startRecord, maxRecords, tableName);
                         }
-                        throw new Exception(e.Message);
+                        throw;
                     }
                 }
                     #endregion
@@ -301,7 +301,7 @@ namespace BraroRo.Data
                             tableName = srctable;
                             return _oracleda.Fill(dataSet, startRecord, maxRecords, tableName);
                         }
-                        throw new Exception(e.Message);
+                        throw;
                     }
                 }
                     #endregion

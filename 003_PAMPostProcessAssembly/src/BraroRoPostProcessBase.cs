@@ -91,10 +91,9 @@ namespace PAMPostProcessAssembly
                 // doc_Id the item already held.
                 item.doc_Id = Convert.ToInt64(item.dr["PAM_FS_DOC_ID"]);
 
-                // This value is read even when debug logging is off. A DBNull or missing FILE_SIZE
-                // therefore throws here, and the item ends as SuccessMarkAsFailed. Integer
-                // division truncates, so 1536 bytes logs as "1.00" KB.
-                Int64 fileSize = Convert.ToInt64(item.dr["FILE_SIZE"]);
+                // This value is read even when debug logging is off; a DBNull FILE_SIZE counts as
+                // 0, as in FPDocument. Integer division truncates, so 1536 bytes logs as "1.00" KB.
+                Int64 fileSize = item.dr["FILE_SIZE"] != System.DBNull.Value ? Convert.ToInt64(item.dr["FILE_SIZE"]) : 0;
 
                 if (this._config.DebugPlugin[this._programID])
                 {
@@ -389,9 +388,9 @@ namespace PAMPostProcessAssembly
 
                 item.doc_Id = Convert.ToInt64(item.dr["PAM_FS_DOC_ID"]);
 
-                // This is read outside the debug check, so DBNull or a missing column throws. That
-                // throw is handled by the catch below. KB is computed with integer division.
-                Int64 fileSize = Convert.ToInt64(item.dr["FILE_SIZE"]);
+                // This is read outside the debug check, so a missing column throws, which the catch
+                // below handles; DBNull counts as 0. KB is computed with integer division.
+                Int64 fileSize = item.dr["FILE_SIZE"] != System.DBNull.Value ? Convert.ToInt64(item.dr["FILE_SIZE"]) : 0;
 
                 if (this._config.DebugPlugin[this._programID])
                 {

@@ -70,6 +70,7 @@ namespace PFPostProcessLuceneIndex
 							if (type == 0)
 							{
 								hsmDoc = new PFPPLuceneIndexPlugin.HsmDoc ();
+								hsmDocs.Add (hsmDoc);
 								hsmDoc.Filename = reader.GetString (1);
 								hsmDoc.HSMID = reader.GetInt64 (2);
 								if (!reader.IsDBNull (4))
@@ -78,11 +79,8 @@ namespace PFPostProcessLuceneIndex
 							else
 								metaHsmId = reader.GetInt64 (2);
 						}
-						if (hsmDoc != null)
-						{
-							hsmDoc.MetaHSMID = metaHsmId;
-							hsmDocs.Add (hsmDoc);
-						}
+						foreach (PFPPLuceneIndexPlugin.HsmDoc doc in hsmDocs)
+							doc.MetaHSMID = metaHsmId;
 						reader.Close ();
 					}
 				}

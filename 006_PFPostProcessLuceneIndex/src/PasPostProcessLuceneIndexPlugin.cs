@@ -320,10 +320,10 @@ namespace PFPostProcessLuceneIndex
 				{
 					try
 					{
-						if (((auth.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
+						if (auth.AccessControlType == AccessControlType.Allow && (((auth.FileSystemRights & FileSystemRights.FullControl) == FileSystemRights.FullControl)
 							|| ((auth.FileSystemRights & FileSystemRights.Modify) == FileSystemRights.Modify)
 							|| ((auth.FileSystemRights & FileSystemRights.Read) == FileSystemRights.Read)
-							|| ((auth.FileSystemRights & FileSystemRights.ReadAndExecute) == FileSystemRights.ReadAndExecute))
+							|| ((auth.FileSystemRights & FileSystemRights.ReadAndExecute) == FileSystemRights.ReadAndExecute)))
 						{
 							readUsers.Add (auth.IdentityReference.Value);
 							if (_config.DebugPlugin [_programID])
@@ -459,6 +459,8 @@ namespace PFPostProcessLuceneIndex
 						do
 						{
 							read = stream.Read (buffer, 0, Math.Min (remains, buffer.Length));
+							if (read == 0 && remains != 0)
+								throw new EndOfStreamException ("The response ended before Content-Length bytes.");
 
 							file_stream.Write (buffer, 0, read);
 
@@ -506,6 +508,8 @@ namespace PFPostProcessLuceneIndex
 					do
 					{
 						int read = stream.Read (buffer, size - remains, remains);
+						if (read == 0 && remains != 0)
+							throw new EndOfStreamException ("The response ended before Content-Length bytes.");
 						remains -= read;
 					} while (remains != 0);
 				}

@@ -181,6 +181,10 @@ namespace PostProcessExtHierarchyAssembly
 			if (_parent == null)
 				return 0; 
 
+			// A folder that has its id is in the database already.
+			if (_id > -1)
+				return _id;
+
 			// A parent still at -1 is saved first so its new id can be used as this folder's
 			// parent id.
 			int parentId = _parent.Id;

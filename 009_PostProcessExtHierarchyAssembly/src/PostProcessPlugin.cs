@@ -85,8 +85,8 @@ namespace PostProcessExtHierarchyAssembly
 				
 				rdr = ldExtFolders.ExecuteReader(); 
 				
-				// Declared outside the loop, so a null column keeps the previous row's value
-				// instead of resetting.
+				// Declared outside the loop and reset for each row, so a null column does not keep
+				// the previous row's value.
 				int folderId = -1;
 				string folderPath = string.Empty;
 				
@@ -97,6 +97,8 @@ namespace PostProcessExtHierarchyAssembly
 
 				while(rdr.Read())
 				{
+					folderId = -1;
+					folderPath = string.Empty;
 					if (!rdr.IsDBNull(folderIdOrd))
 					{
 						folderId = rdr.GetInt32(folderIdOrd);

@@ -162,7 +162,7 @@ RETURNS TABLE (sid varchar) LANGUAGE sql AS $$
 -- The file archive's documents and their post-processing
 CREATE TABLE dbo.pam_fs_document (
     pam_fs_doc_id bigserial PRIMARY KEY, guid varchar(36) NOT NULL, doc_version integer NOT NULL DEFAULT 1,
-    filenamea varchar(1000), filepath varchar(2000), file_size bigint NOT NULL DEFAULT 0, file_size_ondisc bigint,
+    filenamea varchar(1000), filepath varchar(2000), file_size bigint DEFAULT 0, file_size_ondisc bigint,
     shortcut_size_ondisc bigint, doc_content_count integer, created_on timestamp, created_by varchar(255),
     owner varchar(255), deleted timestamp, machine_id smallint NOT NULL DEFAULT 1, machinename varchar(255));
 -- The stored parts of a file (TYPE 0 the file, any other its metadata; FLAGS 1 an attachment), and
