@@ -87,13 +87,15 @@ public class EDiscoveryTests
     [Fact]
     public void HeaderAddressesAreUnfoldedDecodedAndSplitOutsideQuotes()
     {
-        // a Bcc also in To is dropped
+        // a Bcc also in To is dropped; an entry without an address stands alone; a broken encoded word is kept as text
         using (new MailStore(932, MailStore.Mime("From: =?ISO-8859-1?Q?Andr=E9?= <hf@example.com>\r\nTo: \"Doe, John\" <hj@example.com>,\r\n Hb <hb@example.com>\r\n" +
-            "Bcc: hb@example.com, he@example.com\r\nReply-To: hr@example.com\r\nSubject: Folded", "Body")))
+            "Bcc: hb@example.com, he@example.com\r\nReply-To: hr@example.com\r\nSubject: Folded", "Body"),
+            MailStore.Mime("From: hg@example.com\r\nTo: <>, hy@example.com\r\nCc: =?broken?= <hx@example.com>\r\nSubject: Odd", "Body")))
         {
             Load(942).ProcessElements(4, new int[1]);
 
-            Assert.Equal("0/0/hf@example.com,0/1/hb@example.com,0/1/hj@example.com,0/3/he@example.com,0/4/hr@example.com", References());
+            Assert.Equal("0/0/hf@example.com,0/1/hb@example.com,0/1/hj@example.com,0/3/he@example.com,0/4/hr@example.com," +
+                "1/0/hg@example.com,1/1/hy@example.com,1/1/undefined,1/2/hx@example.com", References());
             Assert.Equal("André|Doe, John", Sql("SELECT string_agg(recipname, '|' ORDER BY address) FROM dbo.expamdiscoveryrecipients " +
                 "WHERE address IN ('hf@example.com', 'hj@example.com')"));
         }

@@ -122,7 +122,7 @@ public class SearchIndexTests
         MailStore.Plugin(pluginId, assembly, "SearchIndexPluginDel", SearchServerFixture.Configure()).ProcessElements(4, new int[1]);
 
         Assert.Equal("DEL9901/31//FILESERVER//Deleted Items/", SearchServerFixture.Entry(9901));
-        Assert.Equal("DEL9902/G9902//FILESERVER//Deleted Items/", SearchServerFixture.Entry(9902));
+        Assert.Equal("DEL9902/G9902//GUIDSTORAGE//Deleted Items/", SearchServerFixture.Entry(9902));
         Assert.Equal(2L, Sql("SELECT count(*) FROM dbo.ppprocessed WHERE pluginid = " + pluginId + " AND success"));
     }
 

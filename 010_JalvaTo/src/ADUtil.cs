@@ -42,7 +42,7 @@ namespace JalvaTo
         {
             try
             {
-                DirectoryEntry defNCEntry = new DirectoryEntry(RootDE);
+                using DirectoryEntry defNCEntry = new DirectoryEntry(RootDE);
                 string defNC = defNCEntry.Invoke("GET", new object[] { "defaultNamingContext" }).ToString();
                 return new DirectoryEntry(string.Format("{0}{1}", LDAPPath, defNC));
             }
@@ -73,16 +73,18 @@ namespace JalvaTo
             {
                 // Searches the whole domain from its root, so a null entry from the helper above
                 // ends up in the catch below.
-                DirectorySearcher searcher = new DirectorySearcher(getDEFromDefaultNamingContext());
+                using DirectoryEntry root = getDEFromDefaultNamingContext();
+                using DirectorySearcher searcher = new DirectorySearcher(root);
                 searcher.Filter = "(objectClass=user)";
                 searcher.Sort = new SortOption(propertyName, SortDirection.Ascending);
 
                 // Every user is checked, and the match uses case-sensitive, exact string equality.
                 // When several users match, a later one overwrites the fields. A field missing on
                 // that later user keeps the earlier value.
-                foreach (var item in searcher.FindAll())
+                using SearchResultCollection results = searcher.FindAll();
+                foreach (var item in results)
                 {
-                    DirectoryEntry entry = ((SearchResult)item).GetDirectoryEntry();
+                    using DirectoryEntry entry = ((SearchResult)item).GetDirectoryEntry();
                     var prop = entry.Properties[propertyName].Value;
                     if ((prop != null) && !string.IsNullOrEmpty(prop.ToString()) && (prop.ToString().Equals(value)))
                     {

@@ -60,8 +60,8 @@ namespace JalvaTo
                 MessageInfo.DiscoveryMessageParser messageParser = new MessageInfo.DiscoveryMessageParser();
                 MessageInfo.DiscoveryMessageInfo discoveryInfo = messageParser.AnalyseDocument(ppDoc.DocGuid);
 
-                // A failed load is only traced. The cache then stays empty and loading is tried
-                // again on the next document.
+                // A failed load fails the document, and loading is tried again on the next
+                // document.
                 LoadRecipientsToCache();
 
                 if (IsUnique(discoveryInfo.DOCGUID))
@@ -268,15 +268,15 @@ namespace JalvaTo
                 return;
             }
 
-            // Double-checked under the lock, so only one thread loads the cache. A non-empty cache
-            // returns early even when recipientsLoaded was never set.
-            if (RecipientsIdsByAddress.Count == 0)
+            // Double-checked under the lock, so only one thread loads the cache; a load that
+            // failed, even after the default recipients were cached, is tried again.
+            if (!recipientsLoaded)
             {
                 try
                 {
                     lock (recipLock)
                     {
-                        if (RecipientsIdsByAddress.Count != 0)
+                        if (recipientsLoaded)
                         {
                             return;
                         }
@@ -300,6 +300,7 @@ namespace JalvaTo
                 catch (Exception ex)
                 {
                     this.TraceError("LoadRecipientsToCache", ex);
+                    throw;
                 }
             }
         }
@@ -485,14 +486,13 @@ namespace JalvaTo
             string ret = string.Empty;
             string[] addresses = address.Split(';');
 
-            // Parts without an "@" are joined to the following part with no separator, so
-            // display-name fragments end up attached to the next address. Only parts containing
-            // "@" keep their trailing semicolon, except the last.
+            // Every part keeps its trailing semicolon, except the last, so a part without an "@"
+            // (a display name standing in for an address) stays an entry of its own.
             for (int i = 0; i < addresses.Length; i++)
             {
                 if (!addresses[i].Contains("@"))
                 {
-                    ret += addresses[i].Replace(";", " ");
+                    ret += addresses[i] + (i != addresses.Length - 1 ? ";" : string.Empty);
                 }
                 else
                 {
@@ -733,7 +733,8 @@ namespace JalvaTo
         /// </summary>
         protected string GetEmailAddressFromDisplayName(string displayName)
         {
-            string emailAddress = displayName.Trim();
+            displayName = displayName.Trim();
+            string emailAddress = displayName;
 
             lock (MailboxesByDisplayName)
             {
@@ -955,12 +956,11 @@ namespace JalvaTo
                             for (int i = 0; i < hdrValue.Length; i++)
                             {
                                 // The last character also flushes the buffer, and is kept unless
-                                // it is a space. Example: "a@x, b@y" yields "a@x" and "b@y"; a
-                                // trailing comma yields an empty entry, which
-                                // ParseAddressesFromInternetHeaders drops.
+                                // it is a space or a comma. Example: "a@x, b@y" and "a@x, b@y,"
+                                // both yield "a@x" and "b@y".
                                 if (!inQuote && hdrValue[i] == ',' || i == hdrValue.Length - 1)
                                 {
-                                    if (i == hdrValue.Length - 1 && hdrValue[i] != ' ') sb.Append(hdrValue[i]);
+                                    if (i == hdrValue.Length - 1 && hdrValue[i] != ' ' && hdrValue[i] != ',') sb.Append(hdrValue[i]);
                                     result.Add(sb.ToString());
                                     sb.Length = 0;
                                 }
@@ -1015,7 +1015,8 @@ namespace JalvaTo
                     int i4 = i2 >= 0 ? adr.IndexOf("?=", i2 + 1) : -1;
 
                     // Only an encoded word at the very start is decoded; any plain text before one
-                    // is copied out first and the loop comes back with the word at the front.
+                    // is copied out first and the loop comes back with the word at the front. Text
+                    // with no complete encoded word is copied as it is.
                     if (i3 == 0 && i4 >= 0)
                     {
                         string s1 = adr.Substring(i3, i4 - i3 + 2);
@@ -1047,7 +1048,7 @@ namespace JalvaTo
                     }
                     else
                     {
-                        if (i3 == -1)
+                        if (i4 == -1)
                         {
                             if (sb.Length > 0) sb.Append(" ");
                             sb.Append(adr);

@@ -133,8 +133,8 @@ namespace JalvaTo
 
         private StatisticWriter()
         {
-            // System.Timers.Timer raises Elapsed on a thread-pool thread, so Write can run at the
-            // same time as a caller's Write.
+            // System.Timers.Timer raises Elapsed on a thread-pool thread, so Write can be called
+            // at the same time as a caller's Write.
             timer = new Timer();
             timer.Elapsed += new ElapsedEventHandler(OnTimerEvent);
 
@@ -174,13 +174,17 @@ namespace JalvaTo
 
         /// <summary>
         /// Opens the file in append mode and closes it on each call, so no handle stays open
-        /// between writes. If the write throws, Close is not reached.
+        /// between writes; one call at a time, as the timer's and a caller's may meet. If the
+        /// write throws, Close is not reached.
         /// </summary>
         public void Write(string message)
         {
-            tw = new System.IO.StreamWriter(@"C:\statistics.txt", true);
-            tw.WriteLine(string.Format("{0} : {1}", System.DateTime.Now, message));
-            tw.Close();
+            lock (syncLock)
+            {
+                tw = new System.IO.StreamWriter(@"C:\statistics.txt", true);
+                tw.WriteLine(string.Format("{0} : {1}", System.DateTime.Now, message));
+                tw.Close();
+            }
         }
 
         private void OnTimerEvent(object sender, System.EventArgs e)

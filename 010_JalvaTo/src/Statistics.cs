@@ -5,8 +5,8 @@ using System.Text;
 namespace JalvaTo
 {
     /// <summary>
-    /// Keeps timings in a static, unsynchronised list that is never cleared, so it grows for the
-    /// life of the process.
+    /// Keeps timings in a static list that is never cleared, so it grows for the life of the
+    /// process; the workers add to it one at a time.
     /// </summary>
     public class Statistics
     {
@@ -17,14 +17,17 @@ namespace JalvaTo
             // Uses local time, so a clock change between start and end can skew a duration.
             StatisticItem item = new StatisticItem(name, DateTime.Now);
 
-            items.Add(item);
+            lock (items)
+                items.Add(item);
             return item.Id;
         }
 
         public static void EndItem(Guid guid)
         {
             // Linear search on every end call, so each call costs more as the list grows.
-            var item = items.Find(item1 => item1.Id.Equals(guid));
+            StatisticItem item;
+            lock (items)
+                item = items.Find(item1 => item1.Id.Equals(guid));
 
             if (item == null)
                 return;
@@ -39,7 +42,8 @@ namespace JalvaTo
                 var results = new StatisticResult();
 
                 // Built fresh on each read, so Print calculates everything twice.
-                results.CountStatistic(items);
+                lock (items)
+                    results.CountStatistic(items);
 
                 return results;
             }
@@ -73,12 +77,19 @@ namespace JalvaTo
                 result.AppendLine(String.Format("Item '{0}' was executed '{1}' times.", times.Key, times.Value));
             
 
-            // Overwrites the same fixed file on every call; an IO error there throws out of Print
-            // before anything is returned.
-            System.IO.StreamWriter file = new System.IO.StreamWriter(@"C:\out.txt");
+            // Overwrites the same fixed file on every call; an account that may not write it
+            // still gets the console output and the result.
+            try
+            {
+                System.IO.StreamWriter file = new System.IO.StreamWriter(@"C:\out.txt");
 
-            file.WriteLine(result.ToString());
-            file.Close();
+                file.WriteLine(result.ToString());
+                file.Close();
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.WriteLine("Statistics >> Print >> " + ex.Message);
+            }
 
             Console.WriteLine(result.ToString());
 

@@ -211,20 +211,19 @@ namespace PostProcessBelberelCRM
                 // case-sensitive, so DNs that differ only in case are looked up separately.
                 if (MailboxesByDN.ContainsKey(mailboxDN))
                 {
-                    result = MailboxesByDN[mailboxDN];
+                    result = MailboxesByDN[mailboxDN] ?? displayName;
                 }
                 else
                 {
                     result = DB.FindEmailAddressToMailboxDN(mailboxDN.ToLower());
+                    // A miss is cached too, so a DN missing from the table is not looked up again
+                    // until the process restarts; each call falls back to its own display name.
+                    MailboxesByDN[mailboxDN] = result;
+
                     if (result == null)
                     {
                         result = displayName;
                     }
-
-                    // The fallback, which may be the display name or null, is cached too. A DN
-                    // missing from the table therefore keeps returning that value until the
-                    // process restarts.
-                    MailboxesByDN[mailboxDN] = result;
                 }
             }
 
@@ -233,9 +232,9 @@ namespace PostProcessBelberelCRM
 
         protected string GetEmailAddressFromDisplayName(string displayName)
         {
-            // The trimmed value is replaced on every path below: lookup and caching use the
-            // untrimmed displayName, and a miss returns the untrimmed name.
-            string result = displayName.Trim();
+            // Lookup, caching and a miss all use the trimmed name.
+            displayName = displayName.Trim();
+            string result = displayName;
 
             lock (MailboxesByDisplayName)
             {
@@ -410,7 +409,7 @@ namespace PostProcessBelberelCRM
                 // part still goes through StripEmailAddress.
                 foreach (string entry in data.Split(','))
                 {
-                    string address = entry;
+                    string address = entry.Trim();
                     if (address.Trim().Length > 0)
                     {
                         // Leaves just a email address

@@ -313,8 +313,7 @@ namespace PostProcessPAMSearchIndex
                 indexDocument.Version = ppDoc.DocVersion;
                 indexDocument.Size = ppDoc.MessageSize;
                 indexDocument.Folder = ppDoc.ParentFolder;
-                // The retrieve type is always the file server here, even when the file id below is
-                // a GUID.
+                // The file server, unless the message part below is kept in GUID storage.
                 indexDocument.RetrieveType = FileRetrieveType.FILESERVER;
                 indexDocument.FileServer = this.HsmServer;
 
@@ -331,6 +330,7 @@ namespace PostProcessPAMSearchIndex
                                 indexDocument.FileId = entry.HSMGUID;
                             else
                                 indexDocument.FileId = entry.HSMID.ToString();
+                            indexDocument.RetrieveType = entry.HSMID == 0 ? FileRetrieveType.GUIDSTORAGE : FileRetrieveType.FILESERVER;
                                 
                             indexDocument.FileName = entry.Filename;
                             break;

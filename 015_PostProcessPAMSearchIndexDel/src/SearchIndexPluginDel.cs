@@ -168,6 +168,7 @@ namespace PostProcessPAMSearchIndexDel
                             {
                                 msg.FileId = hsmDoc.HSMGUID;
                             }
+                            msg.RetrieveType = hsmDoc.HSMID != 0 ? FileRetrieveType.FILESERVER : FileRetrieveType.GUIDSTORAGE;
                             msg.FileName = hsmDoc.Filename;
                             continue;
                     }

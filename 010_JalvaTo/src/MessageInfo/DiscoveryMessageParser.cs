@@ -882,11 +882,16 @@ namespace JalvaTo.MessageInfo
             }
             finally
             {
-                // Release the object.
+                // Release the objects.
                 if (msgReader != null)
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(msgReader);
                     msgReader = null;
+                }
+                if (info != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(info);
+                    info = null;
                 }
             }
         }
