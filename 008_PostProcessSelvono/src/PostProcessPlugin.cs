@@ -353,9 +353,9 @@ namespace PostProcessSelvono
             if (subject.Length >= 28)
             {
                 // The leading [^ ]* takes the run of non-space characters just before "-SV-", so
-                // the match starts at a word boundary. The .* is greedy, so the match ends at the
-                // last "-5 digits-17 digits" group in the subject.
-                Match m = Regex.Match(subject, "[^ ]*-SV-.*-\\d{5}-\\d{17}");
+                // the match starts at a word boundary. The .*? is lazy, so the match ends at the
+                // first "-5 digits-17 digits" group after it.
+                Match m = Regex.Match(subject, "[^ ]*-SV-.*?-\\d{5}-\\d{17}");
                 if (m.Success)
                 {
                     retVal = m.Value;

@@ -335,10 +335,9 @@ namespace PostProcessNotifier
 					int wordid = Convert.ToInt32(drSource[iWORDID]);
 					Trace.WriteLine("OFFENSIVE: " + word + "; " + wordid);
 					
-					// Hashtable.Add throws on a duplicate key, so two rows whose WORD lowercases
-					// to the same text abort the load; the catch then returns -1 with only the
-					// rows read so far kept.
-					_offensiveWords.Add(word, wordid);
+					// Two rows whose WORD lowercases to the same text are one word: the later row's
+					// id is kept.
+					_offensiveWords[word] = wordid;
 				}
 			}  
 			catch(Exception ex)

@@ -144,7 +144,7 @@ namespace PostProcessRecipients
                             "SearchActiveDirectory >> Search for: {0}. Object types: {1} | {2}",
                             searchFor, objectClass, objectCategory));
 
-                        SearchResultCollection res = mySearcher.FindAll();
+                        using SearchResultCollection res = mySearcher.FindAll();
 
                         // Write values to the trace listener.
                         Trace.WriteLine("SearchActiveDirectory >> Hit count: " + res.Count);
@@ -287,7 +287,7 @@ namespace PostProcessRecipients
                             mySearcher.Filter = "(&(objectCategory=" + objectCategory + ")(objectClass=" + objectClass + ")(objectSid=" + sidString + "))";
                         }
 
-                        SearchResultCollection res = mySearcher.FindAll();
+                        using SearchResultCollection res = mySearcher.FindAll();
 
                         foreach (SearchResult result in res)
                         {
@@ -1137,6 +1137,7 @@ namespace PostProcessRecipients
                         bool bUser = false;
                         bool bPerson = false;
                         bool bOrgPerson = false;
+                        bool bComputer = false;
 
                         object[] typeChain = (object[])de.Properties["objectClass"].Value;
                         foreach (string test in typeChain)
@@ -1161,6 +1162,9 @@ namespace PostProcessRecipients
                                 case "organizationalPerson":
                                     bOrgPerson = true;
                                     break;
+                                case "computer":
+                                    bComputer = true;
+                                    break;
                             }
                         }
 
@@ -1174,7 +1178,7 @@ namespace PostProcessRecipients
                             groupInfo = ADClass.GetOneGroupFromAD(de, out errorText);
                             return true;
                         }
-                        else if (bTop && bUser && bPerson && bOrgPerson)  // mailbox found
+                        else if (bTop && bUser && bPerson && bOrgPerson && !bComputer)  // mailbox found, a computer account is none
                         {
                             mbxInfo = GetOneMailboxFromADIntern(de, out errorText);
                             if (mbxInfo == null)
@@ -1400,7 +1404,7 @@ namespace PostProcessRecipients
                         Trace.WriteLine("SearchADQueryBasedGroupMembers >> Search base: " + filterPath);
                         Trace.WriteLine("SearchADQueryBasedGroupMembers >> Search for: " + filterQuery);
 
-                        SearchResultCollection res = mySearcher.FindAll();
+                        using SearchResultCollection res = mySearcher.FindAll();
 
                         // Write values to the trace listener.
                         Trace.WriteLine("SearchADQueryBasedGroupMembers >> Hit count: " + res.Count);

@@ -276,25 +276,31 @@ namespace PostProcessRecipients
                         var email = item.Email;
                         Dictionary<string, MailboxInfo> members = new Dictionary<string, MailboxInfo>();
 
+                        bool expanded;
                         lock (DLMembersList)
                         {
                             // The empty placeholder is added under lock to claim the group; a
-                            // later message with the same group is skipped even if this expansion
-                            // fails.
-                            if (!DLMembersList.ContainsKey(email))
+                            // later message with the same group takes its members as they were
+                            // read, even if this expansion failed.
+                            expanded = DLMembersList.ContainsKey(email);
+                            if (!expanded)
                             {
                                 DLMembersList.Add(email, members);
                             }
                             else
                             {
-                                continue;
+                                members = DLMembersList[email];
                             }
                         }
 
-                        members = GetAllADMembers(groupname);
-                        // A failed AD read stores null here, and that group is not tried again
-                        // while the process runs.
-                        DLMembersList[email] = members;
+                        if (!expanded)
+                        {
+                            members = GetAllADMembers(groupname);
+                            // A failed AD read stores null here, and that group is not tried again
+                            // while the process runs.
+                            lock (DLMembersList)
+                                DLMembersList[email] = members;
+                        }
 
                         if (members != null && members.Count > 0)
                         {
@@ -408,11 +414,13 @@ namespace PostProcessRecipients
 
                 // A cached group skips the search, but its members are still read fresh every
                 // time.
-                if (GroupCache.ContainsKey(name))
+                GroupInfo cachedGroup;
+                lock (GroupCache)
+                    GroupCache.TryGetValue(name, out cachedGroup);
+                if (cachedGroup != null)
                 {
-                    GroupInfo objgrp = GroupCache[name];
                     List<string> memberSidList = new List<string>();
-                    members = ADClass.GetAllMembersFromAD(bookmark, objgrp.SID, memberSidList);
+                    members = ADClass.GetAllMembersFromAD(bookmark, cachedGroup.SID, memberSidList);
                     return members;        
                 }
 

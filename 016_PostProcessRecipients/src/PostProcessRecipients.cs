@@ -95,8 +95,9 @@ namespace PostProcessRecipients
                     bool found = false;
                     foreach (GroupRecipientMember member in members)
                     {
-                        // A member matches only if both RecipID and SID agree.
-                        if ((member.RecipID == contact.ADRSID) && (member.Sid == details.SID))
+                        // A member matches only if both RecipID and SID agree; RecipID is stored as the
+                        // same int that the lookup above uses.
+                        if ((member.RecipID == (int)contact.ADRSID) && (member.Sid == details.SID))
                         {
                             found = true;
                             break;
@@ -312,8 +313,8 @@ namespace PostProcessRecipients
                 }
 
                 // With this option the To recipients are first written in bulk, and only the
-                // rejected ones go through InsertWithDetails; the To loop below still runs as
-                // well.
+                // rejected ones go through InsertWithDetails; the To loop below then only handles
+                // distribution groups.
                 if (GlobalDefinitions.OPTION_RECIP_ATTEMPT == true)
                 {
                     // We add all recipients in their final form -- always --
@@ -367,14 +368,16 @@ namespace PostProcessRecipients
                             {
                                 TraceInfo("TO RECIPIENT >> Type and name and email " + contact.AddressType + "|" + contact.DisplayName + "|" + contact.Email);
 
-                                db.InsertWithDetails(parameter.ID, contact, RecipientType.To);
+                                if (!GlobalDefinitions.OPTION_RECIP_ATTEMPT)
+                                    db.InsertWithDetails(parameter.ID, contact, RecipientType.To);
                             }
                         }
                         else
                         {
                             TraceInfo("TO RECIPIENT >> Type and name and email " + contact.AddressType + "|" + contact.DisplayName + "|" + contact.Email);
 
-                            db.InsertWithDetails(parameter.ID, contact, RecipientType.To);
+                            if (!GlobalDefinitions.OPTION_RECIP_ATTEMPT)
+                                db.InsertWithDetails(parameter.ID, contact, RecipientType.To);
                         }
                     }
                 }

@@ -78,6 +78,10 @@ namespace PostProcessRecipients
 
                 List<SContactInfo> failedContacts = new List<SContactInfo>();
 
+                // With no contacts there is no page to send.
+                if (contacts.Count == 0)
+                    return failedContacts;
+
                 int startPosition = 0;
 
                 // One procedure call per page; the loop ends only once the last contact has been
@@ -138,8 +142,6 @@ namespace PostProcessRecipients
                             }
                         }
 
-                        // With an empty contacts list this is never reached, so finished stays
-                        // false and the do-while repeats.
                         if (i == contacts.Count - 1)
                         {
                             // we are at the last contact
@@ -382,6 +384,7 @@ namespace PostProcessRecipients
                     catch (Exception ex)
                     {
                         TraceError("GetDLRecipIDsForRecipient >> Failed to read data", ex);
+                        return null;
                     }
                 }
 
@@ -564,6 +567,7 @@ namespace PostProcessRecipients
                     catch (Exception ex)
                     {
                         TraceError("GetRecipients >> Error reading data", ex);
+                        return null;
                     }
                 }
 

@@ -144,13 +144,14 @@ namespace PostProcessRecipients
 
         /// <summary>
         /// Copies the binary SID out of the unmanaged buffer; its length comes from GetLengthSid
-        /// because the string form says nothing about byte size.
+        /// because the string form says nothing about byte size. A string that is no SID throws.
         /// </summary>
         public static byte[] ConvertStringSidToByte(string sid)
         {
             byte[] s = null;
             IntPtr i = new IntPtr(0);
-            ConvertStringSidToSid(sid, out i);
+            if (!ConvertStringSidToSid(sid, out i))
+                throw new ArgumentException("The SID is not valid: " + sid);
             Int32 len = Security.GetLengthSid(i);
             s = new byte[len];
             Marshal.Copy(i, s, 0, len);

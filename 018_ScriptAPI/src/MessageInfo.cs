@@ -193,7 +193,7 @@ namespace ScriptAPI
 						SContactInfo exists = null;
 						foreach (SContactInfo rec in recipients)
 						{
-							if (rec.Email == toRemove.bsEmail)
+							if (String.Compare(rec.Email, toRemove.bsEmail, true) == 0)
 							{
 								exists = rec;
 								break;
@@ -252,7 +252,7 @@ namespace ScriptAPI
 						SContactInfo exists = null;
 						foreach (SContactInfo rec in recipients)
 						{
-							if (rec.Email == toRemove.bsEmail)
+							if (String.Compare(rec.Email, toRemove.bsEmail, true) == 0)
 							{
 								exists = rec;
 								break;
@@ -282,6 +282,8 @@ namespace ScriptAPI
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine("MessageInfo >> AnalyseJournal >> " + ex.ToString());
+				if (envInfo != null)
+					Marshal.ReleaseComObject(envInfo);
 				return null;
 			}
 			finally

@@ -489,9 +489,8 @@ namespace FTObjects
         [EditorBrowsable(EditorBrowsableState.Never), XmlIgnore]
         public bool IsLockedSpecified
         {
-            // IsLocked is judged only by non-null, not IsEmpty, so a default SearchFieldBool is
-            // always written.
-            get { return this._isLocked != null; }
+            // As the other criteria, an empty SearchFieldBool is not written.
+            get { return this._isLocked != null && !this._isLocked.IsEmpty(); }
         }
         /// <summary>
         /// For the nullable flags, null means no filter, while true or false filters on that state.

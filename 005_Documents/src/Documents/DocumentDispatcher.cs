@@ -66,7 +66,8 @@ namespace Documents
                 //Additional check
                 if (_programID == 1)
                 {
-                    bool peekBatch = true;
+                    // An empty batch has no creation date to set the bookmark from.
+                    bool peekBatch = _data.Rows.Count > 0;
                     DateTime lastCreationDate = DateTime.MinValue;
 
                     foreach (DataRow dr in _data.Rows)
