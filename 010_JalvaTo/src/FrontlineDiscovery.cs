@@ -263,11 +263,6 @@ namespace JalvaTo
         /// </summary>
         private void LoadRecipientsToCache()
         {
-            if (recipientsLoaded)
-            {
-                return;
-            }
-
             // Double-checked under the lock, so only one thread loads the cache; a load that
             // failed, even after the default recipients were cached, is tried again.
             if (!recipientsLoaded)

@@ -410,7 +410,7 @@ namespace PostProcessBelberelCRM
                 foreach (string entry in data.Split(','))
                 {
                     string address = entry.Trim();
-                    if (address.Trim().Length > 0)
+                    if (address.Length > 0)
                     {
                         // Leaves just a email address
                         address = this.StripEmailAddress(address);
