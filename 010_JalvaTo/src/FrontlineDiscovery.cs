@@ -351,12 +351,12 @@ namespace JalvaTo
                         Log.Info(string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDEFINED, idR2));
                     }
 
-                    // The defaults are cached before commit. AddRecipientToCache ignores ids of 0
-                    // or less, so an unresolved id is never stored.
+                    trans.Commit();
+
+                    // The defaults are cached only once committed. AddRecipientToCache ignores ids
+                    // of 0 or less, so an unresolved id is never stored.
                     AddRecipientToCache(Recipient.UNDISCLOSED, idR1);
                     AddRecipientToCache(Recipient.UNDEFINED, idR2);
-
-                    trans.Commit();
                 }
                 catch (Exception ex)
                 {
