@@ -825,7 +825,7 @@ namespace BraroRo.Data {
                 // 64-bit registry view.
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(regRoot);
                 if (regKey == null) {
-                    regKey = RegistryReflection._openSubKey(Registry.LocalMachine, regRoot, false,
+                    regKey = RegistryReflection.OpenSubKey(Registry.LocalMachine, regRoot, false,
                         RegistryReflection.RegWow64Options.KEY_WOW64_64KEY);
                 }
                 if (regKey == null) {
@@ -843,7 +843,7 @@ namespace BraroRo.Data {
                         // A part counts only if it splits into exactly two pieces on '='. A value
                         // that itself contains '=' is ignored. Only the listed keywords are kept;
                         // all others are dropped.
-                        string[] parametr = connString.Split(';');
+                        string[] parameters = connString.Split(';');
                         StringBuilder sb = new StringBuilder();
                         string server = "";
                         string initialCatalog = "";
@@ -853,22 +853,22 @@ namespace BraroRo.Data {
                         string dbtype = "";
                         bool isIntegratedSecurity = false;
 
-                        for (int i = 0; i < parametr.Length; i++) {
-                            String[] currentParam = parametr[i].Split('=');
+                        for (int i = 0; i < parameters.Length; i++) {
+                            String[] currentParam = parameters[i].Split('=');
                             if (currentParam.Length == 2) {
-                                if (parametr[i].StartsWith("Data Source",
+                                if (parameters[i].StartsWith("Data Source",
                                     true,
                                     System.Globalization.CultureInfo.InvariantCulture)) {
                                     server = currentParam[1];
-                                } else if (parametr[i].StartsWith("Initial Catalog",
+                                } else if (parameters[i].StartsWith("Initial Catalog",
                                     true,
                                     System.Globalization.CultureInfo.InvariantCulture)) {
                                     initialCatalog = currentParam[1];
-                                } else if (parametr[i].StartsWith("User Id",
+                                } else if (parameters[i].StartsWith("User Id",
                                     true,
                                     System.Globalization.CultureInfo.InvariantCulture)) {
                                     user = currentParam[1];
-                                } else if (parametr[i].StartsWith("Integrated Security",
+                                } else if (parameters[i].StartsWith("Integrated Security",
                                     true,
                                     System.Globalization.CultureInfo.InvariantCulture)) {
                                     // Only the presence of Integrated Security matters. Its value

@@ -171,7 +171,7 @@ namespace BraroRo.Data {
             set
             {
                 // changed because OracleConnection cannot be casted on (IDbConnection)!!!
-                var conn = (PamDBConnection)(object)value;
+                var conn = (PamDBConnection)value;
                 _dbtype = conn.DBType;
 
                 // Each assignment creates a fresh provider command, so any text, parameters, type
@@ -1203,21 +1203,18 @@ namespace BraroRo.Data {
                 case DatabaseType.MSSQL:
 
                     paramName = ConvertToMSSQLParamName(name);
-                    var dbt1 = GetMSSQLDbType(paramtype);
                     // Every parameter is marked nullable so that DBNull values can be sent.
-                    _sqlcommand.Parameters.Add(paramName, dbt1, size, srcColumn).IsNullable = true;
+                    _sqlcommand.Parameters.Add(paramName, GetMSSQLDbType(paramtype), size, srcColumn).IsNullable = true;
                     return;
                 case DatabaseType.ORACLE:
 
                     paramName = ConvertToOracleParamName(name, CommandType == CommandType.StoredProcedure);
-                    var type = GetOracleType(paramtype);
-                    _oraclecommand.Parameters.Add(paramName, type, size, srcColumn).IsNullable = true;
+                    _oraclecommand.Parameters.Add(paramName, GetOracleType(paramtype), size, srcColumn).IsNullable = true;
                     return;
                 case DatabaseType.OLEDB:
 
                     paramName = ConvertToOLEDBParamName(name);
-                    var dbt = GetOLEDBType(paramtype);
-                    _oledbcommand.Parameters.Add(paramName, dbt, size, srcColumn).IsNullable = true;
+                    _oledbcommand.Parameters.Add(paramName, GetOLEDBType(paramtype), size, srcColumn).IsNullable = true;
                     return;
                 default: throw new Exception(PamDBConnection.ErrorUnknownDatabaseType);
             }
@@ -1231,18 +1228,15 @@ namespace BraroRo.Data {
             {
                 case DatabaseType.MSSQL:
                     paramName = ConvertToMSSQLParamName(name);
-                    var dbt1 = GetMSSQLDbType(paramtype);
-                    _sqlcommand.Parameters.Add(paramName, dbt1, size).IsNullable = true;
+                    _sqlcommand.Parameters.Add(paramName, GetMSSQLDbType(paramtype), size).IsNullable = true;
                     return;
                 case DatabaseType.ORACLE:
                     paramName = ConvertToOracleParamName(name, CommandType == CommandType.StoredProcedure);
-                    var type = GetOracleType(paramtype);
-                    _oraclecommand.Parameters.Add(paramName, type, size).IsNullable = true;
+                    _oraclecommand.Parameters.Add(paramName, GetOracleType(paramtype), size).IsNullable = true;
                     return;
                 case DatabaseType.OLEDB:
                     paramName = ConvertToOLEDBParamName(name);
-                    var dbt = GetOLEDBType(paramtype);
-                    _oledbcommand.Parameters.Add(paramName, dbt, size).IsNullable = true;
+                    _oledbcommand.Parameters.Add(paramName, GetOLEDBType(paramtype), size).IsNullable = true;
                     return;
                 default: throw new Exception(PamDBConnection.ErrorUnknownDatabaseType);
             }
@@ -1256,20 +1250,17 @@ namespace BraroRo.Data {
             {
                 case DatabaseType.MSSQL:
                     paramName = ConvertToMSSQLParamName(name);
-                    var dbt1 = GetMSSQLDbType(paramtype);
-                    _sqlcommand.Parameters.Add(paramName, dbt1).IsNullable = true;
+                    _sqlcommand.Parameters.Add(paramName, GetMSSQLDbType(paramtype)).IsNullable = true;
 
                     return;
                 case DatabaseType.ORACLE:
                     paramName = ConvertToOracleParamName(name, CommandType == CommandType.StoredProcedure);
-                    var type = GetOracleType(paramtype);
-                    _oraclecommand.Parameters.Add(paramName, type).IsNullable = true;
+                    _oraclecommand.Parameters.Add(paramName, GetOracleType(paramtype)).IsNullable = true;
 
                     return;
                 case DatabaseType.OLEDB:
                     paramName = ConvertToOLEDBParamName(name);
-                    var dbt = GetOLEDBType(paramtype);
-                    _oledbcommand.Parameters.Add(paramName, dbt).IsNullable = true;
+                    _oledbcommand.Parameters.Add(paramName, GetOLEDBType(paramtype)).IsNullable = true;
 
                     return;
                 default: throw new Exception(PamDBConnection.ErrorUnknownDatabaseType);
@@ -1702,7 +1693,7 @@ namespace BraroRo.Data {
             // first value added wins.
             if (Parameters.Contains(parameterName) == false)
             {
-                if (column.DataType == typeof(string) || column.DataType == typeof(string))
+                if (column.DataType == typeof(string))
                 {
                     if (row[column.ColumnName, rowVersion] == System.DBNull.Value)
                     {
@@ -1725,8 +1716,6 @@ namespace BraroRo.Data {
                     }
                 }
                 else if (column.DataType == typeof(short) || column.DataType == typeof(int) ||
-                    column.DataType == typeof(long) || column.DataType == typeof(ushort) || column.DataType == typeof(uint) || column.DataType == typeof(ulong) ||
-                    column.DataType == typeof(short) || column.DataType == typeof(int) ||
                     column.DataType == typeof(long) || column.DataType == typeof(ushort) || column.DataType == typeof(uint) || column.DataType == typeof(ulong))
                 {
                     if (row[column.ColumnName, rowVersion] == System.DBNull.Value)
@@ -1807,7 +1796,7 @@ namespace BraroRo.Data {
 
             if (Parameters.Contains(parameterName) == false)
             {
-                if (column.DataType == typeof(string) || column.DataType == typeof(string))
+                if (column.DataType == typeof(string))
                 {
                     this.Parameters.Add(parameterName, FieldType.NVARCHAR);
                 }
@@ -1816,8 +1805,6 @@ namespace BraroRo.Data {
                     this.Parameters.Add(parameterName, FieldType.NCHAR);
                 }
                 else if (column.DataType == typeof(short) || column.DataType == typeof(int) ||
-                    column.DataType == typeof(long) || column.DataType == typeof(ushort) || column.DataType == typeof(uint) || column.DataType == typeof(ulong) ||
-                    column.DataType == typeof(short) || column.DataType == typeof(int) ||
                     column.DataType == typeof(long) || column.DataType == typeof(ushort) || column.DataType == typeof(uint) || column.DataType == typeof(ulong))
                 {
                     this.Parameters.Add(parameterName, FieldType.INTEGER);

@@ -21,7 +21,7 @@ namespace BraroRo.Data
 
         internal static string ErrorUnknownDataType = "unknown data type!!!";
 
-        internal static string WarningConnectionAlreadeyOpen =
+        internal static string WarningConnectionAlreadyOpen =
             "The connection is already open. Did you close it last time?";
         // determines the type of database to connect to
 
@@ -299,7 +299,7 @@ namespace BraroRo.Data
                     }
                     else
                     {
-                        Trace.WriteLine(WarningConnectionAlreadeyOpen);
+                        Trace.WriteLine(WarningConnectionAlreadyOpen);
                     }
                     break;
                 case DatabaseType.ORACLE:
@@ -309,7 +309,7 @@ namespace BraroRo.Data
                     }
                     else
                     {
-                        Trace.WriteLine(WarningConnectionAlreadeyOpen);
+                        Trace.WriteLine(WarningConnectionAlreadyOpen);
                     }
                     break;
                 case DatabaseType.OLEDB:
@@ -319,7 +319,7 @@ namespace BraroRo.Data
                     }
                     else
                     {
-                        Trace.WriteLine(WarningConnectionAlreadeyOpen);
+                        Trace.WriteLine(WarningConnectionAlreadyOpen);
                     }
 
                     break;

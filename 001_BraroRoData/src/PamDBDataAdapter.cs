@@ -836,5 +836,5 @@ namespace BraroRo.Data
             }
         }
 
-    } // end of class PamDBDataAdater
+    } // end of class PamDBDataAdapter
 }

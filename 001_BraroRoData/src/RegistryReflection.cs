@@ -16,7 +16,7 @@ namespace RegistryReflectionDataAccess
         /// <summary>
         /// Returns the sub key of hive in the view that options names, or null when it is absent.
         /// </summary>
-        public static RegistryKey _openSubKey(RegistryKey hive, string subKey, bool writable, RegWow64Options options)
+        public static RegistryKey OpenSubKey(RegistryKey hive, string subKey, bool writable, RegWow64Options options)
         {
             RegistryView view = options == RegWow64Options.KEY_WOW64_64KEY ? RegistryView.Registry64 : RegistryView.Registry32;
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey((RegistryHive)System.Enum.Parse(typeof(RegistryHive), hive.Name.Replace("HKEY_", "").Replace("_", ""), true), view))
