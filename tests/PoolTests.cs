@@ -35,7 +35,7 @@ public class PoolTests
 
         public string Url { get { return EPAMWSURL; } }
         public void Delete(string entryId) { DeleteOneItem(entryId); }
-        public void DeleteOlder(DateTime timeLimit) { DeleteoldItems(timeLimit); }
+        public void DeleteOlder(DateTime timeLimit) { DeleteOldItems(timeLimit); }
     }
 
     /// <summary>The pool holds the items given, of mailbox 960, inserted a day apart from 2024-03-01.</summary>
@@ -91,7 +91,7 @@ public class PoolTests
     }
 
     [Fact]
-    public void DeleteOneItemAndDeleteoldItemsRemoveTheItemsTheyName()
+    public void DeleteOneItemAndDeleteOldItemsRemoveTheItemsTheyName()
     {
         PoolPlugin plugin = Plugin(1022, "P1", "P2", "P3");
         plugin.Delete("P2");

@@ -33,11 +33,11 @@ namespace PAMPostProcessAssembly
         {
             this.Document = true;
         }
-        protected virtual int LoadDocCollToProcess(int threadforplugin, int[] _threadruning)
+        protected virtual int LoadDocCollToProcess(int threadforplugin, int[] threadsRunning)
         {
             TraceInfo("LoadDocCollToProcess", "Entered");
 
-            return base.GetPostProcessDocuments(threadforplugin, _threadruning);
+            return base.GetPostProcessDocuments(threadforplugin, threadsRunning);
         }
         /// <summary>
         /// Any exception from analysis or from the subclass is logged and turned into Failed, so
@@ -288,10 +288,10 @@ namespace PAMPostProcessAssembly
         /// <summary>
         /// Loading the documents does the work here; the count returned is only logged.
         /// </summary>
-        public override void ProcessElements(int threadforplugin, int[] _threadruning)
+        public override void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
             TraceInfo("ProcessElements", "Entered");
-            int docNumber = LoadDocCollToProcess(threadforplugin, _threadruning);
+            int docNumber = LoadDocCollToProcess(threadforplugin, threadsRunning);
             TraceInfo("ProcessElements", "Finished. Number of documents read " + docNumber.ToString());
         }
 

@@ -80,9 +80,7 @@ namespace PAMPostProcessAssembly
 				request.Credentials = CredentialCache.DefaultCredentials;
 
 				//process the APPGUID
-				string s64 = EncodeUtils.Encode6bit(this.AppGUID);
-
-				request.Headers.Add("REQUESTSESSION",s64);
+				request.Headers.Add("REQUESTSESSION", EncodeUtils.Encode6bit(this.AppGUID));
 
 				string cookie=null;
 				using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) 
@@ -92,7 +90,7 @@ namespace PAMPostProcessAssembly
 						using (StreamReader reader=new StreamReader(stream))
 						{
 							// The body of the first response is kept and used as the key that
-							// encodes the parameters of the second request.
+							// encodes the queryers of the second request.
 							cookie = reader.ReadToEnd();
 						}
 					}
@@ -103,21 +101,21 @@ namespace PAMPostProcessAssembly
 
 				//using cookie as key, encrypt EntryID
 				string key="entryid=" + entryID + "&mbxid=" + mbxid + "&TIMESTAMP=" + System.DateTime.Now.ToShortTimeString() + "&APPGUID=" + this.AppGUID;
-				string paramet="";
+				string query="";
 				string url="";
 
 				if (cookie != null)
 				{
-					paramet ="02BB015A_" + EncodeUtils.EncodeXOR(key, cookie);
-					url = downloadurl + "?" + paramet;
+					query ="02BB015A_" + EncodeUtils.EncodeXOR(key, cookie);
+					url = downloadurl + "?" + query;
 				}
 				else
 				{
-					paramet = EncodeUtils.Encode6bit(key);
-					url = downloadurl + "?PARAM=" + paramet;
+					query = EncodeUtils.Encode6bit(key);
+					url = downloadurl + "?PARAM=" + query;
 				}
 			
-				//2nd request passing parametrized URL within cookie for authentication
+				//2nd request passing queryrized URL within cookie for authentication
 				request=(HttpWebRequest)System.Net.WebRequest.Create(url);
 				request.CookieContainer = cc;
 				request.Credentials = CredentialCache.DefaultCredentials;
@@ -214,7 +212,7 @@ namespace PAMPostProcessAssembly
                 int mailboxId = Convert.ToInt32(item.dr["MBXID"]);
                 string parentFolder = (string)item.dr["PARENTFOLDER"];
                 NotArchivedItem ppItem = new NotArchivedItem(poolId, entryId, insertDate, mailboxId, parentFolder);
-                #region Create Document of type PostProcesDocument
+                #region Create Document of type PostProcessDocument
                 PostProcessDocument ppDoc = new PostProcessDocument(ppItem.PoolId,
                                                                     ppItem.PoolId.ToString(),
                                                                     0,
@@ -234,12 +232,12 @@ namespace PAMPostProcessAssembly
                     return PostProcessBase.ProcessResult.FAILED;
                 if (item.Abort)
                     return PostProcessBase.ProcessResult.FAILED;
-                PostProcessBase.ProcessResult _pr = this.ProcessDocument(ppItem, workerId);
+                PostProcessBase.ProcessResult result = this.ProcessDocument(ppItem, workerId);
                 // Once the item has been aborted, the result is dropped: no pool status is written
                 // and no processed row is recorded.
                 if (item.Abort)
                     return PostProcessBase.ProcessResult.FAILED;
-                switch (_pr)
+                switch (result)
                 {
                     case ProcessResult.OK:
                         TraceInfo("ProcessWorkItem", string.Format("Worker[{0}] ProcessDocument OK", workerId.ToString()));
@@ -257,7 +255,7 @@ namespace PAMPostProcessAssembly
                                                                     item.errCount));
                         break;
                 }
-                return _pr;
+                return result;
             }
             catch (Exception ex)
             {
@@ -337,7 +335,7 @@ namespace PAMPostProcessAssembly
 		/// <summary>
 		/// This deletes the pool items older than the given time limit. Errors are only logged.
 		/// </summary>
-		protected void DeleteoldItems(DateTime dtOlder)
+		protected void DeleteOldItems(DateTime dtOlder)
 		{
 			try
 			{
@@ -360,10 +358,10 @@ namespace PAMPostProcessAssembly
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.DELETEOLDINDEXPOOLITEMS";
 								break;
 						}
-						#region Setup parameters
+						#region Setup queryers
 						cmdMain.AddParameter("TIMELIMIT", BraroRo.Data.FieldType.DATE);
 						#endregion
-						#region Set parameters
+						#region Set queryers
 						cmdMain.SetParameter("TIMELIMIT", dtOlder);
 						#endregion
 						cmdMain.ExecuteNonQuery();
@@ -373,7 +371,7 @@ namespace PAMPostProcessAssembly
 			}
 			catch (Exception e)
 			{
-				TraceError("DeleteoldItems", e);
+				TraceError("DeleteOldItems", e);
 			}
 		}
 
@@ -402,10 +400,10 @@ namespace PAMPostProcessAssembly
 								cmdMain.CommandText = this._config.schema[_programID] + ".EXCHANGEPAM.DELETEINDEXPOOLITEM";
 								break;
 						}
-						#region Setup parameters
+						#region Setup queryers
 						cmdMain.AddParameter("ENTRYID", BraroRo.Data.FieldType.NVARCHAR);
 						#endregion
-						#region Set parameters
+						#region Set queryers
 						cmdMain.SetParameter("ENTRYID", entryID);
 						#endregion
 						cmdMain.ExecuteNonQuery();
@@ -512,11 +510,11 @@ namespace PAMPostProcessAssembly
 			this.Document = false;
 		}
 
-		protected virtual int LoadDocCollToProcess(int threadforplugin, int[] _threadruning)
+		protected virtual int LoadDocCollToProcess(int threadforplugin, int[] threadsRunning)
 		{
 			TraceInfo("LoadDocCollToProcess", "Entered");
 
-			return base.GetPostProcessDocuments(threadforplugin, _threadruning);
+			return base.GetPostProcessDocuments(threadforplugin, threadsRunning);
 		}
 		
 		/// <summary>
@@ -597,12 +595,12 @@ namespace PAMPostProcessAssembly
 				if (item.Abort)
 					return PostProcessBase.ProcessResult.FAILED;
 				
-				PostProcessBase.ProcessResult _pr = this.ProcessDocument(ppDoc, workerId);
+				PostProcessBase.ProcessResult result = this.ProcessDocument(ppDoc, workerId);
 				// After an abort the outcome is reported as FAILED, even if processing succeeded,
 				// and no processed row is written.
 				if (item.Abort)
 					return PostProcessBase.ProcessResult.FAILED;
-				switch (_pr)
+				switch (result)
 				{
 					case ProcessResult.OK:
 						TraceInfo("ProcessWorkItem", string.Format("Worker[{0}] ProcessDocument OK", workerId.ToString()));
@@ -615,7 +613,7 @@ namespace PAMPostProcessAssembly
 																	item.errCount));
 						break;
 				}
-				return _pr;
+				return result;
 			}
 			catch (Exception ex)
 			{
@@ -768,7 +766,7 @@ namespace PAMPostProcessAssembly
 						cmdMain.SetParameter("MAXDOCPROCATTEMPTS", maxDocProcAttempts);
 						cmdMain.SetParameter("PLUGINID", _pluginId);
 						cmdMain.ExecuteNonQuery();
-						// The RESULT output parameter becomes the item's error count. True is
+						// The RESULT output queryer becomes the item's error count. True is
 						// returned only when the whole call completed without an exception.
 						item.errCount = Convert.ToInt32(cmdMain.GetParameterValueEx("RESULT"));
 						fRes = true;
@@ -783,12 +781,12 @@ namespace PAMPostProcessAssembly
 		}
 
 		#region ProcessElements
-		public override void ProcessElements(int threadforplugin, int[] _threadruning)
+		public override void ProcessElements(int threadforplugin, int[] threadsRunning)
 		{
 			TraceInfo("ProcessElements", "Entered");
 			// The count is the value returned by GetPostProcessDocuments and is used only for the
 			// trace.
-			int documentsReadCount = LoadDocCollToProcess(threadforplugin, _threadruning);
+			int documentsReadCount = LoadDocCollToProcess(threadforplugin, threadsRunning);
 			TraceInfo("ProcessElements", "Finished. Number of documents read " + documentsReadCount);
 		}
 		#endregion

@@ -159,7 +159,7 @@ namespace PostProcessPAMSearchIndex
         /// The database and proxy are built here from the settings of this program id; they must
         /// exist before the base starts the worker threads that use them.
         /// </summary>
-        public override void ProcessElements(int threadforplugin, int[] _threadruning)
+        public override void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
             System.Diagnostics.Trace.WriteLine("ProcessElements START >> threadforplugin >> " + threadforplugin);
             this._db = new DB(
@@ -169,7 +169,7 @@ namespace PostProcessPAMSearchIndex
 
             this._ftproxy = new PamSearchProxy(_config.LuceneFulltextURI[_programID]);
 
-            base.ProcessElements(threadforplugin, _threadruning);
+            base.ProcessElements(threadforplugin, threadsRunning);
         }
 
         private string HsmServer
@@ -275,7 +275,7 @@ namespace PostProcessPAMSearchIndex
         /// <summary>
         /// The proxy and database must be set up before the base starts worker threads.
         /// </summary>
-        public override void ProcessElements(int threadforplugin, int[] _threadruning)
+        public override void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
             System.Diagnostics.Trace.WriteLine("ProcessElements START >> threadforplugin >> " + threadforplugin);
 
@@ -286,7 +286,7 @@ namespace PostProcessPAMSearchIndex
                     _config.connString[_programID],
                     _config.schema[_programID]);
 
-            base.ProcessElements(threadforplugin, _threadruning);
+            base.ProcessElements(threadforplugin, threadsRunning);
         }
 
         protected override PostProcessBase.ProcessResult ProcessDocument(PostProcessDocumentVer ppDoc, int workerId)
@@ -451,10 +451,10 @@ namespace PostProcessPAMSearchIndex
         /// <summary>
         /// Only the proxy is needed here, since purging reads no contents.
         /// </summary>
-        public override void ProcessElements(int threadforplugin, int[] _threadruning)
+        public override void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
             this._ftproxy = new PamSearchProxy(_config.LuceneFulltextURI[_programID]);
-            base.ProcessElements(threadforplugin, _threadruning);
+            base.ProcessElements(threadforplugin, threadsRunning);
         }
 
         protected override PostProcessBase.ProcessResult ProcessDocument(PostProcessDocumentVer ppDoc, int workerId)

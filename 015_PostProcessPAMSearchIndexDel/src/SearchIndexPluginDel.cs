@@ -212,11 +212,11 @@ namespace PostProcessPAMSearchIndexDel
         /// The DB helper must exist before the base class starts the workers that call
         /// ProcessDocument.
         /// </summary>
-        public override void ProcessElements(int threadforplugin, int[] _threadruning)
+        public override void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
             Trace.WriteLine("ProcessElements START >> threadforplugin >> " + threadforplugin); 
             _db = new DB(_config.dbType[_programID], _config.connString[_programID], _config.schema[_programID]);
-            base.ProcessElements(threadforplugin, _threadruning);
+            base.ProcessElements(threadforplugin, threadsRunning);
         }
 
         private string HsmServer

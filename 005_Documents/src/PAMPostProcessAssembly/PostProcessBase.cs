@@ -17,7 +17,7 @@ namespace PAMPostProcessAssembly
         string DisplayName { get; set; }
         string Description { get; set; }
 
-        void ProcessElements(int threadforplugin, int[] _threadruning);
+        void ProcessElements(int threadforplugin, int[] threadsRunning);
         PluginStatus GetStatus();
     }
     /// <summary>
