@@ -49,7 +49,7 @@ public class FTObjectsTests
     public void OnlyALockConditionMakesAnEmptyQueryArchiveBound()
     {
         SearchQuery query = new SearchQuery();
-        query.ClearAvancedOptions();
+        query.ClearAdvancedOptions();
         Assert.False(query.SearchByArchivedProperty());
         Assert.False(query.HasOptions);
 

@@ -24,19 +24,19 @@ namespace FTObjects
         {
             get
             {
-                int prgs = 0;
+                int progress = 0;
                 if (TotalCount != 0)
                 {
                     // Rounds down, so 2 of 3 gives 66 and 100 is reached only when everything is
                     // done.
-                    prgs = (int)Math.Floor(100.0 * ProcessedCount / TotalCount);
+                    progress = (int)Math.Floor(100.0 * ProcessedCount / TotalCount);
                 }
                 else if (ProcessedCount > 0)
                 {
                     // With no total, any progress counts as complete, and none counts as 0.
-                    prgs = 100;
+                    progress = 100;
                 }
-                return prgs;
+                return progress;
             }
         }
     }

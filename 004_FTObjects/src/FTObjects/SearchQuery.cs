@@ -365,7 +365,7 @@ namespace FTObjects
         /// Resets each field to a new empty search field. The three nullable flags are set to null
         /// instead, which HasOptions reads as not set.
         /// </summary>
-        public void ClearAvancedOptions()
+        public void ClearAdvancedOptions()
         {
             this.Options.Name = new SearchFieldString();
             this.Options.ArchivedDate = new SearchFieldDate();
@@ -388,7 +388,7 @@ namespace FTObjects
 
         /// <summary>
         /// True if any condition depends on data kept only in the archive, such as tags, archive
-        /// dates or sizes. The IsLocked null check is needed because ClearAvancedOptions does not
+        /// dates or sizes. The IsLocked null check is needed because ClearAdvancedOptions does not
         /// recreate it.
         /// </summary>
         public bool SearchByArchivedProperty()
