@@ -29,7 +29,7 @@ namespace Documents
 
         private Boolean _isErrorProcessing;
 
-        public DocumentDispatcher(BraroRo.Data.DBConfiguration Config, int ProgramID, int PluginID, PAMPostProcessAssembly.PostProcessBase myBase, int threadforplugin, int[] threadruning, DataTable dt, Boolean isErrorProcessing)
+        public DocumentDispatcher(BraroRo.Data.DBConfiguration Config, int ProgramID, int PluginID, PAMPostProcessAssembly.PostProcessBase myBase, int threadforplugin, int[] threadsRunning, DataTable dt, Boolean isErrorProcessing)
         {
             this._data = dt;
             _config = Config;
@@ -38,7 +38,7 @@ namespace Documents
             _pluginID = PluginID;
             _myBase = myBase;
             _workerCount = threadforplugin;
-            _threadsRunning = threadruning;
+            _threadsRunning = threadsRunning;
             _maxRunTime = _config.MaxRunTime[_programID];
             _isErrorProcessing = isErrorProcessing;
 
@@ -233,7 +233,7 @@ namespace Documents
             {
                 try
                 {
-                    List<int> keys2Remove = new List<int>();
+                    List<int> keysToRemove = new List<int>();
                     foreach (ThreadInfo tInfo in this._threads.Values)
                     {
                         if (tInfo.InnerThread.IsAlive)
@@ -244,24 +244,24 @@ namespace Documents
                             {
                                 TraceInfo("CheckLongRunningThreads", string.Format("Worker[{0}]/Document[{1}] reached maximum time and will be aborted. Start date: {2}",
                                     tInfo.Item.workID, tInfo.Item.doc_Id, tInfo.StartTime));
-                                keys2Remove.Add(tInfo.Item.workID);
+                                keysToRemove.Add(tInfo.Item.workID);
                             }
                         }
                     }
 
-                    if (keys2Remove.Count > 0)
+                    if (keysToRemove.Count > 0)
                     {
-                        TraceInfo("CheckLongRunningThreads", string.Format("Number of items in the collection: {0}", keys2Remove.Count));
-                        foreach (int kToRem in keys2Remove)
+                        TraceInfo("CheckLongRunningThreads", string.Format("Number of items in the collection: {0}", keysToRemove.Count));
+                        foreach (int keyToRemove in keysToRemove)
                         {
-                            if (this._threads.ContainsKey(kToRem))
+                            if (this._threads.ContainsKey(keyToRemove))
                             {
-                                ThreadInfo threadToAbort = this._threads[kToRem];
+                                ThreadInfo threadToAbort = this._threads[keyToRemove];
                                 // Set before the abort so the worker's finally block skips its own
                                 // Release; otherwise the slot would be given back twice.
                                 threadToAbort.Aborted = true;
                                 threadsToAbort.Add(threadToAbort);
-                                this._threads.Remove(kToRem);
+                                this._threads.Remove(keyToRemove);
                             }
 
                             // One slot is released per timed-out key, standing in for the release

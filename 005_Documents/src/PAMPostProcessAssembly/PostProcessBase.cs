@@ -76,9 +76,9 @@ namespace PAMPostProcessAssembly
 
         }
 
-        public virtual void ProcessElements(int threadforplugin, int[] threadruning)
+        public virtual void ProcessElements(int threadforplugin, int[] threadsRunning)
         {
-            GetPostProcessDocuments(threadforplugin, threadruning);
+            GetPostProcessDocuments(threadforplugin, threadsRunning);
         }
 
         private void TraceInfo(string method, string txt)
@@ -93,7 +93,7 @@ namespace PAMPostProcessAssembly
         /// <summary>
         /// Starts a bundle of workers to process documents
         /// </summary>
-        protected int GetPostProcessDocuments(int threadforplugin, int[] threadruning)
+        protected int GetPostProcessDocuments(int threadforplugin, int[] threadsRunning)
         {
             DataTable dt = null;
             try
@@ -102,7 +102,7 @@ namespace PAMPostProcessAssembly
 
                 // Marks the plug-in as busy before any database work; the finally block always
                 // resets it to 0, even on an early return or an exception.
-                threadruning[0] = 1;
+                threadsRunning[0] = 1;
 
                 int maxDocPerRound = _config.MaxDocPerRound[_programID];
                 int maxDocAttempts = _config.MaxDocProcAttempts[_programID];
@@ -185,14 +185,14 @@ namespace PAMPostProcessAssembly
                     if (dt.Rows.Count < threadforplugin)  //need to add only posible number to process
                         threadforplugin = dt.Rows.Count;
 
-                    // Callers read threadruning[0] as the number of workers in use for this round
+                    // Callers read threadsRunning[0] as the number of workers in use for this round
                     // until the finally block sets it back to 0.
-                    threadruning[0] = threadforplugin;
+                    threadsRunning[0] = threadforplugin;
 
                     TraceInfo("GetPostProcessDocuments", string.Format("Number of loaded documents: {0}", dt.Rows.Count));
                     if (threadforplugin > 0)
                     {
-                        DocumentDispatcher Documents = new DocumentDispatcher(_config, _programID, _pluginId, this, threadforplugin, threadruning, dt, _isErrorProcessing);
+                        DocumentDispatcher Documents = new DocumentDispatcher(_config, _programID, _pluginId, this, threadforplugin, threadsRunning, dt, _isErrorProcessing);
                         // Start blocks until every worker has released its slot or been aborted,
                         // so TreadsStopped runs only after the whole batch is done.
                         Documents.Start();
@@ -215,7 +215,7 @@ namespace PAMPostProcessAssembly
             }
             finally
             {
-                threadruning[0] = 0;
+                threadsRunning[0] = 0;
                 _workerCounter++;
             }
 
