@@ -28,9 +28,9 @@ namespace PostProcessPAMSearchIndex
         /// Method sends SaveChanges message to Lucene FullText Server.
         /// </summary>
         /// <param name="sender">Sender Object (PAM)</param>
-        protected override void TreadsStopped(Documents.DocumentExecutive sender)
+        protected override void ThreadsStopped(Documents.DocumentExecutive sender)
         {
-            base.TreadsStopped(sender);
+            base.ThreadsStopped(sender);
 
             // A failed save is only logged, so stopping the threads is never blocked by the search
             // server.
@@ -241,9 +241,9 @@ namespace PostProcessPAMSearchIndex
             }
         }
 
-        protected override void TreadsStopped(Documents.DocumentExecutive sender)
+        protected override void ThreadsStopped(Documents.DocumentExecutive sender)
         {
-            base.TreadsStopped(sender);
+            base.ThreadsStopped(sender);
             try
             {
                 this._ftproxy.FTSv.SaveChanges();
@@ -422,9 +422,9 @@ namespace PostProcessPAMSearchIndex
             }
         }
 
-        protected override void TreadsStopped(Documents.DocumentExecutive sender)
+        protected override void ThreadsStopped(Documents.DocumentExecutive sender)
         {
-            base.TreadsStopped(sender);
+            base.ThreadsStopped(sender);
             try
             {
                 this._ftproxy.FTSv.SaveChanges();

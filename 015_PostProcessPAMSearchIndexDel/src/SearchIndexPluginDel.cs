@@ -70,9 +70,9 @@ namespace PostProcessPAMSearchIndexDel
         /// Index changes are saved once after all worker threads have stopped; a failed save is
         /// only traced, so stopping still completes.
         /// </summary>
-        protected override void TreadsStopped(DocumentExecutive sender)
+        protected override void ThreadsStopped(DocumentExecutive sender)
         {
-            base.TreadsStopped(sender);
+            base.ThreadsStopped(sender);
             try
             {
                 FTSv.SaveChanges();

@@ -194,9 +194,9 @@ namespace PAMPostProcessAssembly
                     {
                         DocumentDispatcher Documents = new DocumentDispatcher(_config, _programID, _pluginId, this, threadforplugin, threadsRunning, dt, _isErrorProcessing);
                         // Start blocks until every worker has released its slot or been aborted,
-                        // so TreadsStopped runs only after the whole batch is done.
+                        // so ThreadsStopped runs only after the whole batch is done.
                         Documents.Start();
-                        TreadsStopped(null);
+                        ThreadsStopped(null);
                     }
                     else
                     {
@@ -225,7 +225,7 @@ namespace PAMPostProcessAssembly
         }
 
         //Added as a separate function to enable Unit testing without thrads
-        protected virtual void TreadsStopped(DocumentExecutive sender)
+        protected virtual void ThreadsStopped(DocumentExecutive sender)
         {
         }
 

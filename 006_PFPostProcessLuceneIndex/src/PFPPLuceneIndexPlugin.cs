@@ -183,9 +183,9 @@ namespace PFPostProcessLuceneIndex
 		public PFPPLuceneIndexPlugin ()
 		{
 		}
-		protected override void TreadsStopped (DocumentExecutive sender)
+		protected override void ThreadsStopped (DocumentExecutive sender)
 		{
-			base.TreadsStopped (sender);
+			base.ThreadsStopped (sender);
 			try
 			{
 				this.FTSv.SaveChanges();
@@ -315,7 +315,7 @@ namespace PFPostProcessLuceneIndex
 
 			if (!this.IsSharepointPath (file.FilePath))
 			{
-				AuthorizationRuleCollection rules = (AuthorizationRuleCollection)sec.GetAccessRules (true, true, typeof (NTAccount));
+				AuthorizationRuleCollection rules = sec.GetAccessRules (true, true, typeof (NTAccount));
 				foreach (FileSystemAccessRule auth in rules)
 				{
 					try
@@ -350,9 +350,9 @@ namespace PFPostProcessLuceneIndex
 			}
 		}
 
-		private bool IsSharepointPath (string p_sPath)
+		private bool IsSharepointPath (string path)
 		{
-			if ((string.Compare (p_sPath, 0, "http", 0, 4, true) == 0) || (string.Compare (p_sPath, 0, "https", 0, 5, true) == 0))
+			if ((string.Compare (path, 0, "http", 0, 4, true) == 0) || (string.Compare (path, 0, "https", 0, 5, true) == 0))
 				return true;
 			return false;
 		}
