@@ -179,9 +179,9 @@ namespace PostProcessAutoTagging
 
                         cmd.SetParameter("DOCSEQID", docseqid);
                         cmd.SetParameter("TAG_ID", tagId);
-                        foreach (int nb in mbxids)
+                        foreach (int mbxid in mbxids)
                         {
-                            cmd.SetParameter("MBXID", nb);
+                            cmd.SetParameter("MBXID", mbxid);
                             cmd.ExecuteNonQuery();
                         }
 
