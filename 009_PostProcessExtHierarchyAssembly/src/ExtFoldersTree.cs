@@ -94,42 +94,42 @@ namespace PostProcessExtHierarchyAssembly
 		{
 			// Splits off only the first segment; e.g. "/a/b/c/" becomes ["a", "b/c"], and the
 			// remainder is handed to the child.
-			string []f = folderPath.Trim('/').Split (new char [] { '/' }, 2);			
-			ExtFolder sf = null;
+			string []pathParts = folderPath.Trim('/').Split (new char [] { '/' }, 2);			
+			ExtFolder subFolder = null;
 			// Folder names are matched case-sensitively as Hashtable string keys.
-			if (_subFolders.ContainsKey(f[0]))
+			if (_subFolders.ContainsKey(pathParts[0]))
 			{
-				sf = (ExtFolder) _subFolders[f[0]];
+				subFolder = (ExtFolder) _subFolders[pathParts[0]];
 			}
 
-			if (sf == null)
+			if (subFolder == null)
 			{
 				// Missing intermediate folders are created with id -1 until a row or save supplies
 				// their real id.
-				sf = new ExtFolder(-1, f[0], this);
-				_subFolders.Add(f[0], sf);
+				subFolder = new ExtFolder(-1, pathParts[0], this);
+				_subFolders.Add(pathParts[0], subFolder);
 			}
 
-			if (f.Length == 2)
-				return sf.InsertSubFolder(dbId, f[1], insFldCmd);
+			if (pathParts.Length == 2)
+				return subFolder.InsertSubFolder(dbId, pathParts[1], insFldCmd);
 			else
 			{
 				// Only the last segment of the path receives the id; intermediate folders keep
 				// whatever id they already had.
 				if (dbId > -1)
 				{
-					sf.Id = dbId;
+					subFolder.Id = dbId;
 				}
 				else
 					if (insFldCmd != null)
 				{
 					// Saving walks up and saves any unsaved ancestors first, so the whole chain
 					// gets ids.
-					sf.SaveToDB(insFldCmd);
+					subFolder.SaveToDB(insFldCmd);
 				}
 			}
 
-			return sf;
+			return subFolder;
 		}
 
 		/// <summary>
@@ -148,22 +148,22 @@ namespace PostProcessExtHierarchyAssembly
 		{
 			// Read-only lookup; returns null as soon as any segment is missing and never creates
 			// folders.
-			string []f = folderPath.Trim('/').Split (new char [] { '/' }, 2);			
-			ExtFolder sf = null;
-			if (_subFolders.ContainsKey(f[0]))
+			string []pathParts = folderPath.Trim('/').Split (new char [] { '/' }, 2);			
+			ExtFolder subFolder = null;
+			if (_subFolders.ContainsKey(pathParts[0]))
 			{
-				sf = (ExtFolder) _subFolders[f[0]];
+				subFolder = (ExtFolder) _subFolders[pathParts[0]];
 			}
 
-			if ( sf != null)
+			if ( subFolder != null)
 			{
-				if (f.Length == 2)
+				if (pathParts.Length == 2)
 				{
-					return sf.FindSubFolderByPath(f[1]);
+					return subFolder.FindSubFolderByPath(pathParts[1]);
 				}
 				else
 				{
-					return sf;
+					return subFolder;
 				}
 			}
 
@@ -198,13 +198,13 @@ namespace PostProcessExtHierarchyAssembly
 
 			if (parentId > -1)
 			{
-				bool was_open = true;
+				bool wasOpen = true;
 				try
 				{
 					// If connection was open assume it should remain open
 					if (insCmd.Connection.State != System.Data.ConnectionState.Open)
 					{
-						was_open = false;
+						wasOpen = false;
 						insCmd.Connection.Open();
 					}
 
@@ -243,7 +243,7 @@ namespace PostProcessExtHierarchyAssembly
 				{
 					// Closes the connection only if this call opened it, so a caller holding it
 					// open across recursive saves keeps it open.
-					if (!was_open)
+					if (!wasOpen)
 						insCmd.Connection.Close();
 				}
 			}
