@@ -315,13 +315,13 @@ namespace JalvaTo
 
                     trans = conn.BeginTransaction();
 
-                    long idR1 = DB.GetRecipientIdByAddress(Recipient.UNDISCLOSED, conn, trans);
-                    long idR2 = DB.GetRecipientIdByAddress(Recipient.UNDEFINED, conn, trans);
+                    long undisclosedId = DB.GetRecipientIdByAddress(Recipient.UNDISCLOSED, conn, trans);
+                    long undefinedId = DB.GetRecipientIdByAddress(Recipient.UNDEFINED, conn, trans);
 
                     // -1 from the lookup means the address is not in the database yet.
-                    if (idR1 == -1)
+                    if (undisclosedId == -1)
                     {
-                        if (DB.InsertIntoRecipientsTable(Recipient.UNDISCLOSED, Recipient.UNDISCLOSED, out idR1, conn, trans) == ProcessResult.FAILED)
+                        if (DB.InsertIntoRecipientsTable(Recipient.UNDISCLOSED, Recipient.UNDISCLOSED, out undisclosedId, conn, trans) == ProcessResult.FAILED)
                         {
                             // On a failed insert the transaction is rolled back and neither
                             // default goes into the cache.
@@ -332,13 +332,13 @@ namespace JalvaTo
 
                             return;
                         }
-                        TraceDebugInfo("InsertDefaultRecipients", string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDISCLOSED, idR1));
-                        Log.Info(string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDISCLOSED, idR1));
+                        TraceDebugInfo("InsertDefaultRecipients", string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDISCLOSED, undisclosedId));
+                        Log.Info(string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDISCLOSED, undisclosedId));
                     }
 
-                    if (idR2 == -1)
+                    if (undefinedId == -1)
                     {
-                        if (DB.InsertIntoRecipientsTable(Recipient.UNDEFINED, Recipient.UNDEFINED, out idR2, conn, trans) == ProcessResult.FAILED)
+                        if (DB.InsertIntoRecipientsTable(Recipient.UNDEFINED, Recipient.UNDEFINED, out undefinedId, conn, trans) == ProcessResult.FAILED)
                         {
                             if (trans != null)
                             {
@@ -347,16 +347,16 @@ namespace JalvaTo
 
                             return;
                         }
-                        TraceDebugInfo("InsertDefaultRecipients", string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDEFINED, idR2));
-                        Log.Info(string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDEFINED, idR2));
+                        TraceDebugInfo("InsertDefaultRecipients", string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDEFINED, undefinedId));
+                        Log.Info(string.Format("Recipient has been inserted to the DB and to the cache for address '{0}'. Recipient ID = '{1}'.", Recipient.UNDEFINED, undefinedId));
                     }
 
                     trans.Commit();
 
                     // The defaults are cached only once committed. AddRecipientToCache ignores ids
                     // of 0 or less, so an unresolved id is never stored.
-                    AddRecipientToCache(Recipient.UNDISCLOSED, idR1);
-                    AddRecipientToCache(Recipient.UNDEFINED, idR2);
+                    AddRecipientToCache(Recipient.UNDISCLOSED, undisclosedId);
+                    AddRecipientToCache(Recipient.UNDEFINED, undefinedId);
                 }
                 catch (Exception ex)
                 {
@@ -1004,17 +1004,17 @@ namespace JalvaTo
                     adr = adr.Trim();
                     // Markers are searched in order "=?", charset "?", encoding "?", and closing
                     // "?=", so the encoded text between them cannot end the word early.
-                    int i3 = adr.IndexOf("=?");
-                    int i1 = i3 >= 0 ? adr.IndexOf("?", i3 + 2) : -1;
-                    int i2 = i1 >= 0 ? adr.IndexOf("?", i1 + 1) : -1;
-                    int i4 = i2 >= 0 ? adr.IndexOf("?=", i2 + 1) : -1;
+                    int wordStart = adr.IndexOf("=?");
+                    int charsetEnd = wordStart >= 0 ? adr.IndexOf("?", wordStart + 2) : -1;
+                    int encodingEnd = charsetEnd >= 0 ? adr.IndexOf("?", charsetEnd + 1) : -1;
+                    int wordEnd = encodingEnd >= 0 ? adr.IndexOf("?=", encodingEnd + 1) : -1;
 
                     // Only an encoded word at the very start is decoded; any plain text before one
                     // is copied out first and the loop comes back with the word at the front. Text
                     // with no complete encoded word is copied as it is.
-                    if (i3 == 0 && i4 >= 0)
+                    if (wordStart == 0 && wordEnd >= 0)
                     {
-                        string s1 = adr.Substring(i3, i4 - i3 + 2);
+                        string encodedWord = adr.Substring(wordStart, wordEnd - wordStart + 2);
                         // Decoding uses the attachment name parser of System.Net.Mail. On the
                         // first ArgumentException the charset is replaced with us-ascii and the
                         // decode is tried once more; if that also fails, the word is skipped
@@ -1023,9 +1023,9 @@ namespace JalvaTo
                         {
                             try
                             {
-                                string ss = System.Net.Mail.Attachment.CreateAttachmentFromString(string.Empty, s1).Name;
+                                string decodedWord = System.Net.Mail.Attachment.CreateAttachmentFromString(string.Empty, encodedWord).Name;
                                 if (sb.Length > 0) sb.Append(" ");
-                                sb.Append(ss);
+                                sb.Append(decodedWord);
                                 // Setting i to 2 ends the retry loop after a successful decode.
                                 i = 2;
                             }
@@ -1033,17 +1033,17 @@ namespace JalvaTo
                             {
                                 if (i == 0)
                                 {
-                                    int j = s1.IndexOf("?", 2);
-                                    if (j > 0) s1 = "=?us-ascii?" + s1.Remove(0, j + 1);
+                                    int j = encodedWord.IndexOf("?", 2);
+                                    if (j > 0) encodedWord = "=?us-ascii?" + encodedWord.Remove(0, j + 1);
                                 }
                             }
                         }
 
-                        adr = adr.Substring(i4 + 2);
+                        adr = adr.Substring(wordEnd + 2);
                     }
                     else
                     {
-                        if (i4 == -1)
+                        if (wordEnd == -1)
                         {
                             if (sb.Length > 0) sb.Append(" ");
                             sb.Append(adr);
@@ -1052,8 +1052,8 @@ namespace JalvaTo
                         else
                         {
                             if (sb.Length > 0) sb.Append(" ");
-                            sb.Append(adr.Substring(0, i3));
-                            adr = adr.Substring(i3);
+                            sb.Append(adr.Substring(0, wordStart));
+                            adr = adr.Substring(wordStart);
                         }
                     }
                 }

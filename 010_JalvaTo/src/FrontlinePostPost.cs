@@ -13,13 +13,13 @@ namespace JalvaTo
         public Dictionary<string, int> CountPerItem { get; set; }
         public Dictionary<string, double> AverageTimePerItem { get; set; }
 
-        private Dictionary<string, double> averageTimePerItemTmp { get; set; }
+        private Dictionary<string, double> totalTimePerItem { get; set; }
 
         public StatisticResult()
         {
             CountPerItem = new Dictionary<string, int>();
             AverageTimePerItem = new Dictionary<string, double>();
-            averageTimePerItemTmp = new Dictionary<string, double>();
+            totalTimePerItem = new Dictionary<string, double>();
         }
 
         /// <summary>
@@ -53,25 +53,25 @@ namespace JalvaTo
                 }
 
                 // average
-                double value2 = 0;
+                double totalTime = 0;
 
                 // Holds running sums of milliseconds per name, and the averages are derived from
                 // them below.
-                if (averageTimePerItemTmp.TryGetValue(item.Name, out value2))
+                if (totalTimePerItem.TryGetValue(item.Name, out totalTime))
                 {
                     // key exists
-                    averageTimePerItemTmp[item.Name] = averageTimePerItemTmp[item.Name] + item.TotalTime;
+                    totalTimePerItem[item.Name] = totalTimePerItem[item.Name] + item.TotalTime;
                 }
                 else
                 {
                     // key missing
-                    averageTimePerItemTmp.Add(item.Name, item.TotalTime);
+                    totalTimePerItem.Add(item.Name, item.TotalTime);
                 }
             }
 
             // The count is never zero here, because every name in the sums was also counted above.
             // Example: three "Parse" items taking 10, 20 and 30 ms give 60 / 3 = 20.
-            foreach (KeyValuePair<string, double> item in averageTimePerItemTmp)
+            foreach (KeyValuePair<string, double> item in totalTimePerItem)
             {
                 // Every key in the sums was also added to CountPerItem, so this lookup cannot
                 // miss.

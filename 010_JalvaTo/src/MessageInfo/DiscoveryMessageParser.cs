@@ -291,10 +291,10 @@ namespace JalvaTo.MessageInfo
                 object internetHeader = info.GetPropertyByName("007D001F");
                 if (internetHeader == null)
                 {
-                    object internetHeader2 = info.GetPropertyByName("007D001E");
-                    if (internetHeader2 != null)
+                    object ansiInternetHeader = info.GetPropertyByName("007D001E");
+                    if (ansiInternetHeader != null)
                     {
-                        _internetHeader = internetHeader2.ToString();
+                        _internetHeader = ansiInternetHeader.ToString();
                     }
                 }
                 else
@@ -1004,10 +1004,10 @@ namespace JalvaTo.MessageInfo
             object internetHeader = info.GetPropertyByName("007D001F");
             if (internetHeader == null)
             {
-                object internetHeader2 = info.GetPropertyByName("007D001E");
-                if (internetHeader2 != null)
+                object ansiInternetHeader = info.GetPropertyByName("007D001E");
+                if (ansiInternetHeader != null)
                 {
-                    internetHeaders = internetHeader2.ToString();
+                    internetHeaders = ansiInternetHeader.ToString();
                 }
             }
             else
