@@ -389,9 +389,9 @@ namespace PostProcessBelberelCRM
                         // Line continues if it start with a space or horizontal tab character
                         switch (transformedLine[0])
                         {
-                            case '\x9':
+                            case '\t':
                             case ' ':
-                                data += " " + transformedLine.TrimStart(' ', '\x9');
+                                data += " " + transformedLine.TrimStart(' ', '\t');
                                 continue;
                         }
                         // If a line does not continue the header, it is consumed anyway, but that
