@@ -106,59 +106,59 @@ namespace PostProcessNotifier
 		/// </summary>
 		public static string RenderTable(ArrayList documents)
 		{
-			HtmlTable table01 = new HtmlTable();
-			table01.Border = 2;
+			HtmlTable table = new HtmlTable();
+			table.Border = 2;
 			
 			// header
-			HtmlTableRow r01 = new HtmlTableRow();
-			r01.BgColor = "Yellow";
+			HtmlTableRow headerRow = new HtmlTableRow();
+			headerRow.BgColor = "Yellow";
 
-			HtmlTableCell c01 = new HtmlTableCell();
-			HtmlTableCell c02 = new HtmlTableCell();
-			HtmlTableCell c03 = new HtmlTableCell();
-			HtmlTableCell c04 = new HtmlTableCell();
-			HtmlTableCell c05 = new HtmlTableCell();
+			HtmlTableCell mbxIdHeader = new HtmlTableCell();
+			HtmlTableCell mailboxHeader = new HtmlTableCell();
+			HtmlTableCell docGuidHeader = new HtmlTableCell();
+			HtmlTableCell wordIdHeader = new HtmlTableCell();
+			HtmlTableCell wordHeader = new HtmlTableCell();
 
-			c01.InnerText = "MBXID";
-			c02.InnerText = "MAILBOX (RDN)";
-			c03.InnerText = "DOCGUID";
-			c04.InnerText = "WORD_ID";
-			c05.InnerText = "Word";
+			mbxIdHeader.InnerText = "MBXID";
+			mailboxHeader.InnerText = "MAILBOX (RDN)";
+			docGuidHeader.InnerText = "DOCGUID";
+			wordIdHeader.InnerText = "WORD_ID";
+			wordHeader.InnerText = "Word";
 						
-			r01.Cells.Add(c01);
-			r01.Cells.Add(c02);
-			r01.Cells.Add(c03);
-			r01.Cells.Add(c04);
-			r01.Cells.Add(c05);
+			headerRow.Cells.Add(mbxIdHeader);
+			headerRow.Cells.Add(mailboxHeader);
+			headerRow.Cells.Add(docGuidHeader);
+			headerRow.Cells.Add(wordIdHeader);
+			headerRow.Cells.Add(wordHeader);
 
-			table01.Rows.Add(r01);
+			table.Rows.Add(headerRow);
 
 			// values
 			foreach(DocumentNotification dn in documents) 
 			{
-				HtmlTableRow r02 = new HtmlTableRow();
+				HtmlTableRow row = new HtmlTableRow();
 
-				HtmlTableCell c06 = new HtmlTableCell();
-				HtmlTableCell c07 = new HtmlTableCell();
-				HtmlTableCell c08 = new HtmlTableCell();
-				HtmlTableCell c09 = new HtmlTableCell();
-				HtmlTableCell c10 = new HtmlTableCell();
+				HtmlTableCell mbxIdCell = new HtmlTableCell();
+				HtmlTableCell mailboxCell = new HtmlTableCell();
+				HtmlTableCell docGuidCell = new HtmlTableCell();
+				HtmlTableCell wordIdCell = new HtmlTableCell();
+				HtmlTableCell wordCell = new HtmlTableCell();
 
-				c06.InnerText = dn.MBXID.ToString();
-				c07.InnerText = dn.RDN;
+				mbxIdCell.InnerText = dn.MBXID.ToString();
+				mailboxCell.InnerText = dn.RDN;
 				// InnerText HTML-encodes its value, so words and mailbox names render as plain
 				// text and not as markup.
-				c08.InnerText = dn.DOCGUID.ToString();
-				c09.InnerText = dn.WORDID.ToString();
-				c10.InnerText = dn.Word;
+				docGuidCell.InnerText = dn.DOCGUID.ToString();
+				wordIdCell.InnerText = dn.WORDID.ToString();
+				wordCell.InnerText = dn.Word;
 
-				r02.Cells.Add(c06);
-				r02.Cells.Add(c07);
-				r02.Cells.Add(c08);
-				r02.Cells.Add(c09);
-				r02.Cells.Add(c10);
+				row.Cells.Add(mbxIdCell);
+				row.Cells.Add(mailboxCell);
+				row.Cells.Add(docGuidCell);
+				row.Cells.Add(wordIdCell);
+				row.Cells.Add(wordCell);
 
-				table01.Rows.Add(r02);
+				table.Rows.Add(row);
 			}
 
 			// render table
@@ -168,16 +168,16 @@ namespace PostProcessNotifier
 			sw = new StringWriter();
 			htw = new HtmlTextWriter(sw);
 
-			table01.RenderControl(htw);
+			table.RenderControl(htw);
 
 			// The writer is read before it is closed, because the text lives in the StringWriter
 			// buffer.
-			string string01 = sw.ToString();
+			string html = sw.ToString();
 
 			htw.Close();
 			sw.Close();
 
-			return string01;
+			return html;
 		}
 	}
 
