@@ -385,32 +385,32 @@ namespace PostProcessRecipients
                     //  organizationalPerson
                     //  user
 
-                    bool test1 = false;
-                    bool test2 = false;
-                    bool test3 = false;
-                    bool test4 = false;
+                    bool bTop = false;
+                    bool bUser = false;
+                    bool bPerson = false;
+                    bool bOrgPerson = false;
                     object[] typeChain = (object[])de.Properties["objectClass"].Value;
-                    foreach (string test in typeChain)
+                    foreach (string className in typeChain)
                     {
-                        switch (test)
+                        switch (className)
                         {
                             case "top":
-                                test1 = true;
+                                bTop = true;
                                 break;
                             case "user":
-                                test2 = true;
+                                bUser = true;
                                 break;
                             case "person":
-                                test3 = true;
+                                bPerson = true;
                                 break;
                             case "organizationalPerson":
-                                test4 = true;
+                                bOrgPerson = true;
                                 break;
                         }
                     }
                     // A mailbox user must carry all four classes top, person, organizationalPerson
                     // and user; anything else is rejected with an error text.
-                    if (!(test1 && test2 && test3 && test4))
+                    if (!(bTop && bUser && bPerson && bOrgPerson))
                     {
                         errorText = "Property objectClass is incorrect for mailbox " + de.Path;
                         return null;
@@ -574,18 +574,18 @@ namespace PostProcessRecipients
                     //  top
                     //  group
 
-                    bool test1 = false;
-                    bool test2 = false;
+                    bool bTop = false;
+                    bool bGroup = false;
                     object[] typeChain = (object[])de.Properties["objectClass"].Value;
-                    foreach (string test in typeChain)
+                    foreach (string className in typeChain)
                     {
-                        switch (test)
+                        switch (className)
                         {
                             case "top":
-                                test1 = true;
+                                bTop = true;
                                 break;
                             case "group":
-                                test2 = true;
+                                bGroup = true;
                                 break;
                             case "msExchDynamicDistributionList":
                                 maybeDynDL = true;
@@ -595,7 +595,7 @@ namespace PostProcessRecipients
                     // A group must have "top" plus either "group" or the dynamic distribution list
                     // class; dynamic lists have no sAMAccountName, so cn is used as their logon
                     // name below.
-                    if (!(test1 && (test2 || maybeDynDL)))
+                    if (!(bTop && (bGroup || maybeDynDL)))
                     {
                         errorText = "Property objectClass is incorrect for group " + de.Path;
                         return null;
@@ -764,25 +764,25 @@ namespace PostProcessRecipients
                     //  top
                     //  group
 
-                    bool test1 = false;
-                    bool test2 = false;
+                    bool bTop = false;
+                    bool bGroup = false;
                     object[] typeChain = (object[])de.Properties["objectClass"].Value;
-                    foreach (string test in typeChain)
+                    foreach (string className in typeChain)
                     {
-                        switch (test)
+                        switch (className)
                         {
                             case "top":
-                                test1 = true;
+                                bTop = true;
                                 break;
                             case "group":
-                                test2 = true;
+                                bGroup = true;
                                 break;
                             case "msExchDynamicDistributionList":
                                 maybeDynDL = true;
                                 break;
                         }
                     }
-                    if (!(test1 && (test2 || maybeDynDL)))
+                    if (!(bTop && (bGroup || maybeDynDL)))
                     {
                         errorText = "Property objectClass is incorrect for group " + de.Path;
                         return null;
@@ -994,37 +994,37 @@ namespace PostProcessRecipients
 
         private static DirectoryEntry SafeOpenDirectoryEntry(string path)
         {
-            string path2open = String.Empty;
+            string pathToOpen = String.Empty;
 
             try
             {
                 // The corrected path is tried first; if binding fails, the raw path is tried as
                 // given, and null is returned only when both fail.
-                path2open = CorrectLDAPPath(path);
+                pathToOpen = CorrectLDAPPath(path);
 
-                DirectoryEntry de2 = new DirectoryEntry(path2open);
+                DirectoryEntry entry = new DirectoryEntry(pathToOpen);
                 // Reading Name forces a bind so an unreachable object is detected before the entry
                 // is returned.
-                string temp = de2.Name;
-                return de2;
+                string temp = entry.Name;
+                return entry;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 Trace.WriteLine("SafeOpenDirectoryEntry >> Failed to open object: "
-                    + path2open + System.Environment.NewLine + ex2.Message);
+                    + pathToOpen + System.Environment.NewLine + ex.Message);
             }
 
             try
             {
-                DirectoryEntry de3 = new DirectoryEntry(path);
-                string temp = de3.Name;
-                return de3;
+                DirectoryEntry entry = new DirectoryEntry(path);
+                string temp = entry.Name;
+                return entry;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 // perform extended error log
                 Trace.WriteLine("SafeOpenDirectoryEntry >> Failed to open object: "
-                    + path + System.Environment.NewLine + ex3.Message);
+                    + path + System.Environment.NewLine + ex.Message);
 
                 return null;
             }
@@ -1041,10 +1041,10 @@ namespace PostProcessRecipients
                 if (path.Trim().Length == 0)
                     return String.Empty;
 
-                string upex = path.ToUpper();
+                string upperPath = path.ToUpper();
                 // Potential positions where to split the path
-                int cnpos = upex.IndexOf("CN=");
-                int oupos = upex.IndexOf("OU=");
+                int cnpos = upperPath.IndexOf("CN=");
+                int oupos = upperPath.IndexOf("OU=");
                 if (cnpos < 0 && oupos < 0)
                 {
                     return path;
@@ -1140,9 +1140,9 @@ namespace PostProcessRecipients
                         bool bComputer = false;
 
                         object[] typeChain = (object[])de.Properties["objectClass"].Value;
-                        foreach (string test in typeChain)
+                        foreach (string className in typeChain)
                         {
-                            switch (test)
+                            switch (className)
                             {
                                 case "top":
                                     bTop = true;
@@ -1233,7 +1233,7 @@ namespace PostProcessRecipients
                          */
 
                         string search_base = String.Empty;
-                        string filter1 = String.Empty;
+                        string dynamicFilter = String.Empty;
                         string newbase = _baseLDAP;
 
                         if (de.Properties.Contains("msexchdynamicdlbasedn"))
@@ -1243,12 +1243,12 @@ namespace PostProcessRecipients
 
                         if (de.Properties.Contains("msexchdynamicdlfilter"))
                         {
-                            filter1 = de.Properties["msexchdynamicdlfilter"].Value.ToString();
+                            dynamicFilter = de.Properties["msexchdynamicdlfilter"].Value.ToString();
                         }
 
                         search_base = newbase + search_base;
 
-                        List<XChild> res = SearchADQueryBasedGroupMembers(search_base, filter1);
+                        List<XChild> res = SearchADQueryBasedGroupMembers(search_base, dynamicFilter);
                         string currentPath = String.Empty;
                         string tempPath = String.Empty;
                         if (res != null)
@@ -1321,13 +1321,13 @@ namespace PostProcessRecipients
                             searcher.PropertiesToLoad.Add(attribRange);
 
                             // FindOne on an entry searcher with filter (objectClass=*) returns the
-                            // group itself; it is assumed to return a result, since rslt is not
+                            // group itself; it is assumed to return a result, since groupResult is not
                             // checked for null.
-                            SearchResult rslt = searcher.FindOne();
+                            SearchResult groupResult = searcher.FindOne();
 
-                            if (rslt.Properties.Contains(attribRange))
+                            if (groupResult.Properties.Contains(attribRange))
                             {
-                                foreach (var directoryMember in rslt.Properties[attribRange])
+                                foreach (var directoryMember in groupResult.Properties[attribRange])
                                 {
                                     // Only string values are kept; other value types in the range
                                     // result are skipped silently.
@@ -1540,16 +1540,16 @@ namespace PostProcessRecipients
                 {
                     // first test if dyn group... is available
 
-                    bool test1 = false;
+                    bool bTop = false;
                     bool maybeDynDL = false;
 
                     object[] typeChain = (object[])de.Properties["objectClass"].Value;
-                    foreach (string test in typeChain)
+                    foreach (string className in typeChain)
                     {
-                        switch (test)
+                        switch (className)
                         {
                             case "top":
-                                test1 = true;
+                                bTop = true;
                                 break;
                             case "msExchDynamicDistributionList":
                                 maybeDynDL = true;
@@ -1558,7 +1558,7 @@ namespace PostProcessRecipients
                     }
                     // A query-based list is detected only by the classes top and
                     // msExchDynamicDistributionList together.
-                    if (test1 && maybeDynDL)
+                    if (bTop && maybeDynDL)
                     {
                         return true;
                     }
@@ -1578,18 +1578,18 @@ namespace PostProcessRecipients
             try
             {
                 string cPath = adPath;
-                string upex = adPath.ToUpper();
+                string upperPath = adPath.ToUpper();
 
                 if (String.IsNullOrEmpty(adPath))
                     return String.Empty;
 
-                if (upex.StartsWith("LDAP://", true, CultureInfo.InvariantCulture) || upex.StartsWith("GC:", true, CultureInfo.InvariantCulture))
+                if (upperPath.StartsWith("LDAP://", true, CultureInfo.InvariantCulture) || upperPath.StartsWith("GC:", true, CultureInfo.InvariantCulture))
                 {
                     // Minimum position by identifying the first common
                     // string by LDAP quries for CN (common name) or OU (organizational unit)
 
-                    int l = upex.IndexOf("CN=");
-                    int m = upex.IndexOf("OU=");
+                    int l = upperPath.IndexOf("CN=");
+                    int m = upperPath.IndexOf("OU=");
                     // The cut starts at the earlier of "CN=" and "OU="; if neither is present, it
                     // starts right after the protocol prefix.
                     if (l < 0)
@@ -1606,10 +1606,10 @@ namespace PostProcessRecipients
                         // in case nothing found, we will start right after the
                         // startup string
 
-                        if (upex.StartsWith("LDAP://", true, CultureInfo.InvariantCulture))
-                            l = upex.IndexOf("LDAP://") + 7;
+                        if (upperPath.StartsWith("LDAP://", true, CultureInfo.InvariantCulture))
+                            l = upperPath.IndexOf("LDAP://") + 7;
                         else
-                            l = upex.IndexOf("GC://") + 5;
+                            l = upperPath.IndexOf("GC://") + 5;
                     }
                     
                     cPath = adPath.Substring(l);

@@ -307,10 +307,10 @@ namespace PostProcessRecipients
                             int recipientid = 0;
                             // When no row exists, recipientid stays 0 and the sets are stored
                             // under 0.
-                            ExpRecipientList rlist = DB.GetRecipients(email, -1);
-                            if (rlist != null && rlist.Count > 0)
+                            ExpRecipientList recipients = DB.GetRecipients(email, -1);
+                            if (recipients != null && recipients.Count > 0)
                             {
-                                recipientid = rlist[0].Id;
+                                recipientid = recipients[0].Id;
                             }
 
                             string dlrecipid = string.Empty;

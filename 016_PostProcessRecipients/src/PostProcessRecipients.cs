@@ -80,9 +80,9 @@ namespace PostProcessRecipients
                         return;
                     }
                     
-                    int returnV = db.AddDocDLRecipMembers(docseqid, newDLRecipientID);
+                    int result = db.AddDocDLRecipMembers(docseqid, newDLRecipientID);
 
-                    if (returnV == -1)
+                    if (result == -1)
                     {
                         TraceError("ProcessDLGroup", new Exception("Failed to insert document distribution relationship"));
                         return;
@@ -108,9 +108,9 @@ namespace PostProcessRecipients
                     {
                         #region database
                         TraceInfo("ProcessDLGroup >> Found user in the list.");
-                        int returnV = db.AddDocDLRecipMembers(docseqid, groupDLRecipID);
+                        int result = db.AddDocDLRecipMembers(docseqid, groupDLRecipID);
 
-                        if (returnV == -1)
+                        if (result == -1)
                         {
                             TraceError("ProcessDLGroup", new Exception("Failed to insert document distribution relationship"));
                             return;
@@ -129,9 +129,9 @@ namespace PostProcessRecipients
                             return;
                         }
                         
-                        int returnV = db.AddDocDLRecipMembers(docseqid, newDLRecipientID);
+                        int result = db.AddDocDLRecipMembers(docseqid, newDLRecipientID);
 
-                        if(returnV == -1)
+                        if(result == -1)
                         {
                             TraceError("ProcessDLGroup", new Exception("Failed to insert document distribution relationship"));
                             return;
