@@ -40,7 +40,7 @@ namespace PostProcessObratra
             try
             {
                 objCmd = new BraroRo.Data.PamDBCommand();
-                objCmd.Connection = new BraroRo.Data.PamDBConnection((DatabaseType)this._config.dbType[this._programID]);
+                objCmd.Connection = new BraroRo.Data.PamDBConnection(this._config.dbType[this._programID]);
                 objCmd.Connection.ConnectionString = this._config.connString[this._programID];
 
                 string szSql = "DELETE FROM " + _config.schema[this._programID] + ".PAM_TMPCONIMPORTTYPES";
@@ -72,7 +72,7 @@ namespace PostProcessObratra
             try
             {
                 objCmd = new BraroRo.Data.PamDBCommand();
-                objCmd.Connection = new BraroRo.Data.PamDBConnection((DatabaseType)this._config.dbType[this._programID]);
+                objCmd.Connection = new BraroRo.Data.PamDBConnection(this._config.dbType[this._programID]);
                 objCmd.Connection.ConnectionString = this._config.connString[this._programID];
 
                 String szSql = String.Empty;
@@ -142,7 +142,7 @@ namespace PostProcessObratra
         protected Int32 ProcessMailDocContents(Int64 docSeqId)
         {
             Int32 iCount = 0;
-            using (BraroRo.Data.PamDBConnection objConn = new BraroRo.Data.PamDBConnection((DatabaseType)this._config.dbType[this._programID]))
+            using (BraroRo.Data.PamDBConnection objConn = new BraroRo.Data.PamDBConnection(this._config.dbType[this._programID]))
             using (BraroRo.Data.PamDBCommand objCmd = new BraroRo.Data.PamDBCommand())
             {
                 objCmd.Connection = objConn;
@@ -176,7 +176,7 @@ namespace PostProcessObratra
             try
             {
                 cmd = new BraroRo.Data.PamDBCommand();
-                cmd.Connection = new BraroRo.Data.PamDBConnection((DatabaseType)_config.dbType[_programID]);
+                cmd.Connection = new BraroRo.Data.PamDBConnection(_config.dbType[_programID]);
                 cmd.Connection.ConnectionString = _config.connString[_programID];
 
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
