@@ -221,9 +221,9 @@ namespace ScriptAPI
 
 					// update the old entries
 
-					for (int num = 0; num < envInfo.RecipientCount(); num++)
+					for (int i = 0; i < envInfo.RecipientCount(); i++)
 					{
-						structContactInfo entry = envInfo.GetRecipientByIndex(num);
+						structContactInfo entry = envInfo.GetRecipientByIndex(i);
 
 						// An envelope entry matches by address or by expanded address, ignoring
 						// case. It takes the main entry's display name, and takes its type only
@@ -306,7 +306,7 @@ namespace ScriptAPI
 		/// </summary>
 		public SMessageInfo Analyse(String filePath)
 		{
-			EXCHANGEPAMATTACHMENTLib.MsgReaderClass rclass = null;
+			EXCHANGEPAMATTACHMENTLib.MsgReaderClass msgReader = null;
 			EXCHANGEPAMATTACHMENTLib.OWARenderer owa = null;
 			EXCHANGEPAMATTACHMENTLib.MsgInfo info = null;
 
@@ -317,8 +317,8 @@ namespace ScriptAPI
 				owa = new OWARendererClass();
 				owa.AnalyseMSG(filePath, Path.GetDirectoryName(filePath), 1);
 
-				rclass = new MsgReaderClass();
-				object o = rclass.ReadMessage(filePath, 1);
+				msgReader = new MsgReaderClass();
+				object o = msgReader.ReadMessage(filePath, 1);
 
 				try
 				{
@@ -354,10 +354,10 @@ namespace ScriptAPI
 					info = null;
 				}
 
-				if (rclass != null)
+				if (msgReader != null)
 				{
-					Marshal.ReleaseComObject(rclass);
-					rclass = null;
+					Marshal.ReleaseComObject(msgReader);
+					msgReader = null;
 				}
 			}
 		}
@@ -368,8 +368,8 @@ namespace ScriptAPI
 		/// </summary>
 		public SMessageInfo Analyse(string docguid, int flag)
 		{
-			PAMEXHANDLERLib.AspHandlerClass hclass = null;
-			EXCHANGEPAMATTACHMENTLib.MsgReaderClass rclass = null;
+			PAMEXHANDLERLib.AspHandlerClass aspHandler = null;
+			EXCHANGEPAMATTACHMENTLib.MsgReaderClass msgReader = null;
 			EXCHANGEPAMATTACHMENTLib.MsgInfo info = null;
 			EXCHANGEPAMATTACHMENTLib.MsgInfo jinfo = null;
 
@@ -378,12 +378,12 @@ namespace ScriptAPI
 			try
 			{
 				SMessageInfo sinfo = new SMessageInfo(docguid);
-				hclass = new PAMEXHANDLERLib.AspHandlerClass();
+				aspHandler = new PAMEXHANDLERLib.AspHandlerClass();
 
-				filePath = hclass.GetMSGFileOnly(docguid, 0, 0, "");
+				filePath = aspHandler.GetMSGFileOnly(docguid, 0, 0, "");
 
-				rclass = new MsgReaderClass();
-				object o = rclass.ReadMessage(filePath, 1);
+				msgReader = new MsgReaderClass();
+				object o = msgReader.ReadMessage(filePath, 1);
 
 				try
 				{
@@ -444,16 +444,16 @@ namespace ScriptAPI
 			}
 			finally
 			{
-				if (hclass != null)
+				if (aspHandler != null)
 				{
-					Marshal.ReleaseComObject(hclass);
-					hclass = null;
+					Marshal.ReleaseComObject(aspHandler);
+					aspHandler = null;
 				}
 	
-				if (rclass != null)
+				if (msgReader != null)
 				{
-					Marshal.ReleaseComObject(rclass);
-					rclass = null;
+					Marshal.ReleaseComObject(msgReader);
+					msgReader = null;
 				}
 				
 				if (info != null)
@@ -485,10 +485,10 @@ namespace ScriptAPI
 			object header = info.GetPropertyByName("007D001F");
 			if (header == null)
 			{
-				object header2 = info.GetPropertyByName("007D001E");
-				if (header2 != null)
+				object ansiHeader = info.GetPropertyByName("007D001E");
+				if (ansiHeader != null)
 				{
-					internetHeader = header2.ToString();
+					internetHeader = ansiHeader.ToString();
 				}
 			}
 			else
