@@ -133,12 +133,12 @@ namespace FTObjects
                     size = adr.Length;
 
                     int offset = adr.IndexOf("=?");
-                    int offset1 = offset >= 0 ? adr.IndexOf("?", offset + 2) : -1;
-                    int offset2 = offset1 >= 0 ? adr.IndexOf("?", offset1 + 1) : -1;
-                    int offset3 = offset2 >= 0 ? adr.IndexOf("?=", offset2 + 1) : -1;
-                    if (offset == 0 && offset3 >= 0)
+                    int charsetEnd = offset >= 0 ? adr.IndexOf("?", offset + 2) : -1;
+                    int encodingEnd = charsetEnd >= 0 ? adr.IndexOf("?", charsetEnd + 1) : -1;
+                    int wordEnd = encodingEnd >= 0 ? adr.IndexOf("?=", encodingEnd + 1) : -1;
+                    if (offset == 0 && wordEnd >= 0)
                     {
-                        string mimepart = adr.Substring(offset, offset3 - offset + 2);
+                        string mimepart = adr.Substring(offset, wordEnd - offset + 2);
                         // Two tries at most. If the charset is unknown, the second try relabels
                         // the word as us-ascii, and setting i to 2 ends the loop once it succeeds.
                         for (int i = 0; i < 2; i++)
@@ -168,7 +168,7 @@ namespace FTObjects
                                 }
                             }
                         }
-                        adr = adr.Substring(offset3 + 2);
+                        adr = adr.Substring(wordEnd + 2);
                     }
                     else if (offset == -1)
                     {
