@@ -363,7 +363,7 @@ namespace PostProcessRecipients
                 {
                     try
                     {
-                        int index1 = reader.GetOrdinal("DL_RECIPID");
+                        int dlRecipIdIndex = reader.GetOrdinal("DL_RECIPID");
 
                         while (reader.Read())
                         {
@@ -371,7 +371,7 @@ namespace PostProcessRecipients
                             {
                                 // A row that fails to convert is logged and skipped, so the list
                                 // may hold fewer rows than the procedure returned.
-                                string dlRecipID = reader.GetValue(index1).ToString();
+                                string dlRecipID = reader.GetValue(dlRecipIdIndex).ToString();
 
                                 items.Add(dlRecipID);
                             }
@@ -448,20 +448,20 @@ namespace PostProcessRecipients
                 {
                     try
                     {
-                        int index1 = reader.GetOrdinal("DL_RECIPID");
-                        int index2 = reader.GetOrdinal("RECIPIENT_ID");
-                        int index3 = reader.GetOrdinal("SID");
-                        int index4 = reader.GetOrdinal("DISPLAYNAME");
+                        int dlRecipIdIndex = reader.GetOrdinal("DL_RECIPID");
+                        int recipientIdIndex = reader.GetOrdinal("RECIPIENT_ID");
+                        int sidIndex = reader.GetOrdinal("SID");
+                        int displayNameIndex = reader.GetOrdinal("DISPLAYNAME");
                         while (reader.Read())
                         {
                             try
                             {
                                 GroupRecipientMember member = new GroupRecipientMember();
 
-                                member.DLRecipID = reader.GetValue(index1).ToString();
-                                member.RecipID= Convert.ToInt32(reader.GetValue(index2));
-                                member.Sid= reader.GetValue(index3).ToString();
-                                member.DisplayName = reader.GetValue(index4).ToString();
+                                member.DLRecipID = reader.GetValue(dlRecipIdIndex).ToString();
+                                member.RecipID= Convert.ToInt32(reader.GetValue(recipientIdIndex));
+                                member.Sid= reader.GetValue(sidIndex).ToString();
+                                member.DisplayName = reader.GetValue(displayNameIndex).ToString();
 
 
                                 items.Add(member);
@@ -539,20 +539,20 @@ namespace PostProcessRecipients
                 {
                     try
                     {
-                        int index1 = reader.GetOrdinal("ID");
-                        int index2 = reader.GetOrdinal("RECIP_NAME");
-                        int index3 = reader.GetOrdinal("ADDRESS");
-                        int index4 = reader.GetOrdinal("ADDRESS_TYPE");
+                        int idIndex = reader.GetOrdinal("ID");
+                        int nameIndex = reader.GetOrdinal("RECIP_NAME");
+                        int addressIndex = reader.GetOrdinal("ADDRESS");
+                        int addressTypeIndex = reader.GetOrdinal("ADDRESS_TYPE");
                         while (reader.Read())
                         {
                             try
                             {
                                 ExpRecipient item = new ExpRecipient();
 
-                                item.Id = Convert.ToInt32(reader.GetValue(index1));
-                                item.Name = reader.GetValue(index2).ToString();
-                                item.Address = reader.GetValue(index3).ToString();
-                                item.AddressType = Convert.ToInt32(reader.GetValue(index4));
+                                item.Id = Convert.ToInt32(reader.GetValue(idIndex));
+                                item.Name = reader.GetValue(nameIndex).ToString();
+                                item.Address = reader.GetValue(addressIndex).ToString();
+                                item.AddressType = Convert.ToInt32(reader.GetValue(addressTypeIndex));
                                 
 
 
