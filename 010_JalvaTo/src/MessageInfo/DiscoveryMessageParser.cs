@@ -663,9 +663,9 @@ namespace JalvaTo.MessageInfo
                         int recipientType = -1;
                         if (line.StartsWith("Recipient:"))
                         {
-                            // 0xa is the length of "Recipient:". These entries keep Type -1, and
+                            // 10 is the length of "Recipient:". These entries keep Type -1, and
                             // it is resolved later from the message recipients.
-                            token = line.Substring(0xa);
+                            token = line.Substring(10);
                         }
                         else
                         {
@@ -720,14 +720,14 @@ namespace JalvaTo.MessageInfo
 
                 StringReader reader = new StringReader(body);
                 string line = reader.ReadLine();
-                string line2 = string.Empty;
+                string recipientLine = string.Empty;
 
                 // Matches lines of the form "Name" <smtp:mail>. The greedy groups take the last
                 // quoted name and the last smtp address on the line.
                 System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(".*\"(?<name>.*)\".*<smtp:(?<mail>.*)>.*");
-                while ((line2 = reader.ReadLine()) != null)
+                while ((recipientLine = reader.ReadLine()) != null)
                 {
-                    System.Text.RegularExpressions.Match searchPattern = re.Match(line2);
+                    System.Text.RegularExpressions.Match searchPattern = re.Match(recipientLine);
                     if (searchPattern.Success == true)
                     {
                         DiscoveryContactInfo recipientInfo = new DiscoveryContactInfo("SMTP", searchPattern.Groups["name"].Value, searchPattern.Groups["mail"].Value,
@@ -1027,10 +1027,10 @@ namespace JalvaTo.MessageInfo
             object messageClass = info.GetPropertyByName("0008001F");
             if (messageClass == null)
             {
-                object messageClass2 = info.GetPropertyByName("0008001E");
-                if (messageClass2 != null)
+                object ansiMessageClass = info.GetPropertyByName("0008001E");
+                if (ansiMessageClass != null)
                 {
-                    retProperty = messageClass2.ToString();
+                    retProperty = ansiMessageClass.ToString();
                 }
             }
             else
