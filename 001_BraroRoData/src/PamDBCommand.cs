@@ -474,7 +474,7 @@ namespace BraroRo.Data {
                     // The SELECT 1 probe shows whether the reopened connection really works. If it
                     // fails again with error 11 there is a second reconnect, and any other SQL
                     // error is thrown from here.
-                    var s = new SqlCommand
+                    var probe = new SqlCommand
                     {
                         Connection = _sqlcommand.Connection,
                         CommandText = "SELECT 1"
@@ -483,7 +483,7 @@ namespace BraroRo.Data {
                     try
                     {
                         // The probe carries no transaction; a command in a transaction never gets here.
-                        s.ExecuteNonQuery();
+                        probe.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
                     {
@@ -524,7 +524,7 @@ namespace BraroRo.Data {
                 {
                     ReconnectMSSQL();
 
-                    var s = new SqlCommand
+                    var probe = new SqlCommand
                     {
                         Connection = _sqlcommand.Connection,
                         CommandText = "SELECT 1"
@@ -532,7 +532,7 @@ namespace BraroRo.Data {
 
                     try
                     {
-                        s.ExecuteNonQuery();
+                        probe.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
                     {
@@ -573,7 +573,7 @@ namespace BraroRo.Data {
                 {
                     ReconnectMSSQL();
 
-                    var s = new SqlCommand
+                    var probe = new SqlCommand
                     {
                         Connection = _sqlcommand.Connection,
                         CommandText = "SELECT 1"
@@ -581,7 +581,7 @@ namespace BraroRo.Data {
 
                     try
                     {
-                        s.ExecuteNonQuery();
+                        probe.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
                     {
@@ -620,7 +620,7 @@ namespace BraroRo.Data {
                 {
                     ReconnectMSSQL();
 
-                    var s = new SqlCommand
+                    var probe = new SqlCommand
                     {
                         Connection = _sqlcommand.Connection,
                         CommandText = "SELECT 1"
@@ -628,7 +628,7 @@ namespace BraroRo.Data {
 
                     try
                     {
-                        s.ExecuteNonQuery();
+                        probe.ExecuteNonQuery();
                     }
                     catch (SqlException ex)
                     {
