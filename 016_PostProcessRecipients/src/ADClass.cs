@@ -1588,31 +1588,31 @@ namespace PostProcessRecipients
                     // Minimum position by identifying the first common
                     // string by LDAP quries for CN (common name) or OU (organizational unit)
 
-                    int l = upperPath.IndexOf("CN=");
-                    int m = upperPath.IndexOf("OU=");
+                    int cutStart = upperPath.IndexOf("CN=");
+                    int ouStart = upperPath.IndexOf("OU=");
                     // The cut starts at the earlier of "CN=" and "OU="; if neither is present, it
                     // starts right after the protocol prefix.
-                    if (l < 0)
+                    if (cutStart < 0)
                     {
-                        l = m;
+                        cutStart = ouStart;
                     }
-                    else if (m < l && m >= 0)
+                    else if (ouStart < cutStart && ouStart >= 0)
                     {
-                        l = m;
+                        cutStart = ouStart;
                     }
 
-                    if (l < 0)
+                    if (cutStart < 0)
                     {
                         // in case nothing found, we will start right after the
                         // startup string
 
                         if (upperPath.StartsWith("LDAP://", true, CultureInfo.InvariantCulture))
-                            l = upperPath.IndexOf("LDAP://") + 7;
+                            cutStart = upperPath.IndexOf("LDAP://") + 7;
                         else
-                            l = upperPath.IndexOf("GC://") + 5;
+                            cutStart = upperPath.IndexOf("GC://") + 5;
                     }
                     
-                    cPath = adPath.Substring(l);
+                    cPath = adPath.Substring(cutStart);
                 }
 
                 return cPath;

@@ -148,15 +148,15 @@ namespace PostProcessRecipients
         /// </summary>
         public static byte[] ConvertStringSidToByte(string sid)
         {
-            byte[] s = null;
-            IntPtr i = new IntPtr(0);
-            if (!ConvertStringSidToSid(sid, out i))
+            byte[] sidBytes = null;
+            IntPtr sidPointer = new IntPtr(0);
+            if (!ConvertStringSidToSid(sid, out sidPointer))
                 throw new ArgumentException("The SID is not valid: " + sid);
-            Int32 len = Security.GetLengthSid(i);
-            s = new byte[len];
-            Marshal.Copy(i, s, 0, len);
-            Marshal.FreeHGlobal(i);
-            return s;
+            Int32 len = Security.GetLengthSid(sidPointer);
+            sidBytes = new byte[len];
+            Marshal.Copy(sidPointer, sidBytes, 0, len);
+            Marshal.FreeHGlobal(sidPointer);
+            return sidBytes;
         }        
     }
 }
