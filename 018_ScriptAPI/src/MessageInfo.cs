@@ -318,13 +318,13 @@ namespace ScriptAPI
 				owa.AnalyseMSG(filePath, Path.GetDirectoryName(filePath), 1);
 
 				msgReader = new MsgReaderClass();
-				object o = msgReader.ReadMessage(filePath, 1);
+				object message = msgReader.ReadMessage(filePath, 1);
 
 				try
 				{
 					// If the cast fails, info stays null and ReadFromExternOWA logs the resulting
 					// exception.
-					info = (MsgInfo)o;
+					info = (MsgInfo)message;
 				}
 				catch (Exception pex)
 				{
@@ -383,11 +383,11 @@ namespace ScriptAPI
 				filePath = aspHandler.GetMSGFileOnly(docguid, 0, 0, "");
 
 				msgReader = new MsgReaderClass();
-				object o = msgReader.ReadMessage(filePath, 1);
+				object message = msgReader.ReadMessage(filePath, 1);
 
 				try
 				{
-					info = (MsgInfo)o;
+					info = (MsgInfo)message;
 				}
 				catch (Exception pex)
 				{

@@ -209,10 +209,10 @@ namespace ScriptAPI
 				value = info.GetPropertyByName("007D001F");
 				if (value == null)
 				{
-					object o = info.GetPropertyByName("007D001E");
-					if (o != null)
+					object ansiHeader = info.GetPropertyByName("007D001E");
+					if (ansiHeader != null)
 					{
-						_internetHeader = o.ToString();
+						_internetHeader = ansiHeader.ToString();
 					}
 				}
 				else
