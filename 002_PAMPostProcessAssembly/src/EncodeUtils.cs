@@ -24,8 +24,8 @@ namespace PAMPostProcessAssembly
 
             for (int i = 0; i < 3 - rest; i++) msgStr += " ";
 
-            string st = msg_len.ToString("X").PadLeft(4, '0');
-            byte[] bbb = new byte[8]; ;
+            string encoded = msg_len.ToString("X").PadLeft(4, '0');
+            byte[] sixBitValues = new byte[8];
 
             // Each group of three 16-bit chars (48 bits) is split into eight 6-bit values, high
             // bits first.
@@ -35,34 +35,34 @@ namespace PAMPostProcessAssembly
                 ushort c2 = msgStr[k + 1];
                 ushort c3 = msgStr[k + 2];
 
-                bbb[0] = (byte)((c1 & 0xfc00) >> 10);
-                bbb[1] = (byte)((c1 & 0x3f0) >> 4);
-                bbb[2] = (byte)((c1 & 0x0f) << 2 | (c2 & 0xc000) >> 14);
-                bbb[3] = (byte)((c2 & 0x3f00) >> 8);
-                bbb[4] = (byte)((c2 & 0xfc) >> 2);
-                bbb[5] = (byte)((c2 & 0x03) << 4 | (c3 & 0xf000) >> 12);
-                bbb[6] = (byte)((c3 & 0xfc0) >> 6);
-                bbb[7] = (byte)(c3 & 0x3f);
+                sixBitValues[0] = (byte)((c1 & 0xfc00) >> 10);
+                sixBitValues[1] = (byte)((c1 & 0x3f0) >> 4);
+                sixBitValues[2] = (byte)((c1 & 0x0f) << 2 | (c2 & 0xc000) >> 14);
+                sixBitValues[3] = (byte)((c2 & 0x3f00) >> 8);
+                sixBitValues[4] = (byte)((c2 & 0xfc) >> 2);
+                sixBitValues[5] = (byte)((c2 & 0x03) << 4 | (c3 & 0xf000) >> 12);
+                sixBitValues[6] = (byte)((c3 & 0xfc0) >> 6);
+                sixBitValues[7] = (byte)(c3 & 0x3f);
 
                 for (int bi = 0; bi < 8; bi++)
                 {
-                    char symb;
-                    byte bb = bbb[bi];
+                    char symbol;
+                    byte sixBits = sixBitValues[bi];
                     // Values 0-61 map to digits, lowercase and uppercase letters; 62 maps to '<'
                     // and 63 to '>', as Decode6bit reads them.
-                    if (bb < 10)
-                        symb = (char)((byte)48 + bb); //0-9
-                    else if (bb < 36)
-                        symb = (char)((byte)97 + bb - 10); //a-z
-                    else if (bb < 62)
-                        symb = (char)((byte)65 + bb - 36); //A-Z
-                    else if (bb == 62)
-                        symb = '<';
-                    else symb = '>';
-                    st += symb.ToString();
+                    if (sixBits < 10)
+                        symbol = (char)((byte)48 + sixBits); //0-9
+                    else if (sixBits < 36)
+                        symbol = (char)((byte)97 + sixBits - 10); //a-z
+                    else if (sixBits < 62)
+                        symbol = (char)((byte)65 + sixBits - 36); //A-Z
+                    else if (sixBits == 62)
+                        symbol = '<';
+                    else symbol = '>';
+                    encoded += symbol.ToString();
                 }
             }
-            return st;
+            return encoded;
         }
         /// <summary>
         /// Expects the layout Encode6bit produces; text shorter than 4 chars or not a multiple of 8
@@ -81,16 +81,16 @@ namespace PAMPostProcessAssembly
             {
                 for (int i = 0; i < 8; i++)
                 {
-                    char symb = txt[k + i];
+                    char symbol = txt[k + i];
                     ushort c;
-                    if (symb == '>') c = 63;
-                    else if (symb == '<') c = 62;
-                    else if (symb >= 'a')
-                        c = (ushort)((byte)symb - 97 + 10); //a-z
-                    else if (symb >= 'A')
-                        c = (ushort)((byte)symb - 65 + 36); //A-Z
+                    if (symbol == '>') c = 63;
+                    else if (symbol == '<') c = 62;
+                    else if (symbol >= 'a')
+                        c = (ushort)((byte)symbol - 97 + 10); //a-z
+                    else if (symbol >= 'A')
+                        c = (ushort)((byte)symbol - 65 + 36); //A-Z
                     else
-                        c = (ushort)((byte)symb - 48); //0-9
+                        c = (ushort)((byte)symbol - 48); //0-9
                     b[i] = c;
                 }
 
