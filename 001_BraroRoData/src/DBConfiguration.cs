@@ -115,7 +115,7 @@ namespace BraroRo.Data {
             SetGetDocuments_Ver();
             SetGetDocuments_VerErr();
             SetLuceneFulltextURI();
-            SetHSMSserver();
+            SetHSMServer();
             // This only adds the downloadurlbase key to the sections. No field holds it.
             SetDownloadBaseUrl();
 
@@ -1223,7 +1223,7 @@ namespace BraroRo.Data {
             }
         }
 
-        public string[] HSMSserver {
+        public string[] HSMServer {
             get {
                 return this._hsmserver;
             }
@@ -1231,7 +1231,7 @@ namespace BraroRo.Data {
         /// <summary>
         /// A missing key gives an empty string and is not written back.
         /// </summary>
-        protected void SetHSMSserver() {
+        protected void SetHSMServer() {
             string key = "hsmserver";
             AppSettingsSection appSection;
             this._hsmserver = new string[this._programsNames.Length];

@@ -176,7 +176,7 @@ namespace PostProcessPAMSearchIndex
         {
             get
             {
-                return _config.HSMSserver[_programID];
+                return _config.HSMServer[_programID];
             }
         }
 
@@ -375,7 +375,7 @@ namespace PostProcessPAMSearchIndex
         {
             get
             {
-                return _config.HSMSserver[_programID];
+                return _config.HSMServer[_programID];
             }
         }
 

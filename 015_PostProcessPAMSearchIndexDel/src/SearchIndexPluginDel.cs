@@ -221,7 +221,7 @@ namespace PostProcessPAMSearchIndexDel
 
         private string HsmServer
         {
-            get { return _config.HSMSserver[_programID]; }
+            get { return _config.HSMServer[_programID]; }
         }
 
         /// <summary>
